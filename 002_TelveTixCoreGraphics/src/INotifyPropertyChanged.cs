@@ -1,0 +1,9 @@
+namespace TelveTix.CoreGraphics
+{
+    public delegate void PropertyChangedEventHandler(object sender, PropertyChangedEventArgs e);
+
+    public interface INotifyPropertyChanged
+    {
+        event PropertyChangedEventHandler PropertyChanged;
+    }
+}
