@@ -28,12 +28,17 @@ namespace TelveTix.CorePrimitives
 			PropertyInfo propInfo = null;
 
 			// walk down the property tree as needed
-			foreach (string p in path)
+			for (int ix = 0; ix < path.Length; ix++)
 			{
-				propInfo = obj.GetType().GetProperty(p);
+				propInfo = obj.GetType().GetProperty(path[ix]);
 
 				if (propInfo != null)
 				{
+					if (ix == path.Length - 1)
+					{
+						break;
+					}
+
 					MethodInfo methodInfo = propInfo.GetGetMethod();
 					obj = methodInfo.Invoke(obj, new object[] {});
 
@@ -75,6 +80,16 @@ namespace TelveTix.CorePrimitives
 		}
 
 		/// <summary>
+		/// Returns the object holding the last property of a path
+		/// </summary>
+		static private object Owner(object obj, string propertyPath)
+		{
+			int ix = propertyPath.LastIndexOf('.');
+
+			return (ix < 0) ? obj : GetProperty(obj, propertyPath.Substring(0, ix));
+		}
+
+		/// <summary>
 		/// Gets a property within an object
 		/// </summary>
 		/// <param name="obj">Object to read</param>
@@ -90,7 +105,7 @@ namespace TelveTix.CorePrimitives
 
 			MethodInfo setMethodInfo = propertyInfo.GetGetMethod();
 
-			return setMethodInfo.Invoke(obj, new object [] {});
+			return setMethodInfo.Invoke(Owner(obj, path), new object [] {});
 		}
 
 		/// <summary>
@@ -114,7 +129,7 @@ namespace TelveTix.CorePrimitives
 
 				MethodInfo setMethodInfo = propertyInfo.GetSetMethod();
 
-				setMethodInfo.Invoke(obj, new object [] { newvalue });
+				setMethodInfo.Invoke(Owner(obj, path), new object [] { newvalue });
 
 				PeerModifierAttribute [] peers = (PeerModifierAttribute [])propertyInfo.GetCustomAttributes(typeof(PeerModifierAttribute), true);
 
@@ -122,7 +137,7 @@ namespace TelveTix.CorePrimitives
 
 				MethodInfo getMethodInfo = propertyInfo.GetGetMethod();
 
-				object value = getMethodInfo.Invoke(obj, new object [] {});
+				object value = getMethodInfo.Invoke(Owner(obj, path), new object [] {});
 				return value;
 			}
 			catch (Exception)
@@ -146,7 +161,7 @@ namespace TelveTix.CorePrimitives
 
 				MethodInfo setMethodInfo = propertyInfo.GetSetMethod();
 
-				setMethodInfo.Invoke(obj, new object [] { value });
+				setMethodInfo.Invoke(Owner(obj, path), new object [] { value });
 
 				PeerModifierAttribute [] peers = (PeerModifierAttribute [])propertyInfo.GetCustomAttributes(typeof(PeerModifierAttribute), true);
 
