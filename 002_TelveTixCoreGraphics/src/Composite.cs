@@ -398,6 +398,7 @@ namespace TelveTix.CoreGraphics
             }
 
             /* scale source image if rectangles are not equal */
+            ImageLock imageLockTmp = null;
             if (!IsIntegralRectangle(rectfDst) || !IsIntegralRectangle(rectfSrc)
                 || !Macro.IsWithinEpsilon(rectfDst.Width - rectfSrc.Width, 0.0, epsilon)
                 || !Macro.IsWithinEpsilon(rectfDst.Height - rectfSrc.Height, 0.0, epsilon))
@@ -408,7 +409,7 @@ namespace TelveTix.CoreGraphics
 
                 RectangleF rectfTmp = new RectangleF(dx, dy, rectfDst.Width, rectfDst.Height);
 
-                ImageLock imageLockTmp = ImageManager.Instance.GetImageLock(
+                imageLockTmp = ImageManager.Instance.GetImageLock(
                     (int)Math.Ceiling(rectfTmp.Width),
                     (int)Math.Ceiling(rectfTmp.Height),
                     PixelFormat.PArgb32bpp);
@@ -436,6 +437,9 @@ namespace TelveTix.CoreGraphics
             CompositeNative(ptrDst, imageDst.Stride, ptrSrc, imageSrc.Stride,
                 rectSrc.Width, rectSrc.Height,
                 compositeMode, compositeLevel);
+
+            if (imageLockTmp != null)
+                imageLockTmp.Dispose();
         }
 
         static private double DistanceFromNearestInteger(double number)

@@ -26,7 +26,7 @@ namespace TelveTix.CoreGraphics {
 					Bitmap bmp = (Bitmap)image;
 					Rectangle r = new Rectangle (0, 0, bmp.Width, bmp.Height);
 
-					BitmapData data = bmp.LockBits (r, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+					BitmapData data = bmp.LockBits (r, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 					Max = HistogramNative (data.Scan0, data.Stride, data.Width, data.Height, Red, Green, Blue, Luma);
 					bmp.UnlockBits (data);
 

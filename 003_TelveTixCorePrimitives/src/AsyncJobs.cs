@@ -46,7 +46,7 @@ namespace TelveTix.CorePrimitives
 		/// <param name="task"></param>
 		/// <param name="args"></param>
 		/// <returns></returns>
-		public Job CreateAndQueueJob(Delegate task, object[] args)
+		public Job CreateAndQueueJob(Delegate task, params object[] args)
 		{
 			Job job = new Job();
 			job.AddTask(task, args);

@@ -206,6 +206,15 @@ namespace TelveTix.CorePrimitives
 
 		public object Category = string.Empty;
 
+		public DisplayAttribute()
+		{
+		}
+
+		public DisplayAttribute(string displayName)
+		{
+			this.DisplayName = displayName;
+		}
+
 		public DisplayAttribute(string displayName, int order)
 		{
 			this.DisplayName = displayName;

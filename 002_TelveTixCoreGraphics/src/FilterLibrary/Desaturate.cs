@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using TelveTix.CorePrimitives;
-using TelveTix.CorePrimitives.Scripting;
 
 namespace TelveTix.CoreGraphics.FilterLibrary
 {

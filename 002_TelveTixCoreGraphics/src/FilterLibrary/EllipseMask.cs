@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 
-using TelveTix.CoreLibrary;
 using TelveTix.CorePrimitives;
 using TelveTix.CoreGraphics.NodeLibrary;
 using TelveTix.CoreGraphics.ParamLibrary;

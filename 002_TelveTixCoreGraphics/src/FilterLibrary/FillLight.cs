@@ -81,7 +81,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 		double bias = 0;
 		double biasRange = 0.08;
 		double midpoint = 0.25;
-		[Display("Bias",1),Number(-1,1,0,0,100,NumberAttribute.NumericCategory.PlusMinus)]
+		[Display("Bias",1),Number(-1,1,0,0,100,NumberAttribute.NumericCategory.Balance)]
 		public double Bias
 		{
 			get {return this.bias;}
@@ -106,7 +106,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 		}
 		
 		double hue = 0;
-		[Display("Hue",0),Number(0,1,0,0,360,NumberAttribute.NumericCategory.Angles)]
+		[Display("Hue",0),Number(0,1,0,0,360,NumberAttribute.NumericCategory.Angle)]
 		public double Hue
 		{
 			get {return this.hue;}

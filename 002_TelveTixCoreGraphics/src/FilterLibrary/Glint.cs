@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 
 using TelveTix.CorePrimitives;
-using TelveTix.CorePrimitives.Scripting;
 using TelveTix.CoreGraphics;
 using TelveTix.CoreGraphics.ParamLibrary;
 
@@ -66,7 +65,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
         private double boost = 0;
         
         [Display("Boost", 0, Category = "Effect")]
-        [Number(-1, 1, 0, 0, 100, NumberAttribute.NumericCategory.Percent)]
+        [Number(-1, 1, 0, 0, 100, NumberAttribute.NumericCategory.Generic)]
         public double Boost
         {
             get { return boost; }
@@ -109,7 +108,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
         private double hue = 45;
         private double hueSweep = 180;
 
-        [Number(-240,240,0,0,1,NumberAttribute.NumericCategory.Percent)]
+        [Number(-240,240,0,0,1,NumberAttribute.NumericCategory.Generic)]
         [Display("Hue sweep",4,Category="Effect")]
         public double HueSweep
         {

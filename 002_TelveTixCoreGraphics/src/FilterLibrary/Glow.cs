@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using TelveTix.CorePrimitives;
-using TelveTix.CorePrimitives.Scripting;
 using TelveTix.CoreGraphics.ParamLibrary;
 
 namespace TelveTix.CoreGraphics.FilterLibrary
@@ -84,7 +83,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 blurBounds = blur.ModifyBoundingRect(blurBounds, pixelAspect);
             }
 
-            return MergeBoundingBox(rect, blurBounds);
+            return Node.MergeBoundingBox(rect, blurBounds);
         }
 
         public override ImageLock Process(ImageLock image, double pixelAspect)

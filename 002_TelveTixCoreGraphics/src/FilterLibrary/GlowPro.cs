@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Drawing;
 
 using System.Drawing.Imaging;
-using TelveTix.CoreLibrary;
 using TelveTix.CorePrimitives;
 using TelveTix.CoreGraphics.NodeLibrary;
 using TelveTix.CoreGraphics.ParamLibrary;
@@ -47,7 +46,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			}
 		}
 
-		[Number(-1, 1, 0.0, 0, 100, NumberAttribute.NumericCategory.Distance)]
+		[Number(-1, 1, 0.0, 0, 100, NumberAttribute.NumericCategory.Generic)]
 		[Display("Boost", 0)]
 		public double Boost
 		{
@@ -78,7 +77,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			}
 		}
 
-		[Number(-180, 180, 0.0, 0, 1, NumberAttribute.NumericCategory.Distance)]
+		[Number(-180, 180, 0.0, 0, 1, NumberAttribute.NumericCategory.Generic)]
 		[Display("Hue Sweep", 4)]
 		public double HueSweep
 		{
@@ -140,7 +139,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			if (k < this.threshold)
 				strokeShade.AddGradientPoint(k, XmlColorFloat.FromArgb(0, 0, 0, 0));
 			
-			float i = (float)(this.threshold * 255);
+			int i = (int)(this.threshold * 255);
 			
 			strokeShade.AddGradientPoint(this.threshold, XmlColorFloat.FromArgb(i, i, i, i));
 			

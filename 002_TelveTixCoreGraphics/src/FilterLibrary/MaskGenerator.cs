@@ -42,7 +42,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             set { start = value; }
         }
 
-        [NumberAttribute(0.0, 1.0, 1.0, 0.0, 1.0, NumberAttribute.NumericCategory.Masking)]
+        [NumberAttribute(0.0, 1.0, 1.0, 0.0, 1.0, NumberAttribute.NumericCategory.Generic)]
         [DisplayAttribute("End", 1)]
         public double End
         {

@@ -46,7 +46,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             set { edgeRadius = value; }
         }
 
-        [Number(0.0, 0.20, 0.05, 0, 500, NumberAttribute.NumericCategory.Distance)]
+        [Number(0.0, 0.20, 0.05, 0, 500, NumberAttribute.NumericCategory.Generic)]
         [Display("Edge Threshold", 3)]
         public double Sensitivity
         {
@@ -291,7 +291,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 
 
         [Display("Boost", 0, Category = "Effect")]
-        [Number(-1.0, 1.0, 0, 0, 100, NumberAttribute.NumericCategory.ColorExposure)]
+        [Number(-1.0, 1.0, 0, 0, 100, NumberAttribute.NumericCategory.Generic)]
         public double Boost
         {
             get { return boost; }
@@ -326,7 +326,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             set { hue = value; }
         }
 
-        [Number(-180, 180, 0, 0, 1, NumberAttribute.NumericCategory.ColorExposure)]
+        [Number(-180, 180, 0, 0, 1, NumberAttribute.NumericCategory.Generic)]
         [Display("Hue sweep", 4, Category = "Effect")]
         public double HueSweep
         {
@@ -583,7 +583,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 
                 //  convert the ARGB channel from us into a float atrix that we can work upon. 
 
-                float[] rayLut = grad.GetFloatChannelLUT(256, alpha ? ColorChannel.Alpha : ColorChannel.R);
+                float[] rayLut = grad.GetFloatChannelLUT(256, alpha ? ColorChannel.Alpha : ColorChannel.Red);
 
 
 

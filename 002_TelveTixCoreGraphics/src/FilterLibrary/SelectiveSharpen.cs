@@ -40,7 +40,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
       set { edgeRadius = value; }
     }
 
-    [Number(0.0, 0.2, 0.05, 0, 500, NumberAttribute.NumericCategory.Log)]
+    [Number(0.0, 0.2, 0.05, 0, 500, NumberAttribute.NumericCategory.Generic)]
     [Display("Edge Threshold", 2)]
     public double Sensitivity {
       get { return sensitivity; }

@@ -48,7 +48,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       get { return shape; }
       set { shape = value;  }
     }
-    [Canvas(CanvasAttribute.CanvasType.CanvasParent), Display]
+    [Canvas(CanvasAttribute.CanvasType.Shapes), Display]
     public CanvasNode Container
     {
       get { return container; }

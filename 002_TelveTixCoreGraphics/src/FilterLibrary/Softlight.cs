@@ -58,7 +58,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 }
 
                 [DisplayAttribute("Correction hue", 3, Category="Effect"),
-                        NumberAttribute(0.0, 1.0, 0.30, 0.0, 360.0, NumberAttribute.NumericCategory.Degrees)]
+                        NumberAttribute(0.0, 1.0, 0.30, 0.0, 360.0, NumberAttribute.NumericCategory.Angle)]
                 public double Hue
                 {
                         get	{ return this.hue;	}

@@ -28,7 +28,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             this.strokeContainer.Dimensions = new SizeF(1.0F, 1.0F);
             this.strokeContainer.Visible = true;
 		}
-        [Display("Strokes", 0), Canvas(CanvasAttribute.CanvasType.Multiple)]
+        [Display("Strokes", 0), Canvas(CanvasAttribute.CanvasType.Strokes)]
         public CanvasNode StrokeContainer
         {
             get { return this.strokeContainer; }

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 
 using TelveTix.CorePrimitives;
-using TelveTix.CorePrimitives.Scripting;
 using TelveTix.CoreGraphics.ParamLibrary;
 
 namespace TelveTix.CoreGraphics.FilterLibrary

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Xml.Serialization;
 using System.Drawing;
 using TelveTix.CorePrimitives;
-using TelveTix.CoreLibrary;
 using TelveTix.CoreGraphics.FilterLibrary;
 
 namespace TelveTix.CoreGraphics.NodeLibrary

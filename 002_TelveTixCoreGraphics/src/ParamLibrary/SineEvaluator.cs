@@ -1,5 +1,5 @@
 namespace TelveTix.CoreGraphics.ParamLibrary {
-  public class SineEvaluator : TelveTix.CoreGraphics.Evaluator {
+  public class SineEvaluator : Evaluator {
     private double phase = 0.0;
     private double frequency = 1.0;
     public SineEvaluator() {

@@ -42,7 +42,7 @@ namespace TelveTix.CoreGraphics.ParamLibrary {
 			double val0 = Evaluate(key0);
 			double val1 = Evaluate(mid);
 			double val2 = Evaluate(key1);
-			if (Macro.IsWithinEpsilon(val1,val,error)){
+			if (CorePrimitives.Macro.IsWithinEpsilon(val1,val,error)){
 				return mid;
 			}
 			if (val>val0 && val<=val1){
