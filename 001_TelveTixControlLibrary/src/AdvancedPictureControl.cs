@@ -65,8 +65,8 @@ namespace TelveTix.ControlLibrary
 			//First things first, let's put together our debug switches
 			CanvasNode debugSwitchesNode = new CanvasNode();
 			LayoutRectangle debugSwitchSizeRect = new LayoutRectangle();
-			debugSwitchSizeRect.Width = new LayoutValue(1.0d, LayoutValue.UnitType.CharacterWidth);
-			debugSwitchSizeRect.Height = new LayoutValue(2.5d, LayoutValue.UnitType.Character);
+			debugSwitchSizeRect.Width = new LayoutValue(1.0d, LayoutValue.UnitType.Percent);
+			debugSwitchSizeRect.Height = new LayoutValue(2.5d, LayoutValue.UnitType.Em);
 			debugSwitchesNode.Box.ContentRectangle = debugSwitchSizeRect;
 			debugSwitchesNode.Id = "switches";
 			debugSwitchesNode.Dimensions = new SizeF(20f, 20f);
@@ -80,10 +80,10 @@ namespace TelveTix.ControlLibrary
 			debugSwitchesNodeChild.Style.Fill = XmlColor.FromArgb(128, 255,255,255);
 			debugSwitchesNode.Add(debugSwitchesNodeChild);
 
-			LayoutFrame debugSwitchMargin = new LayoutFrame(0.25, 0.25, 0.25, 0.25, LayoutValue.UnitType.Character);
+			LayoutFrame debugSwitchMargin = new LayoutFrame(0.25, 0.25, 0.25, 0.25, LayoutValue.UnitType.Em);
 			LayoutRectangle debugEditorRect = new LayoutRectangle();
-			debugEditorRect.Width = new LayoutValue(11.0d, LayoutValue.UnitType.Character);
-			debugEditorRect.Height = new LayoutValue(2.0d, LayoutValue.UnitType.Character);
+			debugEditorRect.Width = new LayoutValue(11.0d, LayoutValue.UnitType.Em);
+			debugEditorRect.Height = new LayoutValue(2.0d, LayoutValue.UnitType.Em);
 			BooleanEditor debugSwitchEditor = null;
 
 			debugSwitchEditor = new BooleanEditor("HistogramEnabled", "Show Histogram", Editor.UIStyle.CheckBox);
@@ -114,13 +114,13 @@ namespace TelveTix.ControlLibrary
 			debugSwitchEditor.DataContext = null;
 
 			LayoutRectangle nodeViewRect = new LayoutRectangle();
-			nodeViewRect.Width = new LayoutValue(1.0d, LayoutValue.UnitType.CharacterWidth);
+			nodeViewRect.Width = new LayoutValue(1.0d, LayoutValue.UnitType.Percent);
 			nodeViewRect.Width._offset = "-1.0em";
-			nodeViewRect.Height = new LayoutValue(2.0d, LayoutValue.UnitType.Character);
+			nodeViewRect.Height = new LayoutValue(2.0d, LayoutValue.UnitType.Em);
 
 			//Set up the rootnodeview's rects
 			nodeView.Box.ContentRectangle = nodeViewRect;
-			nodeView.Box.Margin = new LayoutFrame(0.5d, 0.5d, 0.5d, 0.5d, LayoutValue.UnitType.Character);
+			nodeView.Box.Margin = new LayoutFrame(0.5d, 0.5d, 0.5d, 0.5d, LayoutValue.UnitType.Em);
 			nodeView.Id = "rootnodeview";
 
 			//Add it as a child of the nodeviewHost
@@ -128,9 +128,9 @@ namespace TelveTix.ControlLibrary
 
 			//Set up nodeview host rects
 			LayoutRectangle nodeViewHostRect = new LayoutRectangle();
-			nodeViewHostRect.Width = new LayoutValue(120.0d, LayoutValue.UnitType.Absolute);
+			nodeViewHostRect.Width = new LayoutValue(120.0d, LayoutValue.UnitType.Pixel);
 			nodeViewCanvas.Box.ContentRectangle = nodeViewHostRect;
-			nodeViewCanvas.Box.Margin = new LayoutFrame(0, 0, 0, 0, LayoutValue.UnitType.Character);
+			nodeViewCanvas.Box.Margin = new LayoutFrame(0, 0, 0, 0, LayoutValue.UnitType.Em);
 			nodeViewCanvas.Id = "nodeviewHost";
 
 			nodeViewCanvas.Style = new ShapeNodeStyle();
@@ -194,13 +194,13 @@ namespace TelveTix.ControlLibrary
 				// Position
 				LayoutRectangle layoutLabel = new LayoutRectangle();
 				LayoutRectangle layoutEditor = new LayoutRectangle();
-				LayoutFrame		margin = new LayoutFrame(0, 0.5, 0.5, 0, LayoutValue.UnitType.Character);
+				LayoutFrame		margin = new LayoutFrame(0, 0.5, 0.5, 0, LayoutValue.UnitType.Em);
 
-				layoutLabel.Width = new LayoutValue(100, LayoutValue.UnitType.Absolute);
-				layoutLabel.Height = new LayoutValue(2, LayoutValue.UnitType.Character);
+				layoutLabel.Width = new LayoutValue(100, LayoutValue.UnitType.Pixel);
+				layoutLabel.Height = new LayoutValue(2, LayoutValue.UnitType.Em);
 
-				layoutEditor.Width = new LayoutValue(130, LayoutValue.UnitType.Absolute);
-				layoutEditor.Height = new LayoutValue(2, LayoutValue.UnitType.Character);
+				layoutEditor.Width = new LayoutValue(130, LayoutValue.UnitType.Pixel);
+				layoutEditor.Height = new LayoutValue(2, LayoutValue.UnitType.Em);
 
 				isometricLabel.Box.ContentRectangle = layoutLabel;
 				isometricLabel.Box.Margin = margin;

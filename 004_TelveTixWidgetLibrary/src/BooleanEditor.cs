@@ -69,7 +69,7 @@ namespace TelveTix.WidgetLibrary
 					// create the check box
 					editor						= new Check();
 					editor.Visible				= true;
-					editor.Box.ContentRectangle	= new LayoutRectangle(LayoutRectangle.Preset.ContentRectangle);
+					editor.Box.ContentRectangle	= new LayoutRectangle(LayoutRectangle.Preset.Full);
 					editor.Id					= "booleanEditor";
 					editor.Changed				+=new ChangeHandler(check_Changed);
 					base.Add(editor);

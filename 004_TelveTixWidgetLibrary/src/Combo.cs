@@ -76,7 +76,7 @@ namespace TelveTix.WidgetLibrary
 			dropDown.Visible = true;
 			dropDown.Id = "dropdown";
 			dropDown.Dimensions = new SizeF (100, 100);
-			dropDown.Box.ContentRectangle = new LayoutRectangle (LayoutRectangle.Preset.Fill, -1.0, -1.0);
+			dropDown.Box.ContentRectangle = new LayoutRectangle (LayoutRectangle.Preset.Full, -1.0, -1.0);
 				
 			dropDown.XRadius = dropDown.YRadius = 4.5f;
 			dropDown.Style = new ShapeNodeStyle (Color.FromArgb(192, Color.White), Color.FromArgb(64, 0, 0, 0), 0.1f);
@@ -150,10 +150,10 @@ namespace TelveTix.WidgetLibrary
 									   LayoutValue.UnitType.Pixel);
 				LayoutRectangle contentRectangle = new LayoutRectangle();
 				
-				contentRectangle.Width = new LayoutValue (1.0, LayoutValue.UnitType.Ratio);
+				contentRectangle.Width = new LayoutValue (1.0, LayoutValue.UnitType.Percent);
 				contentRectangle.Width.Offset = -cushion*2;
 				contentRectangle.Width.OffsetType = LayoutValue.UnitType.Pixel;
-				contentRectangle.Height = new LayoutValue (1.5, LayoutValue.UnitType.Character);
+				contentRectangle.Height = new LayoutValue (1.5, LayoutValue.UnitType.Em);
 				
 				tedit.Box.ContentRectangle = contentRectangle;
 				tedit.Box.Margin = frameMargin;

@@ -66,7 +66,7 @@ namespace TelveTix.WidgetLibrary
 				{
 					EnumAttribute attrib = (EnumAttribute) DataBinding.GetAttribute(obj, Binding, typeof(EnumAttribute));
 				
-					if (attrib == null || attrib.Category == EnumAttribute.EnumCategory.Combobox)
+					if (attrib == null || attrib.Category == EnumAttribute.EnumCategory.Generic)
 					{
 						if (typechange) Remove("combo");
 						Combo combo = (Combo)FindChildById("combo");
@@ -81,7 +81,7 @@ namespace TelveTix.WidgetLibrary
                                     combo.Add(GetFriendlyName(type, fi.Name));
                             }
  
-							combo.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+							combo.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
 							combo.Id = "combo";
 							combo.Changed += new ChangeHandler(combo_Changed);
 							combo.Selected = GetFriendlyName(type, node_value.ToString());
@@ -106,7 +106,7 @@ namespace TelveTix.WidgetLibrary
 								if (!fi.IsSpecialName) tabs.Add(GetFriendlyName(type, fi.Name));
 							}
 
-							tabs.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+							tabs.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
 							tabs.Id = "tabs";
 							tabs.Changed += new ChangeHandler(tabs_Changed);
 							tabs.Selected = GetFriendlyName(type, node_value.ToString());

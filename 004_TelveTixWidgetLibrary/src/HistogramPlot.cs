@@ -9,6 +9,7 @@ using TelveTix.CoreGraphics.Layout;
 using TelveTix.CoreGraphics.NodeLibrary;
 
 using TelveTix.CoreUI;
+using GraphicsState = TelveTix.CoreGraphics.GraphicsState;
 
 namespace TelveTix.WidgetLibrary
 {

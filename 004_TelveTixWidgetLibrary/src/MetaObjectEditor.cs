@@ -77,7 +77,7 @@ namespace TelveTix.WidgetLibrary
 
 		string propertyGroupName = string.Empty;
 
-		[PeerModifier(),StringList(StringListAttribute.StringListCategory.PropertyNames)]
+		[PeerModifier(),StringList(StringListAttribute.StringListCategory.PropertyTab)]
 		public string ActivePropertyPage
 		{
 			get
@@ -200,19 +200,19 @@ namespace TelveTix.WidgetLibrary
 			double bottomclpad = 0.5+extraBottomMargin;
 			double separation = 0.0;
 
-			LayoutFrame labelmargin = new LayoutFrame(0,topclpad,bottomclpad,topclpad+separation,LayoutValue.UnitType.Characters);
-			LayoutFrame editormargin = new LayoutFrame(0,topclpad,bottomclpad,topclpad+separation,LayoutValue.UnitType.Characters);
+			LayoutFrame labelmargin = new LayoutFrame(0,topclpad,bottomclpad,topclpad+separation,LayoutValue.UnitType.Em);
+			LayoutFrame editormargin = new LayoutFrame(0,topclpad,bottomclpad,topclpad+separation,LayoutValue.UnitType.Em);
 
 			LayoutRectangle labelrect = new LayoutRectangle();
 			LayoutRectangle editorrect = new LayoutRectangle();
 
-			labelrect.Width  = new LayoutValue(9.5,LayoutValue.UnitType.Characters);
-			labelrect.Height = new LayoutValue(2.0,LayoutValue.UnitType.Characters);
+			labelrect.Width  = new LayoutValue(9.5,LayoutValue.UnitType.Em);
+			labelrect.Height = new LayoutValue(2.0,LayoutValue.UnitType.Em);
 
-			editorrect.Width  = new LayoutValue(1.0,LayoutValue.UnitType.Parent,-((topclpad*2)+separation),LayoutValue.UnitType.Characters);
-			editorrect.Height = new LayoutValue(2.0,LayoutValue.UnitType.Characters);
+			editorrect.Width  = new LayoutValue(1.0,LayoutValue.UnitType.Percent,-((topclpad*2)+separation),LayoutValue.UnitType.Em);
+			editorrect.Height = new LayoutValue(2.0,LayoutValue.UnitType.Em);
 
-			editor.Box.Min = new TelveTix.CoreGraphics.Layout.LayoutSize(18,2,LayoutValue.UnitType.Characters);
+			editor.Box.Min = new TelveTix.CoreGraphics.Layout.LayoutSize(18,2,LayoutValue.UnitType.Em);
 
 			if (editor is MetaObjectEditor)
 			{

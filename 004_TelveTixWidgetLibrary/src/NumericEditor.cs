@@ -72,7 +72,7 @@ namespace TelveTix.WidgetLibrary
 					bool numericEntry = false;
 					if (attrib != null) {
 						switch (attrib.Category) {
-							case NumberAttribute.NumericCategory.Standard: {
+							case NumberAttribute.NumericCategory.Generic: {
 								break;
 							}
 							
@@ -81,7 +81,7 @@ namespace TelveTix.WidgetLibrary
 								break;
 							}
 							
-							case NumberAttribute.NumericCategory.ValueAmt: {
+							case NumberAttribute.NumericCategory.Limit: {
 								trackbar.ExtendedStyle = Trackbar.TrackbarStyle.FillRight;
 								break;
 							}
@@ -108,29 +108,29 @@ namespace TelveTix.WidgetLibrary
 
 						textedit.HorizontalAlignment = System.Drawing.StringAlignment.Far;
 
-						LayoutRectangle content = new LayoutRectangle(LayoutRectangle.Preset.Fill);
-						LayoutRectangle contentText = new LayoutRectangle (LayoutRectangle.Preset.Fill);
+						LayoutRectangle content = new LayoutRectangle(LayoutRectangle.Preset.Full);
+						LayoutRectangle contentText = new LayoutRectangle (LayoutRectangle.Preset.Full);
 						
 						double cushion = 4;
 						
-						contentText.Width = new LayoutValue (cushion, LayoutValue.UnitType.Character);
+						contentText.Width = new LayoutValue (cushion, LayoutValue.UnitType.Em);
 						
-						content.Width = new LayoutValue (1.0, LayoutValue.UnitType.Ratio, -(cushion + textWidth), LayoutValue.UnitType.Character);
+						content.Width = new LayoutValue (1.0, LayoutValue.UnitType.Percent, -(cushion + textWidth), LayoutValue.UnitType.Em);
 						
 						textedit.Box.ContentRectangle = contentText;
 						textedit.Box.Inlined = true;
 						trackbar.Box.ContentRectangle = content;
-						trackbar.Box.Margin = new LayoutFrame(0.0, textWidth, 0.0, 0.0, LayoutValue.UnitType.Character);
+						trackbar.Box.Margin = new LayoutFrame(0.0, textWidth, 0.0, 0.0, LayoutValue.UnitType.Em);
 						
 						this.Add (trackbar);					
 						this.Add (textedit);
 		
-						this.Box.Min = new LayoutSize(12, 1, LayoutValue.UnitType.Character);
+						this.Box.Min = new LayoutSize(12, 1, LayoutValue.UnitType.Em);
 					}
 					else {
-						trackbar.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Fill);
+						trackbar.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
 						this.Add (trackbar);			
-						this.Box.Min = new LayoutSize(12, 1, LayoutValue.UnitType.Character);
+						this.Box.Min = new LayoutSize(12, 1, LayoutValue.UnitType.Em);
 					}
 				}
 				else {				

@@ -7,6 +7,7 @@ using TelveTix.CorePrimitives;
 using TelveTix.CoreGraphics;
 using TelveTix.CoreGraphics.NodeLibrary;
 using TelveTix.CoreUI;
+using GraphicsState = TelveTix.CoreGraphics.GraphicsState;
 
 namespace TelveTix.WidgetLibrary
 {

@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 
 using TelveTix.CoreGraphics;
 using TelveTix.CoreUI;
+using GraphicsState = TelveTix.CoreGraphics.GraphicsState;
 
 namespace TelveTix.WidgetLibrary
 {

@@ -48,10 +48,11 @@ namespace TelveTix.WidgetLibrary
 					TextEdit tedit = ((TextEdit) this.Find("stringeditor"));
 					tedit.Visible = true;
 					tedit.Text = s;
-					tedit.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.Layout1);
+					tedit.Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(CoreGraphics.Layout.LayoutRectangle.Preset.Full);
 
 					TypeConverter cv = System.ComponentModel.TypeDescriptor.GetConverter(pi.PropertyType);
 					this.ReadProtect = (!cv.CanConvertFrom(typeof(String)));
+					tedit.ReadProtect = this.ReadProtect;
 				}
 			}
 		}

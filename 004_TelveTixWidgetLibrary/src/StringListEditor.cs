@@ -70,7 +70,7 @@ namespace TelveTix.WidgetLibrary
                 object node_value = DataBinding.PropertyInfo(obj, Binding).GetValue(obj, null);
                 StringListAttribute attrib = (StringListAttribute) DataBinding.GetAttribute(obj, Binding, typeof(StringListAttribute));
               
-                if (attrib == null || attrib.Category == StringListAttribute.StringListCategory.Combobox)
+                if (attrib == null || attrib.Category == StringListAttribute.StringListCategory.Generic)
                 {
                     if (typechange) Remove("combo");
                     Combo combo = (Combo)FindChildById("combo");
@@ -84,7 +84,7 @@ namespace TelveTix.WidgetLibrary
                             combo.Add(s);
                         }
  
-                        combo.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+                        combo.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
                         combo.Id = "combo";
                         combo.Changed += new ChangeHandler(value_Changed);
                         combo.Selected = node_value.ToString();
@@ -109,7 +109,7 @@ namespace TelveTix.WidgetLibrary
                             tabs.Add(s);
                         }
  
-                        tabs.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.FillParent);
+                        tabs.Box.ContentRectangle = new LayoutRectangle(LayoutRectangle.Preset.Full);
                         tabs.Id = "tabs";
                         tabs.Changed += new ChangeHandler(value_Changed);
                         tabs.Selected = node_value.ToString();

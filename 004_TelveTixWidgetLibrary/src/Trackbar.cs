@@ -188,7 +188,7 @@ namespace TelveTix.WidgetLibrary
             if (hitTrack && ms.LeftButton)
             {
                 CanvasNode cnode = (CanvasNode)Skin.FindChildById("track");
-                PointF ptLocal = cnode.Convert(new Point(ms.X, ms.Y), Node.CoordinateSpace.Display);
+                PointF ptLocal = cnode.Convert(new Point(ms.X, ms.Y), Node.ConversionMask_HostToNode);
                 Position = Macro.bound((double)(ptLocal.X / cnode.Dimensions.Width), 0, 1);
 
                 if(changeHandlers!=null) changeHandlers(this);
