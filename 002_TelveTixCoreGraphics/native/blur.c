@@ -335,51 +335,60 @@ EXPORT BOOL EdgeDetect(void *ptrDst, int cbScanDst, void *ptrSrc, int cbScanSrc,
 
 /* ---- shear ---- */
 
+/* one PArgb32bpp pixel linearly interpolated between p0 (weight 1-t) and p1 (weight t) */
+static inline void LerpPixel(BYTE *dst, const BYTE *p0, const BYTE *p1, double t)
+{
+	int c;
+
+	for (c = 0; c < 4; c++)
+		dst[c] = (BYTE)(p0[c] + (p1[c] - p0[c]) * t + 0.5);
+}
+
 /*
- * Shifts the columns (quadrants 0 and 3) or the rows (quadrants 1 and 2) of a PArgb32bpp image by whole pixels,
- * round(shear*k) with k growing across the image, into a separate destination; uncovered pixels become 0.
- * The rounding is symmetric in the sign of shear, so shearing back with -shear restores every covered pixel.
+ * Shifts the columns (quadrants 0 and 3) or the rows (quadrants 1 and 2) of a PArgb32bpp image by shear*k pixels,
+ * k growing across the image (q0: width-1-x, q3: x, q1: height-1-y, q2: y), into a separate destination of the
+ * grown size. Fractional shifts are interpolated linearly and samples beyond the source repeat its edge pixel,
+ * so shearing back with -shear lands every pixel where it started.
  */
 EXPORT BOOL Shear(void *ptr, int cbScan, int width, int height, void *ptrOut, int cbScanOut, int widthOut, int heightOut,
 	int quadrant, double shear)
 {
-	int vertical = quadrant == 0 || quadrant == 3;
-	int common = vertical ? (width < widthOut ? width : widthOut) : (height < heightOut ? height : heightOut);
-	double mag = fabs(shear);
-	int sign = shear < 0 ? -1 : 1;
 	int x, y;
 
 	if (!ptr || !ptrOut || width <= 0 || height <= 0 || widthOut <= 0 || heightOut <= 0 || quadrant < 0 || quadrant > 3)
 		return 0;
-	for (y = 0; y < heightOut; y++)
-		memset(ROW(ptrOut, cbScanOut, y), 0, (size_t)widthOut * 4);
-	if (vertical)
+	if (quadrant == 0 || quadrant == 3)
 	{
-		for (x = 0; x < common; x++)
+		for (x = 0; x < widthOut; x++)
 		{
-			int k = quadrant == 0 ? common - 1 - x : x;
-			int offset = sign * (int)floor(mag * k + 0.5);
+			int xSrc = ClampInt(x, 0, width - 1);
+			double offset = shear * (quadrant == 0 ? width - 1 - xSrc : xSrc);
+			int whole = (int)floor(offset);
+			double t = 1.0 - (offset - whole);
 
+			/* destination row y takes source row y-offset, between rows y-whole-1 (weight 1-t) and y-whole (t) */
 			for (y = 0; y < heightOut; y++)
 			{
-				int ySrc = y - offset;
+				const BYTE *p0 = ROW(ptr, cbScan, ClampInt(y - whole - 1, 0, height - 1)) + xSrc * 4;
+				const BYTE *p1 = ROW(ptr, cbScan, ClampInt(y - whole, 0, height - 1)) + xSrc * 4;
 
-				if (ySrc >= 0 && ySrc < height)
-					memcpy(ROW(ptrOut, cbScanOut, y) + x * 4, ROW(ptr, cbScan, ySrc) + x * 4, 4);
+				LerpPixel(ROW(ptrOut, cbScanOut, y) + x * 4, p0, p1, t);
 			}
 		}
 	}
 	else
 	{
-		for (y = 0; y < common; y++)
+		for (y = 0; y < heightOut; y++)
 		{
-			int k = quadrant == 1 ? common - 1 - y : y;
-			int offset = sign * (int)floor(mag * k + 0.5);
-			int xFrom = offset > 0 ? offset : 0;
-			int xTo = width + offset < widthOut ? width + offset : widthOut;
+			int ySrc = ClampInt(y, 0, height - 1);
+			double offset = shear * (quadrant == 1 ? height - 1 - ySrc : ySrc);
+			int whole = (int)floor(offset);
+			double t = 1.0 - (offset - whole);
+			const BYTE *row = ROW(ptr, cbScan, ySrc);
+			BYTE *dst = ROW(ptrOut, cbScanOut, y);
 
-			if (xTo > xFrom)
-				memcpy(ROW(ptrOut, cbScanOut, y) + xFrom * 4, ROW(ptr, cbScan, y) + (xFrom - offset) * 4, (size_t)(xTo - xFrom) * 4);
+			for (x = 0; x < widthOut; x++)
+				LerpPixel(dst + x * 4, row + ClampInt(x - whole - 1, 0, width - 1) * 4, row + ClampInt(x - whole, 0, width - 1) * 4, t);
 		}
 	}
 	return 1;

@@ -37,7 +37,8 @@ namespace TelveTix.CoreGraphics
 
         /// <summary>
         /// Read a w x h region (edges clamped) and take its spectrum. A kernel has its centre moved
-        /// to the origin and is scaled to unit sum; an image has its bright pixels multiplied by brilliance.
+        /// to the origin and is scaled to unit sum (of its brightest colour channel); an image has
+        /// its bright pixels (threshold 0..1) multiplied by brilliance.
         /// w and h must be powers of two.
         /// </summary>
         public unsafe void SetImage(ImageLock img, int x, int y, int w, int h, bool isKernel, double threshold, double brilliance, ImageType type, int channel)
@@ -57,6 +58,7 @@ namespace TelveTix.CoreGraphics
             int shiftY = (isKernel ? h / 2 : 0);
             float gain = (float) brilliance;
             float[] c = new float[4];
+            double[] sums = new double[4];
             byte* scan0 = (byte*) img.Scan0;
 
             for (int j = 0; j < h; j++)
@@ -76,12 +78,20 @@ namespace TelveTix.CoreGraphics
                     c[2] = px[2] / 255f;
                     c[3] = px[3] / 255f;
 
-                    // bloom: bright pixels get brighter
-                    if (!isKernel && Math.Max(c[0], Math.Max(c[1], c[2])) >= threshold)
+                    if (isKernel)
                     {
+                        for (int n = 0; n < 4; n++)
+                        {
+                            sums[n] += c[n];
+                        }
+                    }
+                    else if (Math.Max(c[0], Math.Max(c[1], c[2])) >= threshold)
+                    {
+                        // bloom: bright pixels get brighter (the whole premultiplied pixel, so colour stays within alpha)
                         c[0] *= gain;
                         c[1] *= gain;
                         c[2] *= gain;
+                        c[3] *= gain;
                     }
 
                     switch (type)
@@ -107,22 +117,12 @@ namespace TelveTix.CoreGraphics
 
             if (isKernel)
             {
-                // one factor for every channel, so that coloured kernels keep their colour ratios
-                double max = 0.0;
-                foreach (float[] plane in planes)
+                // one factor for every channel, so that coloured kernels keep their colour ratios:
+                // the brightest colour channel passes light at unit gain; alpha is only coverage
+                double sum = (type == ImageType.SingleChannel ? sums[channel] : Math.Max(sums[0], Math.Max(sums[1], sums[2])));
+                if (sum > 0.0)
                 {
-                    double re = 0.0, im = 0.0;
-                    for (int k = 0; k < plane.Length; k += 2)
-                    {
-                        re += plane[k];
-                        im += plane[k + 1];
-                    }
-                    max = Math.Max(max, Math.Max(re, im));
-                }
-
-                if (max > 0.0)
-                {
-                    float scale = (float) (1.0 / max);
+                    float scale = (float) (1.0 / sum);
                     foreach (float[] plane in planes)
                     {
                         for (int k = 0; k < plane.Length; k++)
@@ -225,7 +225,8 @@ namespace TelveTix.CoreGraphics
         }
 
         /// <summary>
-        /// Overlap that tiles need for a kernel reaching radius pixels from its centre
+        /// Overlap that tiles need for a kernel reaching radius pixels from its centre,
+        /// with a margin for the blur on Glare's kernel and for non-square pixels
         /// </summary>
         private static int GetOverlap(double radius)
         {
