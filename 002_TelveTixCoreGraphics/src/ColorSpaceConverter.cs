@@ -59,9 +59,9 @@ namespace TelveTix.CoreGraphics {
 		// sRGBPrime <-> sRGBLinear
 		static private void sRGBPrime_sRGBLinear (ref float c1, ref float c2, ref float c3)
 		{
-			c1 = (c1 <= 0.003928f) ? (float)(c1 / 12.92) : (float)Math.Pow (((c1 + 0.055) / 1.055), 2.4);
-			c2 = (c2 <= 0.003928f) ? (float)(c2 / 12.92) : (float)Math.Pow (((c2 + 0.055) / 1.055), 2.4);
-			c3 = (c3 <= 0.003928f) ? (float)(c3 / 12.92) : (float)Math.Pow (((c3 + 0.055) / 1.055), 2.4);
+			c1 = (c1 <= 0.03928f) ? (float)(c1 / 12.92) : (float)Math.Pow (((c1 + 0.055) / 1.055), 2.4);
+			c2 = (c2 <= 0.03928f) ? (float)(c2 / 12.92) : (float)Math.Pow (((c2 + 0.055) / 1.055), 2.4);
+			c3 = (c3 <= 0.03928f) ? (float)(c3 / 12.92) : (float)Math.Pow (((c3 + 0.055) / 1.055), 2.4);
 		}
 				
 		static private void sRGBLinear_sRGBPrime (ref float c1, ref float c2, ref float c3)
@@ -222,7 +222,7 @@ namespace TelveTix.CoreGraphics {
 		static private void XYZ_Luv (ref float c1, ref float c2, ref float c3)
 		{
 			double l1 = ((4 * c1) / (c1 + 15 * c2 + 3 * c3));
-			double l2 = ((9 * c1) / (c1 + 15 * c2 + 3 * c3));
+			double l2 = ((9 * c2) / (c1 + 15 * c2 + 3 * c3));
 			double Y = c2 / 100.0f;
 
 			Y = (Y > 0.008856) ? Math.Pow (Y, 1.0 / 3.0) : (7.787 * Y + 16.0 / 116.0);
@@ -234,7 +234,7 @@ namespace TelveTix.CoreGraphics {
 		static private void Luv_XYZ (ref float c1, ref float c2, ref float c3)
 		{
 			double Y = (c1 + 16.0) / 116.0;
-			Y = (Y > 0.008856) ? Y * Y * Y : (Y - 16.0/116.0) / 7.787;
+			Y = (Y * Y * Y > 0.008856) ? Y * Y * Y : (Y - 16.0/116.0) / 7.787;
 
 			double l1 = c2 / (13 * c1) + referenceU;
 			double l2 = c3 / (13 * c1) + referenceV;

@@ -73,13 +73,13 @@ namespace TelveTix.CoreGraphics
 				{
 					this.Scale(values[0], values.Length>1?values[1]:values[0]);
 				}
-				else if (transform.StartsWith("skewX"))
+				else if (transform.StartsWith("skewx"))
 				{
-					this.Shear(values[0], 0);
+					this.Shear((float)Math.Tan(values[0] * Math.PI / 180), 0);
 				}
-				else if (transform.StartsWith("skewY"))
+				else if (transform.StartsWith("skewy"))
 				{
-					this.Shear(0, values[0]);
+					this.Shear(0, (float)Math.Tan(values[0] * Math.PI / 180));
 				}
 			}
 			else
@@ -115,7 +115,7 @@ namespace TelveTix.CoreGraphics
 						break;
 					
 					applyTransform(gp.Substring(0, ixEndOfParens+1)); // break into <transform>(<value>) <value>
-					gp = gp.Substring(ixEndOfParens+1);
+					gp = gp.Substring(ixEndOfParens+1).TrimStart(' ', ',', '\t', '\r', '\n');
 				}
 				
 			}
