@@ -136,53 +136,56 @@ static BOOL BlurChannels(BYTE *ptr, int cbScan, int cbPixel, int w, int h, float
 	int isFloat = cbPixel >= 16;
 	int cbSample = isFloat ? 4 : 1;
 	int n = w > h ? w : h;
-	double *line = malloc(sizeof(double) * (n > 0 ? n : 1));
+	/* one line per channel, so each row or column is gathered and stored in a single sweep */
+	double *lines = malloc(sizeof(double) * n * nChannels);
 	LINEBUF lb = { NULL, NULL, 0 };
 	double sigmaX = KeyToSigma(dx), sigmaY = KeyToSigma(dy);
-	int ok = line != NULL;
+	int ok = lines != NULL;
 	int x, y, c;
 
 	for (y = 0; ok && y < h; y++)
 	{
 		BYTE *row = ROW(ptr, cbScan, y);
+		float *out = tmp + (size_t)y * w * nChannels;
 		double sigma = adx ? KeyToSigma(adx[y]) : sigmaX;
 
-		for (c = 0; ok && c < nChannels; c++)
-		{
-			for (x = 0; x < w; x++)
-				line[x] = ReadSample(row + x * cbPixel + c * cbSample, isFloat);
-			if (sigma > 0.0)
-				ok = BlurLine(line, w, sigma, &lb);
-			for (x = 0; x < w; x++)
-				tmp[((size_t)y * w + x) * nChannels + c] = (float)line[x];
-		}
+		for (x = 0; x < w; x++)
+			for (c = 0; c < nChannels; c++)
+				lines[c * n + x] = ReadSample(row + x * cbPixel + c * cbSample, isFloat);
+		for (c = 0; ok && c < nChannels && sigma > 0.0; c++)
+			ok = BlurLine(lines + c * n, w, sigma, &lb);
+		for (x = 0; x < w; x++)
+			for (c = 0; c < nChannels; c++)
+				out[x * nChannels + c] = (float)lines[c * n + x];
 	}
 	for (x = 0; ok && x < w; x++)
 	{
 		double sigma = ady ? KeyToSigma(ady[x]) : sigmaY;
 
-		for (c = 0; ok && c < nChannels; c++)
+		for (y = 0; y < h; y++)
+			for (c = 0; c < nChannels; c++)
+				lines[c * n + y] = tmp[((size_t)y * w + x) * nChannels + c];
+		for (c = 0; ok && c < nChannels && sigma > 0.0; c++)
+			ok = BlurLine(lines + c * n, h, sigma, &lb);
+		for (y = 0; ok && y < h; y++)
 		{
-			for (y = 0; y < h; y++)
-				line[y] = tmp[((size_t)y * w + x) * nChannels + c];
-			if (sigma > 0.0)
-				ok = BlurLine(line, h, sigma, &lb);
-			for (y = 0; ok && y < h; y++)
+			BYTE *p = ROW(ptr, cbScan, y) + x * cbPixel;
+
+			for (c = 0; c < nChannels; c++)
 			{
-				BYTE *p = ROW(ptr, cbScan, y) + x * cbPixel + c * cbSample;
-				double v = isMask ? line[y] * scale + offset : line[y];
+				double v = isMask ? lines[c * n + y] * scale + offset : lines[c * n + y];
 
 				if (isFloat)
 				{
 					float f = (float)v;
-					memcpy(p, &f, sizeof(f));
+					memcpy(p + c * cbSample, &f, sizeof(f));
 				}
 				else
-					*p = ClampByte(v);
+					p[c * cbSample] = ClampByte(v);
 			}
 		}
 	}
-	free(line);
+	free(lines);
 	free(lb.ext);
 	free(lb.sum);
 	return ok;
