@@ -384,7 +384,7 @@ EXPORT BOOL Desaturate(BYTE *ptr, int cbScan, int width, int height, BOOL conver
 	return 1;
 }
 
-/* counts of the straight (un-premultiplied) colour values; returns the largest count */
+/* counts of each colour byte and of luma; returns the largest count */
 EXPORT int Histogram(const BYTE *ptr, int cbScan, int width, int height, int *red, int *green, int *blue, int *luma)
 {
 	int max = 0;
@@ -405,20 +405,10 @@ EXPORT int Histogram(const BYTE *ptr, int cbScan, int width, int height, int *re
 
 		for (int x = 0; x < width; x++, p += 4)
 		{
-			BYTE c[4] = { p[0], p[1], p[2], p[3] };
-
-			if (c[3] != 0 && c[3] != 255)
-			{
-				for (int i = 0; i < 3; i++)
-				{
-					c[i] = (BYTE)ClampInt((c[i] * 255 + c[3] / 2) / c[3], 0, 255);
-				}
-			}
-
-			blue[c[0]]++;
-			green[c[1]]++;
-			red[c[2]]++;
-			luma[Luma(c)]++;
+			blue[p[0]]++;
+			green[p[1]]++;
+			red[p[2]]++;
+			luma[Luma(p)]++;
 		}
 	}
 

@@ -311,11 +311,11 @@ namespace TelveTix.CoreGraphics
                 {
                     try
                     {
-                        bmdataSrc = bmpSrc.LockBits(rectSource, ImageLockMode.ReadOnly, format);
-                        bmdataDst = bmpDst.LockBits(new Rectangle(ixTargetPos, iyTargetPos, rectSource.Width, rectSource.Height), ImageLockMode.WriteOnly, format);
+                        bmdataSrc = bmpSrc.LockBits(new Rectangle(0, 0, bmpSrc.Width, bmpSrc.Height), ImageLockMode.ReadOnly, format);
+                        bmdataDst = bmpDst.LockBits(new Rectangle(0, 0, bmpDst.Width, bmpDst.Height), ImageLockMode.ReadWrite, format);
 
-                        IntPtr ptrSrc = new IntPtr((long)bmdataSrc.Scan0 + (int)channelSrc);
-                        IntPtr ptrDst = new IntPtr((long)bmdataDst.Scan0 + (int)channelDst);
+                        IntPtr ptrSrc = new IntPtr((long)bmdataSrc.Scan0 + rectSource.Top * bmdataSrc.Stride + rectSource.Left * 4 + (int)channelSrc);
+                        IntPtr ptrDst = new IntPtr((long)bmdataDst.Scan0 + iyTargetPos * bmdataDst.Stride + ixTargetPos * 4 + (int)channelDst);
 
                         ChannelCopyNative(ptrDst, bmdataDst.Stride, 4,
                             rectSource.Width, rectSource.Height,
