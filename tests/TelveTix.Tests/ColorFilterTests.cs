@@ -69,6 +69,16 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void HslAdjust_RotateTurnsTheHueByRotation()
+		{
+			Func<ImageLock> orange = () => Bgra.Make(1, 1, (x, y) => Color.FromArgb(200, 100, 50));
+			Bgra.Near(new[] { 50, 100, 200, 255 }, Run(new HslAdjust { Mode = HslAdjust.AdjustmentMode.Rotate }, orange, 0));
+
+			byte[] green = Run(new HslAdjust { Mode = HslAdjust.AdjustmentMode.Rotate, Rotation = 120 }, orange, 0);
+			Assert.True(green[1] > green[2] + 50 && green[1] > green[0] + 50, string.Join(",", green));
+		}
+
+		[Fact]
 		public void FillLight_LiftsShadowsMoreThanHighlights()
 		{
 			FillLight fill = new FillLight { Strength = 1 };

@@ -90,7 +90,6 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
       switch (this.mode) {
         case HslAdjust.AdjustmentMode.Rotate:
           cmc.HueRotate((float)(this.rotation * System.Math.PI / 180.0), true);
-          cmc.Saturation(0.0f);
           break;
 
         case HslAdjust.AdjustmentMode.Tint:
