@@ -57,7 +57,7 @@ namespace TelveTix.CorePrimitives
 			// Add any tags that don't already exist
 			foreach (string tag in tagArray)
 			{
-				if (!tagList.Contains(tag))
+				if (tag != string.Empty && !tagList.Contains(tag))
 					tagList.Add(tag);
 			}
 		}

@@ -257,7 +257,11 @@ namespace TelveTix.CoreUI
 				}
 			}
 			if (dragging)
+			{
 				pressed.RaiseDrag(delta, new Widget.MouseState(e));
+				// a drag may only lay the tree out anew (e.g. a resize grip), which does not invalidate
+				control.Invalidate();
+			}
 		}
 
 		private void control_MouseDown(object sender, MouseEventArgs e)
