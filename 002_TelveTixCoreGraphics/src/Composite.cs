@@ -410,8 +410,8 @@ namespace TelveTix.CoreGraphics
                 RectangleF rectfTmp = new RectangleF(dx, dy, rectfDst.Width, rectfDst.Height);
 
                 imageLockTmp = ImageManager.Instance.GetImageLock(
-                    (int)Math.Ceiling(rectfTmp.Width),
-                    (int)Math.Ceiling(rectfTmp.Height),
+                    (int)Math.Ceiling(rectfTmp.Right),
+                    (int)Math.Ceiling(rectfTmp.Bottom),
                     PixelFormat.PArgb32bpp);
 
                 Fill(imageLockTmp, Color.FromArgb(0, 0, 0, 0));

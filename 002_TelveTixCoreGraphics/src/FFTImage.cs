@@ -1,4 +1,5 @@
 using System;
+using TelveTix.CorePrimitives;
 
 namespace TelveTix.CoreGraphics
 {
@@ -63,13 +64,13 @@ namespace TelveTix.CoreGraphics
 
             for (int j = 0; j < h; j++)
             {
-                int sy = Math.Min(Math.Max(y + j, 0), img.Height - 1);
+                int sy = Macro.bound(y + j, 0, img.Height - 1);
                 byte* row = scan0 + (long) sy * img.Stride;
                 int rowOut = ((j - shiftY + h) % h) * w;
 
                 for (int i = 0; i < w; i++)
                 {
-                    int sx = Math.Min(Math.Max(x + i, 0), img.Width - 1);
+                    int sx = Macro.bound(x + i, 0, img.Width - 1);
                     byte* px = row + 4 * sx;
                     int k = 2 * (rowOut + (i - shiftX + w) % w);
 
@@ -296,8 +297,7 @@ namespace TelveTix.CoreGraphics
 
         private static byte ToByte(float v)
         {
-            int i = (int) Math.Round(v * 255f);
-            return (byte) (i < 0 ? 0 : (i > 255 ? 255 : i));
+            return (byte) Macro.bound((int) Math.Round(v * 255f), 0, 255);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using TelveTix.CorePrimitives;
 using System.Runtime.InteropServices;
 
 namespace TelveTix.CoreGraphics
@@ -35,7 +36,7 @@ namespace TelveTix.CoreGraphics
 			height = cy;
 			pixelFormat = pxlFmt;
 			// rows start on 16 byte boundaries
-			stride = (cx * cbPixel + 15) & ~15;
+			stride = Macro.alignPow2(cx * cbPixel, 16);
 			scan0 = Marshal.AllocHGlobal(new IntPtr((long)stride * cy));
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using TelveTix.CorePrimitives;
 using System.Drawing;
 
 namespace TelveTix.CoreGraphics
@@ -41,7 +42,7 @@ namespace TelveTix.CoreGraphics
 
 		private static int ToByte(float value)
 		{
-			return (int)Math.Max(0.0, Math.Min(255.0, Math.Round(value * 255.0)));
+			return (int)Macro.bound(Math.Round(value * 255.0), 0.0, 255.0);
 		}
 
 		public static XmlColorFloat operator +(XmlColorFloat x, XmlColorFloat y)

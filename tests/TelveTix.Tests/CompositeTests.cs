@@ -304,6 +304,18 @@ namespace TelveTix.Tests
 				Composite.CompositeOp(dst2, new RectangleF(0, 0, 8, 8), src, new RectangleF(0, 0, 2, 2), Composite.CompositeMode.Add, 1.0);
 				Assert.InRange(Bgra.At(dst2, 3, 4)[2], 95, 105);
 			}
+
+			// a sub-pixel placement reads the scaled rows in place: the next row's green start never shows at the right
+			using (ImageLock dst = Bgra.Solid(8, 8, Color.FromArgb(0, 0, 0, 0)))
+			using (ImageLock src = Bgra.Make(4, 4, (x, y) => x == 0 ? Color.Lime : Color.Red))
+			{
+				Composite.CompositeOp(dst, new RectangleF(0.5f, 0.5f, 4, 4), src, new RectangleF(0, 0, 4, 4), Composite.CompositeMode.Add, 1.0);
+				Assert.Equal(new byte[] { 0, 0, 255, 255 }, Bgra.At(dst, 2, 2));
+				for (int y = 0; y < 5; y++)
+				{
+					Assert.Equal(0, Bgra.At(dst, 4, y)[1]);
+				}
+			}
 		}
 
 		[Fact]
