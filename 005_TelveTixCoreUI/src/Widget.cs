@@ -122,14 +122,10 @@ namespace TelveTix.CoreUI
 				placement = value;
 
 				LayoutRectangle content = new LayoutRectangle();
-				content.Left = new LayoutValue(value.X, LayoutValue.UnitType.Pixel);
-				content.Top = new LayoutValue(value.Y, LayoutValue.UnitType.Pixel);
 				content.Width = new LayoutValue(value.Width, LayoutValue.UnitType.Pixel);
 				content.Height = new LayoutValue(value.Height, LayoutValue.UnitType.Pixel);
 				Box.ContentRectangle = content;
-
-				LayoutTransform.Reset();
-				LayoutTransform.Translate(value.X, value.Y);
+				Pin(value.X, value.Y);
 				GenerateLayout(value.Width, value.Height, true);
 
 				if (PlacementChanged != null)
