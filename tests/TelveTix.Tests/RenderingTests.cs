@@ -70,7 +70,7 @@ namespace TelveTix.Tests
 
 		public static string QuadrantImage()
 		{
-			string path = Path.Combine(Path.GetTempPath(), "telvetix-quadrants-" + Guid.NewGuid().ToString("N") + ".png");
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "quadrants.png");
 			using (Bitmap bmp = new Bitmap(20, 20))
 			using (Graphics g = Graphics.FromImage(bmp))
 			{

@@ -180,7 +180,7 @@ namespace TelveTix.Tests
 
 		static string ShapesSvgFile()
 		{
-			string path = Path.Combine(Path.GetTempPath(), "telvetix-shapes-" + Guid.NewGuid().ToString("N") + ".svg");
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shapes.svg");
 			using (Stream source = typeof(XmlTests).Assembly.GetManifestResourceStream("TelveTix.Tests.Resources.shapes.svg"))
 			using (Stream target = File.Create(path))
 			{
