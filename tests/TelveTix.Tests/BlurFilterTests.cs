@@ -19,17 +19,7 @@ namespace TelveTix.Tests
 
 		public static ImageLock Make(int w, int h, Func<int, int, Color> color)
 		{
-			ImageLock img = ImageManager.Instance.GetImageLock(w, h, TelveTix.CoreGraphics.PixelFormat.PArgb32bpp);
-			for (int y = 0; y < h; y++)
-			{
-				for (int x = 0; x < w; x++)
-				{
-					Color c = color(x, y);
-					int a = c.A;
-					Marshal.WriteInt32(img.Scan0, y * img.Stride + x * 4, Color.FromArgb(a, c.R * a / 255, c.G * a / 255, c.B * a / 255).ToArgb());
-				}
-			}
-			return img;
+			return Bgra.Make(w, h, color);
 		}
 
 		/// <summary>the stored (premultiplied) bytes of a pixel</summary>

@@ -17,27 +17,16 @@ namespace TelveTix.Tests
 			return ImageManager.Instance.GetFilledImageLock(width, height, PixelFormat.PArgb32bpp, Color.Black);
 		}
 
-		static unsafe byte* Pixel(ImageLock image, int x, int y)
-		{
-			return (byte*) image.Scan0 + y * image.Stride + 4 * x;
-		}
-
-		static unsafe void Put(ImageLock image, int x, int y, int b, int g, int r, int a)
-		{
-			byte* p = Pixel(image, x, y);
-			p[0] = (byte) b; p[1] = (byte) g; p[2] = (byte) r; p[3] = (byte) a;
-		}
-
 		static void Block(ImageLock image, int x0, int y0, int size, int grey)
 		{
 			for (int y = y0; y < y0 + size; y++)
 				for (int x = x0; x < x0 + size; x++)
-					Put(image, x, y, grey, grey, grey, 255);
+					Bgra.Set(image, x, y, grey, grey, grey, 255);
 		}
 
-		static unsafe int Get(ImageLock image, double x, double y, int channel)
+		static int Get(ImageLock image, double x, double y, int channel)
 		{
-			return Pixel(image, (int) Math.Round(x), (int) Math.Round(y))[channel];
+			return Bgra.At(image, (int) Math.Round(x), (int) Math.Round(y))[channel];
 		}
 
 		/// <summary> Channel 0 linearly interpolated </summary>
@@ -167,7 +156,7 @@ namespace TelveTix.Tests
 			ImageLock image = Image(128, 128);
 			for (int y = 0; y < 128; y++)
 				for (int x = 0; x < 128; x++)
-					Put(image, x, y, x < 64 ? 200 : 40, x < 64 ? 150 : 30, x < 64 ? 100 : 20, 255);
+					Bgra.Set(image, x, y, x < 64 ? 200 : 40, x < 64 ? 150 : 30, x < 64 ? 100 : 20, 255);
 			using (ImageLock result = new Defocus { ApertureRadius = 0.05, BloomStrength = 1 }.Process(image, 1.0))
 			{
 				for (int y = 0; y < 128; y++)
@@ -260,14 +249,14 @@ namespace TelveTix.Tests
 		{
 			using (ImageLock src = Image(48, 40))
 			{
-				Put(src, 20, 17, 255, 255, 255, 255);
+				Bgra.Set(src, 20, 17, 255, 255, 255, 255);
 				// three dots: centre (blue), 3 right (green), 1 left and 2 down (red); grey for the single channel kernel
 				bool grey = kernelType == FFTImage.ImageType.SingleChannel;
 				using (ImageLock result = Convolve(src, 4, delegate(ImageLock k, int c)
 				{
-					Put(k, c, c, 100, grey ? 100 : 0, grey ? 100 : 0, 100);
-					Put(k, c + 3, c, grey ? 200 : 0, 200, grey ? 200 : 0, 200);
-					Put(k, c - 1, c + 2, grey ? 50 : 0, grey ? 50 : 0, 50, 50);
+					Bgra.Set(k, c, c, 100, grey ? 100 : 0, grey ? 100 : 0, 100);
+					Bgra.Set(k, c + 3, c, grey ? 200 : 0, 200, grey ? 200 : 0, 200);
+					Bgra.Set(k, c - 1, c + 2, grey ? 50 : 0, grey ? 50 : 0, 50, 50);
 				}, srcType, kernelType))
 				{
 					// unit gain for the brightest channel: 350 in grey, 200 (green) in colour
@@ -306,7 +295,7 @@ namespace TelveTix.Tests
 			{
 				for (int y = 0; y < 110; y++)
 					for (int x = 0; x < 150; x++)
-						Put(src, x, y, random.Next(256), random.Next(256), random.Next(256), 255);
+						Bgra.Set(src, x, y, random.Next(256), random.Next(256), random.Next(256), 255);
 				Assert.True(FFTImage.GetBestTileSize(4, 150, 110) < 110, "more than one tile each way");
 
 				// weight (dx+4)*(dy+3) on a 7x5 window: lopsided both ways
@@ -314,7 +303,7 @@ namespace TelveTix.Tests
 				{
 					for (int dy = -2; dy <= 2; dy++)
 						for (int dx = -3; dx <= 3; dx++)
-							Put(k, c + dx, c + dy, (dx + 4) * (dy + 3), 0, 0, 0);
+							Bgra.Set(k, c + dx, c + dy, (dx + 4) * (dy + 3), 0, 0, 0);
 				}, FFTImage.ImageType.MergedChannels, FFTImage.ImageType.SingleChannel))
 				{
 					for (int y = 0; y < 110; y++)
@@ -342,7 +331,7 @@ namespace TelveTix.Tests
 				for (int dy = -8; dy <= 8; dy++)
 					for (int dx = -8; dx <= 8; dx++)
 						if (dx * dx + dy * dy <= 64)
-							Put(k, c + dx, c + dy, 90, 90, 90, 90);
+							Bgra.Set(k, c + dx, c + dy, 90, 90, 90, 90);
 			}, srcType, kernelType))
 			{
 				for (int y = 0; y < 70; y++)
