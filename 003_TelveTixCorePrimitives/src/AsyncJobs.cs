@@ -62,6 +62,7 @@ namespace TelveTix.CorePrimitives
 		/// <param name="job"></param>
 		public void QueueJob(Job job)
 		{
+			job.Reset();
 			threadPool.QueueUserWorkItem(new WaitCallback(this.Callback), job);
 		}
 

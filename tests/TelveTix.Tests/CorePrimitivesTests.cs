@@ -139,6 +139,24 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void AJobQueuedAgainIsWaitedForAgain()
+		{
+			ManualResetEvent gate = new ManualResetEvent(true);
+			int runs = 0;
+			AsyncJobs.Job job = new AsyncJobs.Job();
+			job.AddTask(new Work(v => { gate.WaitOne(); runs += v; }), new object[] { 1 });
+
+			AsyncJobs.Instance.QueueJob(job);
+			job.WaitForCompletion();
+			gate.Reset();
+			AsyncJobs.Instance.QueueJob(job);
+			ThreadPool.QueueUserWorkItem(s => { Thread.Sleep(200); gate.Set(); });
+			job.WaitForCompletion();
+
+			Assert.Equal(2, runs);
+		}
+
+		[Fact]
 		public void TheCustomThreadPoolRunsEveryItemAndRefusesWorkOnceDisposed()
 		{
 			int count = 0;
