@@ -354,10 +354,10 @@ namespace TelveTix.CoreGraphics
 		{
 			XmlColorFloat result;
 			
-			result.Red   = (color.Red * mtx.matrix[0][0]) + color.Green * mtx.matrix[1][0] + color.Blue * mtx.matrix[2][0];
-			result.Green = (color.Red * mtx.matrix[0][1]) + color.Green * mtx.matrix[1][1] + color.Blue * mtx.matrix[2][1];
-			result.Blue  = (color.Red * mtx.matrix[0][2]) + color.Green * mtx.matrix[1][2] + color.Blue * mtx.matrix[2][2];
-			result.Alpha = (color.Red * mtx.matrix[0][3]) + color.Green * mtx.matrix[1][3] + color.Blue * mtx.matrix[2][3];
+			result.Red   = (color.Red * mtx.matrix[0][0]) + color.Green * mtx.matrix[1][0] + color.Blue * mtx.matrix[2][0] + color.Alpha * mtx.matrix[3][0] + mtx.matrix[4][0];
+			result.Green = (color.Red * mtx.matrix[0][1]) + color.Green * mtx.matrix[1][1] + color.Blue * mtx.matrix[2][1] + color.Alpha * mtx.matrix[3][1] + mtx.matrix[4][1];
+			result.Blue  = (color.Red * mtx.matrix[0][2]) + color.Green * mtx.matrix[1][2] + color.Blue * mtx.matrix[2][2] + color.Alpha * mtx.matrix[3][2] + mtx.matrix[4][2];
+			result.Alpha = (color.Red * mtx.matrix[0][3]) + color.Green * mtx.matrix[1][3] + color.Blue * mtx.matrix[2][3] + color.Alpha * mtx.matrix[3][3] + mtx.matrix[4][3];
 			
 			return result;
 		}

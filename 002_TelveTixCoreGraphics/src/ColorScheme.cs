@@ -48,7 +48,7 @@ namespace TelveTix.CoreGraphics {
     public XmlColorFloat[][] Scheme {
       get {
         int offsetCount = radialOffsets.Length;
-        int count = offsetCount + offsetCount * hueSteps;
+        int count = offsetCount + (offsetCount - 1) * hueSteps;
         XmlColorFloat[][] scheme = new XmlColorFloat[count][];
         float lightness, chroma, hue;
         lchConverter.Convert(clrPrimary.Red, clrPrimary.Green, clrPrimary.Blue, out lightness, out chroma, out hue);

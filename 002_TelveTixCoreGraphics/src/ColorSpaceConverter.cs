@@ -265,13 +265,13 @@ namespace TelveTix.CoreGraphics {
 		}
 
 
-		static private Matrix3x3 mtx_sRGBLinear_XYZ = new Matrix3x3 (  0.4124f, 0.3576f,  0.1805f,
-		                                                              0.2126f, 0.7152f,  0.0722f,
-		                                                              0.0193f, 0.1192f,  0.9505f);
+		static private Matrix3x3 mtx_sRGBLinear_XYZ = new Matrix3x3 (  41.24f, 35.76f,  18.05f,
+		                                                              21.26f, 71.52f,  7.22f,
+		                                                              1.93f, 11.92f,  95.05f);
 
-		static private Matrix3x3 mtx_XYZ_sRGBLinear = new Matrix3x3 ( 3.2410f,  -1.5374f, -0.4986f,
-		                                                             -0.9692f,   1.8760f,  0.0416f,
-		                                                              0.0556f,  -0.2040f,  1.0570f);
+		static private Matrix3x3 mtx_XYZ_sRGBLinear = new Matrix3x3 ( 0.032410f,  -0.015374f, -0.004986f,
+		                                                             -0.009692f,   0.018760f,  0.000416f,
+		                                                              0.000556f,  -0.002040f,  0.010570f);
 
 
 		/// <summary>

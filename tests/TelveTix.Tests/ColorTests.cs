@@ -36,7 +36,8 @@ namespace TelveTix.Tests
 		[Fact]
 		public void ConverterGivesKnownValues()
 		{
-			Near(new float[] { 0.9505f, 1f, 1.089f }, Convert(Space.sRGBPrime, Space.XYZ, 1, 1, 1), 1e-3);
+			Near(new float[] { 95.05f, 100f, 108.9f }, Convert(Space.sRGBPrime, Space.XYZ, 1, 1, 1), 1e-2);
+			Assert.Equal(53.2, Convert(Space.sRGBPrime, Space.Lab, 1, 0, 0)[0], 1);
 			Near(new float[] { 0f, 1f, 1f }, Convert(Space.sRGBPrime, Space.HSV, 1, 0, 0), 1e-4);
 			Near(new float[] { 120f, 1f, 1f }, Convert(Space.sRGBPrime, Space.HSV, 0, 1, 0), 1e-3);
 			Near(new float[] { 0.214f, 0, 1 }, Convert(Space.sRGBPrime, Space.sRGBLinear, 0.5f, 0, 1), 1e-3);
@@ -47,7 +48,8 @@ namespace TelveTix.Tests
 			foreach (Space space in new Space[] { Space.Lab, Space.Luv })
 			{
 				float[] white = Convert(Space.sRGBPrime, space, 1, 1, 1);
-				Assert.InRange(Math.Abs(white[1]) + Math.Abs(white[2]), 0, 0.01);
+				Assert.InRange(Math.Abs(white[1]) + Math.Abs(white[2]), 0, 0.05);
+				Assert.Equal(100, white[0], 1);
 				Assert.True(white[0] > Convert(Space.sRGBPrime, space, 0.5f, 0.5f, 0.5f)[0]);
 			}
 			Assert.Throws<ArgumentException>(() => new ColorSpaceConverter(Space.sRGBPrime, Space.Undefined));
@@ -96,7 +98,8 @@ namespace TelveTix.Tests
 			scheme.Harmony = ColorScheme.HarmonyPreset.Analogous;
 			scheme.HueSteps = 1;
 			colors = scheme.Scheme;
-			Assert.Equal(4, colors.Length);
+			Assert.Equal(3, colors.Length);
+			Assert.DoesNotContain(null, colors);
 			Near(Rgb(scheme.PrimaryColor), Rgb(colors[1][0]), 2e-3);
 		}
 
@@ -150,7 +153,7 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
-		public void TransformImageAppliesTheStepsInOrder()
+		public void TransformImageAndTransformColorApplyTheStepsInOrder()
 		{
 			ColorMatrixClass matrix = new ColorMatrixClass();
 			matrix.Scale(1, 0.5f, 1, 1);
@@ -163,6 +166,10 @@ namespace TelveTix.Tests
 				NodePixels.Is(bmp, 2, 2, 191, 0, 128);
 				Assert.Equal(255, bmp.GetPixel(2, 2).A);
 			}
+
+			XmlColorFloat color = matrix.TransformColor(XmlColorFloat.FromArgb(1f, 1f, 0f, 0.5f));
+			Near(new float[] { 0.75f, 0f, 0.5f }, Rgb(color), 1e-4);
+			Assert.Equal(1f, color.Alpha, 4);
 		}
 
 		[Theory]

@@ -287,8 +287,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 stepLoc = weight.Evaluate(stepLoc);
                 stepLoc = Macro.bound(stepLoc, 0, 1);
 
-                a = (float)(0.9 - 0.15 * (1-stepLoc))*10;
-                b = (float)(saturation * 10);
+                a = (float)(100 - 7 * (1-stepLoc));
+                b = (float)(saturation * 46.4);
                 c = (float)(hueCenter - hueSweep * (stepLoc) );
                 
                 conv_.Convert(a, b, c, out r, out g, out bl);

@@ -678,8 +678,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 func = curve.Evaluate(func);
                 func = Macro.bound(func, 0.0, 1.0);
 
-                float l = (float)(1.10 - (1 - func) * 0.25) * 10;
-                float s = (float)(saturation) * 10;
+                float l = (float)(109.3 - (1 - func) * 11.6);
+                float s = (float)(saturation) * 46.4f;
                 float h = (float)(startHue - hueSweep * func);
 
                 float outR, outG, outB;
