@@ -302,7 +302,7 @@ namespace TelveTix.ControlLibrary
 
 		public Node GraphOverlay
 		{
-			get { return nodeView.Root; }
+			get { return nodeView.NodeElement; }
 			set 
 			{
 				nodeView.NodeElement = value;

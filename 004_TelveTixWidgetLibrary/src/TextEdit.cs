@@ -51,7 +51,7 @@ namespace TelveTix.WidgetLibrary
 		public string Text
 		{
 			get{ TextNode t = ((TextNode) Skin.FindChildById("text")); return t.Text; }
-			set{ TextNode t = ((TextNode) Skin.FindChildById("text")); t.Text = value; }
+			set{ TextNode t = ((TextNode) Skin.FindChildById("text")); t.Text = value; this.Invalidate(); }
 		}
 
 		public StringAlignment HorizontalAlignment

@@ -32,6 +32,12 @@ namespace TelveTix.Tests
 			return picture;
 		}
 
+		/// <summary>The root of the whole tree the control's host draws.</summary>
+		static TelveTix.CoreGraphics.Node Tree(UserWindow w)
+		{
+			return (TelveTix.CoreGraphics.Node)typeof(TelveTix.CoreUI.WidgetHost).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w.Host);
+		}
+
 		static char Seen(Bitmap shot, int x, int y)
 		{
 			Color c = shot.GetPixel(x, y);
@@ -55,7 +61,7 @@ namespace TelveTix.Tests
 				Assert.Equal("RB", new string(new char[] { Seen(shot, size.Width / 4, size.Height / 2), Seen(shot, size.Width * 3 / 4, size.Height / 2) }));
 				Assert.Equal('R', Seen(shot, size.Width * 3 / 8, top + 4));
 				Assert.Equal('.', Seen(shot, size.Width * 3 / 8, top - 4));
-				Assert.False(UserWindow.Find(picture.GraphOverlay, "panner").Visible);
+				Assert.False(UserWindow.Find(Tree(w), "panner").Visible);
 			}
 		}
 
@@ -67,7 +73,7 @@ namespace TelveTix.Tests
 				AdvancedPictureControl picture = Show(w, Halves(800, 600));
 				picture.ScaleToFit = false;
 				UserWindow.Pump();
-				CanvasNode panner = UserWindow.Find(picture.GraphOverlay, "panner");
+				CanvasNode panner = UserWindow.Find(Tree(w), "panner");
 				Assert.True(panner.Visible);
 				int y = w.Control.ClientSize.Height / 2;
 				int x = w.Control.ClientSize.Width / 2;
@@ -95,11 +101,11 @@ namespace TelveTix.Tests
 				AdvancedPictureControl picture = Show(w, Halves(800, 600));
 				PropertyInfo switched = typeof(AdvancedPictureControl).GetProperty(property);
 				bool before = (bool)switched.GetValue(picture, null);
-				Point check = UserWindow.Part(UserWindow.Find(picture.GraphOverlay, id, "booleanEditor"), 0.1, 0.5);
+				Point check = UserWindow.Part(UserWindow.Find(Tree(w), id, "booleanEditor"), 0.1, 0.5);
 
 				w.Click(check);
 				Assert.Equal(!before, (bool)switched.GetValue(picture, null));
-				Assert.Equal(overlay == "panner" ? before : !before, UserWindow.Find(picture.GraphOverlay, overlay).Visible);
+				Assert.Equal(overlay == "panner" ? before : !before, UserWindow.Find(Tree(w), overlay).Visible);
 				w.Click(check);
 				Assert.Equal(before, (bool)switched.GetValue(picture, null));
 			}
@@ -114,7 +120,7 @@ namespace TelveTix.Tests
 				AdvancedPictureControl picture = (AdvancedPictureControl)w.Form.Controls[0];
 				Bitmap flat = w.Shot();
 
-				w.Click(UserWindow.Part(UserWindow.Find(picture.GraphOverlay, "isometriceditor", "track"), 0.5, 0.5));
+				w.Click(UserWindow.Part(UserWindow.Find(Tree(w), "isometriceditor", "track"), 0.5, 0.5));
 
 				Assert.Equal(0.5, w.Host.IsometricSeparation, 2);
 				Assert.True(UserWindow.Differ(flat, w.Shot(), new Rectangle(0, 100, 400, 150)));
@@ -133,10 +139,11 @@ namespace TelveTix.Tests
 
 				picture.GraphOverlay = scene;
 				UserWindow.Pump();
-				NodeView root = (NodeView)UserWindow.Find(picture.GraphOverlay, "rootnodeview");
+				Assert.Same(scene, picture.GraphOverlay);
+				NodeView root = (NodeView)UserWindow.Find(Tree(w), "rootnodeview");
 				Assert.True(root.Visible);
 				Assert.Equal("Scene", root.Text);
-				Assert.Equal(2, UserWindow.Find(picture.GraphOverlay, "nodeviewHost").Children.Count);
+				Assert.Equal(2, UserWindow.Find(Tree(w), "nodeviewHost").Children.Count);
 
 				picture.GraphOverlay = null;
 				Assert.False(root.Visible);

@@ -165,7 +165,7 @@ namespace TelveTix.Tests
 			return null;
 		}
 
-		static void Mouse(Control c, string method, MouseButtons buttons, int clicks, Point p)
+		public static void Mouse(Control c, string method, MouseButtons buttons, int clicks, Point p)
 		{
 			Raise(c, method, new MouseEventArgs(buttons, clicks, p.X, p.Y, 0));
 		}
