@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.Globalization;
 using TelveTix.CorePrimitives;
 using System.Drawing;
 
@@ -7,6 +9,7 @@ namespace TelveTix.CoreGraphics
 	/// <summary>
 	/// A colour with float components, 0..1 for full scale, not premultiplied.
 	/// </summary>
+	[TypeConverter(typeof(XmlColorFloat.Converter))]
 	public struct XmlColorFloat
 	{
 		public float Alpha;
@@ -43,6 +46,37 @@ namespace TelveTix.CoreGraphics
 		private static int ToByte(float value)
 		{
 			return (int)Macro.bound(Math.Round(value * 255.0), 0.0, 255.0);
+		}
+
+		/// <summary>
+		/// The colour as #AARRGGBB, as XmlColor writes it.
+		/// </summary>
+		public override string ToString()
+		{
+			Color c = Color;
+			return XmlColor.FromArgb(c.A, c.R, c.G, c.B)._colorstring;
+		}
+
+		/// <summary>
+		/// Reads the colour from any text XmlColor reads; writes it with ToString.
+		/// </summary>
+		public class Converter : TypeConverter
+		{
+			public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+			{
+				return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+			}
+
+			public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+			{
+				if (!(value is string))
+					return base.ConvertFrom(context, culture, value);
+
+				XmlColor color = new XmlColor();
+				color._colorstring = (string)value;
+				Color c = color.Color;
+				return FromArgb(c.A, c.R, c.G, c.B);
+			}
 		}
 
 		public static XmlColorFloat operator +(XmlColorFloat x, XmlColorFloat y)

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
 
 using TelveTix.CoreGraphics;
+using TelveTix.CoreGraphics.FilterLibrary;
 using TelveTix.CoreGraphics.NodeLibrary;
 using TelveTix.CorePrimitives;
 using TelveTix.CoreUI;
@@ -93,6 +95,19 @@ namespace TelveTix.Tests
 				w.DoubleClick(UserWindow.Part(UserWindow.Find(trackbar, "thumb"), 0.5, 0.5));
 				Assert.Equal(5, s.Amount, 6);
 				Assert.Equal("5.00", entry.Text);
+
+				// the number set at the end of a thumb drag is drawn without any other repaint
+				int redraws = 0;
+				Point grab = UserWindow.Part(UserWindow.Find(trackbar, "thumb"), 0.5, 0.5);
+				Point to = new Point(grab.X + 50, grab.Y);
+				w.Move(grab);
+				w.Press(grab, 1);
+				UserWindow.Mouse(w.Control, "OnMouseMove", MouseButtons.Left, 0, to);
+				UserWindow.Pump();
+				w.Control.Invalidated += delegate { redraws++; };
+				w.Release(to);
+				Assert.NotEqual("5.00", entry.Text);
+				Assert.NotEqual(0, redraws);
 			}
 		}
 
@@ -300,6 +315,23 @@ namespace TelveTix.Tests
 				Assert.True(obj.Linked);
 				Assert.Equal(obj.Width, obj.Height);
 				Assert.Equal(new bool[] { false, true }, peers.ToArray());
+			}
+		}
+
+		[Fact]
+		public void MetaObjectEditorShowsAGlowColourAndTakesATypedOne()
+		{
+			using (UserWindow w = new UserWindow(400, 300))
+			{
+				Glow glow = new Glow();
+				MetaObjectEditor editor = BindObject(w, glow, string.Empty);
+				TextEdit entry = (TextEdit)UserWindow.Find(editor, "editor_1", "stringeditor");
+				Assert.Equal("#FFFCFF13", entry.Text);
+
+				w.Click(UserWindow.Part(entry, 0.5, 0.5));
+				UserWindow.Type("#800000FF", Keys.Return);
+
+				Assert.Equal(Color.FromArgb(128, 0, 0, 255), glow.Color.Color);
 			}
 		}
 
