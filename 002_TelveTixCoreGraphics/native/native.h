@@ -42,6 +42,4 @@ static inline double ClampDouble(double v, double lo, double hi)
 /* row y of a buffer with stride cbScan */
 #define ROW(p, cbScan, y) ((BYTE *)(p) + (intptr_t)(y) * (cbScan))
 
-/* ---- blur.c (nativeB) additions below ---- */
-
 #endif

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
 
 using TelveTix.CorePrimitives;
@@ -222,44 +221,6 @@ namespace TelveTix.CoreUI
 		public override Node PromoteSubhit(Node node)
 		{
 			return (Subhittest != null) ? Subhittest(node) : node;
-		}
-
-		public override void OnDraw(TelveTix.CoreGraphics.GraphicsState gs, bool isometric, int ixlevel, float separation)
-		{
-			if (opacity >= 1.0 || !Visible || gs.Graphics == null)
-			{
-				base.OnDraw(gs, isometric, ixlevel, separation);
-				return;
-			}
-
-			// draw into a layer in device space and blend it at the widget's opacity
-			Graphics g = gs.Graphics;
-			using (System.Drawing.Drawing2D.Matrix world = g.Transform)
-			{
-				g.ResetTransform();
-				Rectangle area = Rectangle.Ceiling(g.VisibleClipBounds);
-				if (opacity > 0 && area.Width > 0 && area.Height > 0)
-				{
-					using (Bitmap layer = new Bitmap(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb))
-					{
-						using (Graphics lg = Graphics.FromImage(layer))
-						{
-							lg.TranslateTransform(-area.X, -area.Y);
-							lg.MultiplyTransform(world);
-							base.OnDraw(new TelveTix.CoreGraphics.GraphicsState(lg), isometric, ixlevel, separation);
-						}
-
-						ColorMatrix fade = new ColorMatrix();
-						fade.Matrix33 = (float)opacity;
-						using (ImageAttributes attributes = new ImageAttributes())
-						{
-							attributes.SetColorMatrix(fade);
-							g.DrawImage(layer, area, 0, 0, area.Width, area.Height, GraphicsUnit.Pixel, attributes);
-						}
-					}
-				}
-				g.Transform = world;
-			}
 		}
 
 		private void Widget_PreDraw(TelveTix.CoreGraphics.GraphicsState gs)

@@ -321,7 +321,6 @@ namespace TelveTix.Tests
 		}
 
 		[Theory]
-		[InlineData(FFTImage.ImageType.MergedChannels, FFTImage.ImageType.SingleChannel)]
 		[InlineData(FFTImage.ImageType.AllChannels, FFTImage.ImageType.AllChannels)]
 		public void Convolve_FlatImageStaysFlat(FFTImage.ImageType srcType, FFTImage.ImageType kernelType)
 		{

@@ -569,32 +569,6 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
-		public void OpacityBlendsTheWidgetOverWhatIsBehindIt()
-		{
-			using (Window w = new Window())
-			{
-				Widget widget = new Widget();
-				widget.Visible = true;
-				w.Host.Add(widget, true);
-				widget.Placement = new Rectangle(10, 10, 40, 40);
-				RectangleNode fill = new RectangleNode();
-				fill.Visible = true;
-				fill.RectangleF = new RectangleF(0, 0, 40, 40);
-				fill.Style = new ShapeNodeStyle(Color.White, Color.Transparent, 0);
-				widget.Add(fill);
-
-				using (Bitmap bmp = w.Render())
-					Assert.Equal(255, bmp.GetPixel(30, 30).R);
-				widget.Opacity = 0.5;
-				using (Bitmap bmp = w.Render())
-				{
-					Assert.InRange(bmp.GetPixel(30, 30).R, 120, 135);
-					Assert.Equal(0, bmp.GetPixel(60, 30).R);
-				}
-			}
-		}
-
-		[Fact]
 		public void AnEditorReportsChangesAndClosesWhenTakenOutOfTheHost()
 		{
 			using (Window w = new Window())
