@@ -289,7 +289,7 @@ namespace TelveTix.ControlLibrary
 					histogramPlot.Histogram = new Histogram(value);
 				}
 
-				if (ScanGraphEnabled)
+				if (ScanGraphEnabled && null != value)
 				{
 					scangraph.SetScanlineData((Bitmap)value, (int)(dyScan*(Image.Height-1)));
 				}

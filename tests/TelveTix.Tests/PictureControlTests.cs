@@ -112,6 +112,22 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void PictureClearedWhileTheScanGraphIsShownLeavesAnEmptyView()
+		{
+			using (UserWindow w = new UserWindow(400, 300, new AdvancedPictureControl()))
+			{
+				AdvancedPictureControl picture = Show(w, Halves(200, 100));
+				picture.ScanGraphEnabled = true;
+
+				picture.Image = null;
+				UserWindow.Pump();
+
+				Assert.Null(picture.Image);
+				Assert.Equal('.', Seen(w.Shot(), w.Control.ClientSize.Width / 4, w.Control.ClientSize.Height / 2));
+			}
+		}
+
+		[Fact]
 		public void IsometricSeparationEditorDrivesTheIsometricView()
 		{
 			using (UserWindow w = new UserWindow(400, 300, new AdvancedPictureControl()))
