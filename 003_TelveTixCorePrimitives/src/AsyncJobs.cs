@@ -113,6 +113,7 @@ namespace TelveTix.CorePrimitives
 			/// </summary>
 			internal void Reset()
 			{
+				RuntimeException = null;
 				wait.Reset();
 			}
 

@@ -136,7 +136,17 @@ namespace TelveTix.CorePrimitives
 						item = (WaitQueueItem)_queue.Dequeue();
 					if (item != null)
 					{
-						item.Callback.DynamicInvoke(new object[] { item.State });
+						try
+						{
+							item.Callback.DynamicInvoke(new object[] { item.State });
+						}
+						catch (System.Reflection.TargetInvocationException e)
+						{
+							// An item that throws does not end its worker; an interrupt
+							// from Dispose inside an item still does.
+							if (e.InnerException is ThreadInterruptedException)
+								break;
+						}
 					}
 				}
 			}

@@ -69,6 +69,11 @@ namespace TelveTix.CorePrimitives
 		static public object GetAttribute(object obj, string propertyPath, Type attributeType)
 		{
 			PropertyInfo propertyInfo = PropertyInfo(obj, propertyPath);
+			if (propertyInfo == null)
+			{
+				return null;
+			}
+
 			object [] attr = propertyInfo.GetCustomAttributes(attributeType, true);
 
 			if (attr.Length > 0)

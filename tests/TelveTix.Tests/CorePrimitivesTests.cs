@@ -127,8 +127,9 @@ namespace TelveTix.Tests
 		public void AThrowingTaskLandsInRuntimeExceptionAndStopsTheJob()
 		{
 			int ran = 0;
+			bool fail = true;
 			AsyncJobs.Job job = new AsyncJobs.Job();
-			job.AddTask(new Work(v => { throw new InvalidOperationException("boom"); }), new object[] { 1 });
+			job.AddTask(new Work(v => { if (fail) throw new InvalidOperationException("boom"); }), new object[] { 1 });
 			job.AddTask(new Work(v => { ran = v; }), new object[] { 2 });
 
 			AsyncJobs.Instance.QueueJob(job);
@@ -136,6 +137,13 @@ namespace TelveTix.Tests
 
 			Assert.IsType<InvalidOperationException>(job.RuntimeException.InnerException);
 			Assert.Equal(0, ran);
+
+			// queued again, the job succeeds and keeps no failure from its last run
+			fail = false;
+			AsyncJobs.Instance.QueueJob(job);
+			job.WaitForCompletion();
+			Assert.Null(job.RuntimeException);
+			Assert.Equal(2, ran);
 		}
 
 		[Fact]
@@ -175,6 +183,14 @@ namespace TelveTix.Tests
 				}
 
 				Assert.Equal(20, count);
+
+				// items that throw leave both workers running the next ones
+				ManualResetEvent after = new ManualResetEvent(false);
+				pool.QueueUserWorkItem(state => { throw new InvalidOperationException("boom"); }, null);
+				pool.QueueUserWorkItem(state => { throw new InvalidOperationException("boom"); }, null);
+				pool.QueueUserWorkItem(state => after.Set(), null);
+				Assert.True(after.WaitOne(10000));
+
 				pool.Dispose();
 				Assert.Throws<ObjectDisposedException>(() => pool.QueueUserWorkItem(state => { }, null));
 			}
