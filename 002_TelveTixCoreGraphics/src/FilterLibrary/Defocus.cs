@@ -268,7 +268,10 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                         foreach (AsyncJobs.Job job in listAsyncJobs)
                         {
                             job.WaitForCompletion();
+                        }
 
+                        foreach (AsyncJobs.Job job in listAsyncJobs)
+                        {
                             if (job.RuntimeException != null)
                             {
                                 /* Job did not complete success */

@@ -287,6 +287,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
             FFTImage.IterateThroughTiles(imageSrc, absoluteradius, new FFTImage.TileHandler(this.Starburst_Core), jobs, imageOutc, starburst);
             foreach (AsyncJobs.Job j in jobs) {
               j.WaitForCompletion();
+            }
+            foreach (AsyncJobs.Job j in jobs) {
               if (j.RuntimeException != null) {
                 throw j.RuntimeException;
               }
