@@ -36,6 +36,18 @@ namespace TelveTix.Tests
 			Assert.Null(root.EvaluateRange(0, 2, 0));
 		}
 
+		[Theory]
+		[InlineData(Evaluator.CombineMode.Multiply, 3, 4, 12)]
+		[InlineData(Evaluator.CombineMode.Min, 3, 5, 3)]
+		[InlineData(Evaluator.CombineMode.Max, -3, -5, -3)]
+		public void TheFirstPeerStartsTheResult(Evaluator.CombineMode mode, double first, double second, double expected)
+		{
+			Evaluator root = new Evaluator();
+			root.Children.Add(new ConstantEvaluator(first, mode));
+			root.Children.Add(new ConstantEvaluator(second, mode));
+			Assert.Equal(expected, root.Evaluate(0), 9);
+		}
+
 		[Fact]
 		public void ASynthesizerCombinesWithItsChildren()
 		{

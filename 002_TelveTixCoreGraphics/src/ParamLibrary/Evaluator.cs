@@ -80,9 +80,12 @@ namespace TelveTix.CoreGraphics.ParamLibrary {
 		}
 		public double Evaluate(double dt){
 			double result = 0;
+			bool first = true;
 			foreach(Evaluator peer in children){
 				double val = peer.Evaluate(dt);
-				result = Combine(result, val, peer.peerCombiner);
+				// the first peer starts the result (a first Subtract still negates)
+				result = (first && peer.peerCombiner!=CombineMode.Subtract) ? val : Combine(result, val, peer.peerCombiner);
+				first = false;
 			}
 			double synth=0;
 			if (null!=Synthesizer){
