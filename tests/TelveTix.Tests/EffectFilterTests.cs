@@ -222,5 +222,19 @@ namespace TelveTix.Tests
 				Assert.Equal(0, Px.At(img, 63, 63).A);
 			}
 		}
+
+		[Fact]
+		public void ShapesDrawAShapeSetOnThemAndFollowItsChanges()
+		{
+			Shapes shapes = new Shapes();
+			StarShape star = new StarShape();
+			shapes.Shape = star;
+			star.InnerRadius = 1;
+			using (ImageLock img = Px.Run(shapes, Px.Make(64, 64, (px, py) => Clear)))
+			{
+				// between two points of the star, above the rectangle that Shapes starts with
+				Assert.True(Px.At(img, 45, 14).A > 0);
+			}
+		}
 	}
 }

@@ -46,7 +46,15 @@ namespace TelveTix.CoreGraphics.FilterLibrary
     public ShapeDefinition Shape
     {
       get { return shape; }
-      set { shape = value;  }
+      set
+      {
+        shape = value;
+        if (shape != null)
+        {
+          shape_BaseNodeChanged();
+          shape.BaseNodeChanged += new ShapeDefinition.NodeChangeHandler(shape_BaseNodeChanged);
+        }
+      }
     }
     [Canvas(CanvasAttribute.CanvasType.Shapes), Display]
     public CanvasNode Container
