@@ -203,6 +203,24 @@ namespace TelveTix.Tests
 			}
 		}
 
+		[Fact]
+		public void StrokeWidthSetsTheThicknessOfItsStrokes()
+		{
+			int[] covered = new int[2];
+			for (int i = 0; i < 2; i++)
+			{
+				Stroke stroke = new Stroke();
+				stroke.StrokeWidth = i == 0 ? 0.01 : 0.1;
+				using (ImageLock img = Px.Run(stroke, Px.Make(64, 64, (x, y) => Clear)))
+				{
+					for (int y = 0; y < 64; y++)
+						for (int x = 0; x < 64; x++)
+							covered[i] += Px.At(img, x, y).A > 0 ? 1 : 0;
+				}
+			}
+			Assert.True(covered[1] > covered[0] + 100);
+		}
+
 		// SvgShape is left out: its constructor loads a fixed file from the original developer's disk
 		[Theory]
 		[InlineData(ShapeDefinition.Shape.Ellipse, 32, 32)]

@@ -71,9 +71,19 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			}
 			return true;
 		}
+
+		private bool ApplyStrokeWidth(Node node, params object[] args)
+		{
+			if (node is StrokeNode)
+			{
+				((StrokeNode)node).StrokeWidth = (double)args[0];
+			}
+			return true;
+		}
 		
 		private ImageLock Stroke_ProcessCore(ImageLock imageSrc, double pixelAspect)
 		{
+            this.strokeContainer.Traverse(new Node.NodeHandler(ApplyStrokeWidth), true, true, strokeWidth);
             Matrix2D mtx = new Matrix2D();
             mtx.Scale((float)(imageSrc.Width * pixelAspect), (float)imageSrc.Height);
             this.strokeContainer.DrawTo(imageSrc, mtx);
