@@ -177,6 +177,7 @@ namespace TelveTix.CoreGraphics
 			Node node = (Node)children[index];
 			children.RemoveAt(index);
 			node.Host = null;
+			node.parent = null;
 		}
 
 		/// <summary>

@@ -178,7 +178,7 @@ namespace TelveTix.CoreGraphics.Layout{
 		}
 
 		public double GetValue(UnitType targetType, double unitEmInPixels, double dimension){
-			return getValue(val, type, targetType, unitEmInPixels, dimension) + getValue(offset, offsetType, targetType, unitEmInPixels, dimension);
+			return getValue(val, type, targetType, unitEmInPixels, dimension) + (offset == 0 ? 0 : getValue(offset, offsetType, targetType, unitEmInPixels, dimension));
 		}
 	}
 }
