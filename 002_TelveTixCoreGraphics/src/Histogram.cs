@@ -27,8 +27,11 @@ namespace TelveTix.CoreGraphics {
 					Rectangle r = new Rectangle (0, 0, bmp.Width, bmp.Height);
 
 					BitmapData data = bmp.LockBits (r, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-					Max = HistogramNative (data.Scan0, data.Stride, data.Width, data.Height, Red, Green, Blue, Luma);
-					bmp.UnlockBits (data);
+					try {
+						Max = HistogramNative (data.Scan0, data.Stride, data.Width, data.Height, Red, Green, Blue, Luma);
+					} finally {
+						bmp.UnlockBits (data);
+					}
 
 					Samples = (image.Width * image.Height);
 				}

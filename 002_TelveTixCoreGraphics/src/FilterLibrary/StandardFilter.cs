@@ -68,6 +68,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 						attrOver.Add(typeof(RectangleF),"Location",attrs);
 						XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(StandardFilter),attrOver);
 						xs.Serialize(fs,this);
+						fs.Close();
 						ProcessStartInfo psi = new ProcessStartInfo("notepad.exe ",strFile);
 						System.Diagnostics.Process.Start(psi);
 					}
