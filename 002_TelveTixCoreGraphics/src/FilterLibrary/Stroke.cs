@@ -39,7 +39,11 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 		public double StrokeWidth
 		{
 			get {return this.strokeWidth; }
-			set {this.strokeWidth = value; }
+			set
+			{
+				this.strokeWidth = value;
+				strokeContainer.Traverse(new Node.NodeHandler(ApplyStrokeWidth), true, true, strokeWidth);
+			}
 		}
 		
 		[Display("Show Samples[debug]", 1)]
@@ -83,7 +87,6 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 		
 		private ImageLock Stroke_ProcessCore(ImageLock imageSrc, double pixelAspect)
 		{
-            this.strokeContainer.Traverse(new Node.NodeHandler(ApplyStrokeWidth), true, true, strokeWidth);
             Matrix2D mtx = new Matrix2D();
             mtx.Scale((float)(imageSrc.Width * pixelAspect), (float)imageSrc.Height);
             this.strokeContainer.DrawTo(imageSrc, mtx);
