@@ -153,6 +153,9 @@ namespace TelveTix.WidgetLibrary
 		
 		void Check_KeyDown(KeyEventArgs e)
 		{
+			if (this.ReadProtect)
+				return;
+			
 			switch (e.KeyCode)
 			{
 				case Keys.Return:

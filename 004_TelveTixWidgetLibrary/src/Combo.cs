@@ -194,6 +194,9 @@ namespace TelveTix.WidgetLibrary
 
 		private void Combo_KeyDown (KeyEventArgs e)
 		{
+			if (ReadProtect)
+				return;
+
 			switch (e.KeyCode) {
 				case Keys.Enter:
 				case Keys.Space:

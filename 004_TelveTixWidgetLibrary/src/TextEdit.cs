@@ -100,7 +100,7 @@ namespace TelveTix.WidgetLibrary
 					{
 						if (Selected != null){ Selected(this); }
 					}
-					else
+					else if (!ReadProtect)
 					{
 						WidgetHost p = (WidgetHost) Host;
 

@@ -246,6 +246,8 @@ namespace TelveTix.WidgetLibrary
 
         private void Trackbar_KeyDown(KeyEventArgs e)
         {
+            if (ReadProtect) return;
+
             CanvasNode track = (CanvasNode)Skin.FindChildById("track");
             double dWidth = track.Dimensions.Width;
             double delta = 0.0;

@@ -242,7 +242,7 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
-		public void CheckIgnoresRightClicksAndClicksWhileReadProtected()
+		public void CheckIgnoresRightClicksAndClicksAndKeysWhileReadProtected()
 		{
 			using (UserWindow w = new UserWindow(240, 60))
 			{
@@ -253,7 +253,32 @@ namespace TelveTix.Tests
 
 				check.ReadProtect = true;
 				w.Click(p);
+				w.Key(Keys.Space);
 				Assert.True(check.Enabled);
+			}
+		}
+
+		[Fact]
+		public void ReadProtectedComboTrackbarAndTextEditIgnoreKeys()
+		{
+			using (UserWindow w = new UserWindow(240, 100))
+			{
+				Combo combo = w.Add(new Combo(), 160, 20);
+				combo.Add("Apple");
+				Trackbar t = w.Add(new Trackbar(), 200, 20);
+				t.Position = 0.5;
+				TextEdit edit = w.Add(new TextEdit(), 160, 20);
+				combo.ReadProtect = t.ReadProtect = edit.ReadProtect = true;
+
+				w.Key(Keys.Tab);
+				w.Key(Keys.Space);
+				Assert.Null(UserWindow.OpenForm<WidgetHostForm>());
+				w.Key(Keys.Tab);
+				w.Key(Keys.Right);
+				Assert.Equal(0.5, t.Position);
+				w.Key(Keys.Tab);
+				w.Key(Keys.Space);
+				Assert.Null(UserWindow.OpenForm<EditForm>());
 			}
 		}
 
