@@ -270,14 +270,14 @@ namespace TelveTix.WidgetLibrary
 
                 case Keys.PageUp:
                     if (quantum > 0)
-                        delta = -1/quantum / 10;
+                        delta = -Math.Ceiling(1/quantum / 10) * quantum;
                     else
                         delta = -dWidth / 10 / dWidth;
                     break;
 
                 case Keys.PageDown:
                     if (quantum > 0)
-                        delta = 1/quantum / 10;
+                        delta = Math.Ceiling(1/quantum / 10) * quantum;
                     else
                         delta = dWidth / 10 / dWidth;
                     break;

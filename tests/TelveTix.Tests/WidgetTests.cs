@@ -340,6 +340,8 @@ namespace TelveTix.Tests
 		[InlineData(Keys.Right, 0.05, 0.05)]
 		[InlineData(Keys.PageDown, 0.0, 0.1)]
 		[InlineData(Keys.PageUp, 0.0, -0.1)]
+		[InlineData(Keys.PageDown, 0.01, 0.1)]
+		[InlineData(Keys.PageUp, 0.01, -0.1)]
 		public void TrackbarKeysStepPositionAndNotifyOnKeyUp(Keys key, double quantum, double delta)
 		{
 			using (UserWindow w = new UserWindow(240, 60))
