@@ -133,7 +133,7 @@ namespace TelveTix.WidgetLibrary
 		private void Panner_EndDrag (bool cancel)
 		{
 			if (cancel)
-				rectfSelection = rectfSave;
+				this.Selection = rectfSave;
 		}
 
 		private void Panner_Drag (Point ptDelta, Widget.MouseState ms)

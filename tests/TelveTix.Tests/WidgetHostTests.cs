@@ -124,7 +124,8 @@ namespace TelveTix.Tests
 				panner.Placement = new Rectangle(100, 40, 100, 80);
 				panner.Selection = new RectangleF(0.25f, 0.25f, 0.5f, 0.5f);
 				int changes = 0;
-				panner.SelectionChanged += p => changes++;
+				RectangleF seen = RectangleF.Empty;
+				panner.SelectionChanged += p => { changes++; seen = p.Selection; };
 
 				w.Control.DragTo(150, 80, 170, 96);
 				Assert.Equal(new RectangleF(0.45f, 0.45f, 0.5f, 0.5f), panner.Selection);
@@ -135,6 +136,7 @@ namespace TelveTix.Tests
 
 				w.Control.Key(Keys.Escape);
 				Assert.Equal(new RectangleF(0.25f, 0.25f, 0.5f, 0.5f), panner.Selection);
+				Assert.Equal(panner.Selection, seen);		// subscribers hear of the restored selection
 				w.Control.Move(160, 90, MouseButtons.Left);
 				w.Control.Up(160, 90);
 				Assert.Equal(new RectangleF(0.25f, 0.25f, 0.5f, 0.5f), panner.Selection);
