@@ -105,7 +105,9 @@ namespace TelveTix.WidgetLibrary
 				gs.PushCompositingMode (System.Drawing.Drawing2D.CompositingMode.SourceOver);
 				gs.PushClipRegion();
 
-				gs.Graphics.ExcludeClip (new Region(GetScaledSelectionF(this.ClientRectangle, true)));
+				using (Region region = new Region(GetScaledSelectionF(this.ClientRectangle, true))) {
+					gs.Graphics.ExcludeClip (region);
+				}
 				
 				using (Brush brush = new SolidBrush(Color.FromArgb(110, 66, 66, 150))) {
 					gs.Graphics.FillRectangle (brush, this.ClientRectangle);
