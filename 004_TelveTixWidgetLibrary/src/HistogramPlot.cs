@@ -51,7 +51,7 @@ namespace TelveTix.WidgetLibrary
 			if (dvalue < dMin)
 				dvalue = dMin;
 			
-			return Math.Log (dvalue, dMin);
+			return Math.Log (dvalue);
 		}
 
 		private void DrawChannelLine (GraphicsState gs, Rectangle rectPlot, int[] histogramChannel, double dMin, double dRange, Color color, float lineThickness)
@@ -119,6 +119,8 @@ namespace TelveTix.WidgetLibrary
 					
 					double min = GraphFunction (0.0);
 					double max = GraphFunction (histogram.Max) - min;
+					if (max <= 0)
+						max = 1;	// no bin above the floor: every ratio is 0, on the baseline
 
 					DrawChannelBar (gs, rectPlot, histogram.Luma, min, max, Color.FromArgb(130, 0, 0, 0));
 					DrawChannelLine (gs, rectPlot, histogram.Red, min, max, Color.FromArgb(190, 255, 55, 55), 1.5f);

@@ -259,6 +259,29 @@ namespace TelveTix.Tests
 			}
 		}
 
+		[Theory]
+		[InlineData(1)]
+		[InlineData(256)]
+		public void AHistogramWithNoBinAboveTheFloorDrawsItsChannelsOnTheBaseline(int width)
+		{
+			using (Window w = new Window())
+			{
+				HistogramPlot plot = new HistogramPlot();
+				plot.Visible = true;
+				w.Host.Add(plot, true);
+				plot.Placement = new Rectangle(10, 10, 256 + 12, 100);
+
+				// a grey ramp one pixel high: every bin holds at most one of the samples, none above their square root
+				Bitmap image = new Bitmap(width, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				for (int x = 0; x < width; x++)
+					image.SetPixel(x, 0, Color.FromArgb(x, x, x));
+				plot.Histogram = new Histogram(image);
+
+				using (Bitmap bmp = w.Render())
+					Assert.NotEqual(bmp.GetPixel(10 + 6 + 120, 60), bmp.GetPixel(10 + 6 + 120, 10 + 100 - 6 - 1));
+			}
+		}
+
 		[Fact]
 		public void TabAndShiftTabCycleThroughVisibleTabStopWidgets()
 		{
