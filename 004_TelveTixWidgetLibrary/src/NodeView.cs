@@ -47,11 +47,14 @@ namespace TelveTix.WidgetLibrary
 		// Sets the specified node as the new node element and build the view for it using the specified parent node.
 		private void SetNodeElement(Node node, Node parent)
 		{
-			this.nodeElm = node;
+			// drop the editor (if there is one) made for another node; a click creates one for this node
+			if ((null!=editor) && (node!=this.nodeElm))
+			{
+				base.Remove(editor.Id);
+				editor				= null;
+			}
 
-			// set the editor (if there is one) to undefined
-			if ((null==node) && (null!=editor))
-				editor.DataContext	= null;
+			this.nodeElm = node;
 
 			// set the text representation of this node view
 			this.Text				= this.GetBestNodeName();
@@ -138,25 +141,28 @@ namespace TelveTix.WidgetLibrary
 		// builds a representation of the specified node and the specified parent node
 		private void BuildNodeView(Node parent)
 		{
-			base.Remove("nodeView_[0-9]+");
+			// the views of the previous node's children were added beside this view, to its parent
+			if (null!=base.Parent)
+				base.Parent.Remove("nodeView_[0-9]+");
 
 			if (null!=this.nodeElm)
 			{
 				// make sure references are shown
 				base.Visible					= true;
 
-				// build new navigational nodes for every child of this node
-				foreach (Node child in this.nodeElm.Children)
-				{
-					NodeView nodeView			= new NodeView();
-					nodeView.Box.ContentRectangle	= this.Box.ContentRectangle;
-					nodeView.Box.Margin				= this.Box.Margin;
-					nodeView.SetNodeElement(child, parent);
-					nodeView.Id						= "nodeView_" + parent.Children.Count;
-					
-					// add subordinated (nested) node view
-					parent.Add(nodeView);
-				}
+				// build new navigational nodes for every child of this node (they need a parent to go into)
+				if (null!=parent)
+					foreach (Node child in this.nodeElm.Children)
+					{
+						NodeView nodeView			= new NodeView();
+						nodeView.Box.ContentRectangle	= this.Box.ContentRectangle;
+						nodeView.Box.Margin				= this.Box.Margin;
+						nodeView.SetNodeElement(child, parent);
+						nodeView.Id						= "nodeView_" + parent.Children.Count;
+						
+						// add subordinated (nested) node view
+						parent.Add(nodeView);
+					}
 			}
 			else
 			{

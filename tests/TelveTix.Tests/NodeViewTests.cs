@@ -77,6 +77,38 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void NodeViewGivenAnotherNodeShowsOnlyItsTreeAndAClickEditsIt()
+		{
+			using (UserWindow w = new UserWindow(600, 400))
+			{
+				FilterNode first = new FilterNode(new Opacity());
+				first.Add(new RectangleNode());
+				CanvasNode column = ShowTree(w, first);
+				NodeView view = ViewOf(column, "Opacity");
+				w.Click(UserWindow.Part(view, 0.5, 0.5));
+
+				Vignette vignette = new Vignette();
+				view.NodeElement = new FilterNode(vignette);
+				w.Host.Refresh();
+				UserWindow.Pump();
+				w.Click(UserWindow.Part(view, 0.5, 0.5));
+
+				Assert.Single(column.Children);
+				Editor editor = (Editor)view.FindChildById("editor");
+				Assert.True(editor.Visible);
+				Assert.Same(vignette, editor.DataContext);
+			}
+		}
+
+		[Fact]
+		public void NodeViewTakesATreeBeforeItHasAParent()
+		{
+			NodeView view = new NodeView();
+			view.NodeElement = Scene(new FilterNode(new Opacity()));
+			Assert.Equal("Scene", view.Text);
+		}
+
+		[Fact]
 		public void NodeViewClickOpensFilterEditorBesideAndChangesInvalidateTheNode()
 		{
 			using (UserWindow w = new UserWindow(500, 300))
