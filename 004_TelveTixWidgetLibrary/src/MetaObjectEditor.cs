@@ -166,6 +166,10 @@ namespace TelveTix.WidgetLibrary
 				}
 			}
 
+			// catch-all properties alone still need a page to show them on
+			if (grouplist.Count==0 && ungrouped.Count>0)
+				grouplist.Add(new PropertyGroup(string.Empty));
+
 			foreach (PropertyInfo prop in ungrouped)
 			{
                 foreach (PropertyGroup grp in grouplist)
@@ -271,10 +275,10 @@ namespace TelveTix.WidgetLibrary
 				{
 					client.Remove("label_[0-9]+");
 					client.Remove("editor_[0-9]+");
+					client.Remove("page_selector");
 					
 					if (proptype.Length>1)
 					{
-						client.Remove("page_selector");
 						StringListEditor selectCategory = new StringListEditor(UIStyle.Light);
 						foreach (PropertyGroup group in proptype)
 						{

@@ -254,6 +254,11 @@ namespace TelveTix.Tests
 			public int Hidden { get; set; }
 		}
 
+		public class Loose
+		{
+			[Display("Shown", 0, Category = "*")] public bool Shown { get; set; }
+		}
+
 		static List<string> Labels(Editor editor)
 		{
 			List<string> labels = new List<string>();
@@ -295,6 +300,19 @@ namespace TelveTix.Tests
 				Assert.Equal("Text", editor.ActivePropertyPage);
 				Assert.Equal(textPage, string.Join(",", Labels(editor)));
 				Assert.IsType<StringEditor>(UserWindow.Find(editor, "editor_0"));
+			}
+		}
+
+		[Fact]
+		public void MetaObjectEditorGivenAnObjectOfCatchAllPropertiesShowsThemWithoutPages()
+		{
+			using (UserWindow w = new UserWindow(400, 300))
+			{
+				MetaObjectEditor editor = BindObject(w, new Paged(), string.Empty);
+				editor.DataContext = new Loose();
+
+				Assert.Equal("Shown", string.Join(",", Labels(editor)));
+				Assert.Null(editor.FindChildById("page_selector"));
 			}
 		}
 
