@@ -67,7 +67,7 @@ namespace TelveTix.WidgetLibrary
             object obj = ActiveDataContext;
             if (obj != null && string.Empty != Binding)
             {
-                object node_value = DataBinding.PropertyInfo(obj, Binding).GetValue(obj, null);
+                object node_value = System.Convert.ToString(DataBinding.PropertyInfo(obj, Binding).GetValue(obj, null));
                 StringListAttribute attrib = (StringListAttribute) DataBinding.GetAttribute(obj, Binding, typeof(StringListAttribute));
               
                 if (attrib == null || attrib.Category == StringListAttribute.StringListCategory.Generic)

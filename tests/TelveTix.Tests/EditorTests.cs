@@ -215,13 +215,15 @@ namespace TelveTix.Tests
 			}
 		}
 
-		[Fact]
-		public void StringListEditorComboWritesChosenItem()
+		[Theory]
+		[InlineData("red")]
+		[InlineData(null)]
+		public void StringListEditorComboWritesChosenItem(string colour)
 		{
 			using (UserWindow w = new UserWindow(240, 60))
 			{
 				Settings s = new Settings();
-				s.Colour = "red";
+				s.Colour = colour;
 				StringListEditor editor = new StringListEditor(Editor.UIStyle.Light);
 				editor.AddListItem("red");
 				editor.AddListItem("green");
