@@ -61,6 +61,7 @@ namespace TelveTix.WidgetLibrary
 					this.Remove("trackbar");
 					this.Remove("textedit");
 				
+					attrib = null;
 					NumberAttribute[] attributes = (NumberAttribute[]) property.GetCustomAttributes (typeof(NumberAttribute), true);
 					if (attributes != null && attributes.Length > 0) {
 						attrib = attributes[0];
@@ -148,7 +149,7 @@ namespace TelveTix.WidgetLibrary
 					trackbar.Neutral = NormalizedValue(Macro.bound(attrib.Neutral, attrib.Min, attrib.Max));
 				}
 
-				this.SynchronizeDisplay ((double) property.GetValue (dataContext, null), null);
+				this.SynchronizeDisplay (System.Convert.ToDouble (property.GetValue (dataContext, null)), null);
 			}	
 		}
 		
@@ -161,7 +162,7 @@ namespace TelveTix.WidgetLibrary
 			else if (type == typeof(System.Double).FullName)
 				return(val);
 			else if (type == typeof(System.Single).FullName)
-				return(val);
+				return((float) val);
 			else
 				throw new Exception ("unsupported type");
 		}
@@ -191,7 +192,7 @@ namespace TelveTix.WidgetLibrary
 
 				object cval = CastedObject (val, property);
 
-				ret = DataBinding.SetProperty (dataContext, this.Binding, cval, out redraw);
+				ret = System.Convert.ChangeType (DataBinding.SetProperty (dataContext, this.Binding, cval, out redraw), typeof(double));
 			}
 
 			if (Macro.IsWithinEpsilon((double) ret, val, 0.000001))
@@ -237,7 +238,7 @@ namespace TelveTix.WidgetLibrary
 					clamp = Macro.bound(val, 0.0, 1.0);
 				}
 
-				if (clamp.ToString() != tedit.Text)
+				if ((clamp * attrib.DisplayScaler).ToString() != tedit.Text)
 					SetValue (clamp, null);
 				else
 					SetValue (val, tedit);
@@ -245,7 +246,7 @@ namespace TelveTix.WidgetLibrary
 			catch (Exception ex) {
 				// parse exception
 				ex.ToString();
-				SynchronizeDisplay ((double) DataBinding.GetProperty (this.ActiveDataContext, this.Binding), null);
+				SynchronizeDisplay (System.Convert.ToDouble (DataBinding.GetProperty (this.ActiveDataContext, this.Binding)), null);
 			}
 		}		
 	}

@@ -27,6 +27,8 @@ namespace TelveTix.Tests
 			[Number(0, 360, 0, 1, 1.0, NumberAttribute.NumericCategory.Hue)] public double Hue { get; set; }
 			[Number(0, 1, 0, 0, 1.0, NumberAttribute.NumericCategory.Limit)] public double Limit { get; set; }
 			[Number(-1, 1, 0, 0, 1.0, NumberAttribute.NumericCategory.Balance)] public double Balance { get; set; }
+			[Number(0, 1, 0, 0, 100.0)] public double Percent { get; set; }
+			[Number(0, 10, 5, 0.5, 1.0)] public float Ratio { get; set; }
 			public Shape Outline { get; set; }
 			[Enum(EnumAttribute.EnumCategory.PropertyTab)] public Shape Tabbed { get; set; }
 			public string Name { get; set; }
@@ -129,6 +131,61 @@ namespace TelveTix.Tests
 
 				Assert.Equal(value, s.Amount, 6);
 				Assert.Equal(shown, entry.Text);
+			}
+		}
+
+		[Fact]
+		public void NumericEditorEntryKeepsTheTypedTextOfAScaledNumber()
+		{
+			using (UserWindow w = new UserWindow(320, 60))
+			{
+				Settings s = new Settings();
+				Editor editor = Bind(w, typeof(double), "Percent", s, 280);
+				TextEdit entry = (TextEdit)UserWindow.Find(editor, "textedit");
+
+				w.Click(UserWindow.Part(entry, 0.5, 0.5));
+				UserWindow.Type("50", Keys.Return);
+
+				Assert.Equal(0.5, s.Percent, 6);
+				Assert.Equal("50", entry.Text);
+			}
+		}
+
+		[Fact]
+		public void NumericEditorEditsASingleProperty()
+		{
+			using (UserWindow w = new UserWindow(320, 60))
+			{
+				Settings s = new Settings();
+				s.Ratio = 2;
+				Editor editor = Bind(w, typeof(double), "Ratio", s, 280);
+				TextEdit entry = (TextEdit)UserWindow.Find(editor, "textedit");
+				Assert.Equal("2.00", entry.Text);
+
+				w.Click(UserWindow.Part(UserWindow.Find(editor, "trackbar", "track"), 0.83, 0.5));
+				Assert.Equal(8.5f, s.Ratio);
+
+				w.Click(UserWindow.Part(entry, 0.5, 0.5));
+				UserWindow.Type("abc", Keys.Return);
+				Assert.Equal("8.50", entry.Text);
+			}
+		}
+
+		[Fact]
+		public void NumericEditorBoundAnewToAPropertyWithoutNumberAttributeDropsTheOldRange()
+		{
+			using (UserWindow w = new UserWindow(320, 60))
+			{
+				Editor editor = Bind(w, typeof(double), "Hue", new Settings(), 280);
+				Paged paged = new Paged();
+				paged.Width = 0.5;
+				editor.Binding = "Width";
+				editor.DataContext = paged;
+
+				Trackbar trackbar = (Trackbar)UserWindow.Find(editor, "trackbar");
+				Assert.Equal(0.5, trackbar.Position, 6);
+				Assert.Equal(Trackbar.TrackbarStyle.FillLeft, trackbar.ExtendedStyle);
+				Assert.Null(UserWindow.Find(editor, "textedit"));
 			}
 		}
 
