@@ -150,19 +150,22 @@ namespace TelveTix.WidgetLibrary
 				// make sure references are shown
 				base.Visible					= true;
 
-				// build new navigational nodes for every child of this node (they need a parent to go into)
-				if (null!=parent)
-					foreach (Node child in this.nodeElm.Children)
-					{
-						NodeView nodeView			= new NodeView();
-						nodeView.Box.ContentRectangle	= this.Box.ContentRectangle;
-						nodeView.Box.Margin				= this.Box.Margin;
-						nodeView.SetNodeElement(child, parent);
-						nodeView.Id						= "nodeView_" + parent.Children.Count;
-						
-						// add subordinated (nested) node view
-						parent.Add(nodeView);
-					}
+				// build new navigational nodes for every child of this node
+				foreach (Node child in this.nodeElm.Children)
+				{
+					// they go into the parent; a view without one yet shows them when its node is set again
+					if (null==parent)
+						break;
+
+					NodeView nodeView			= new NodeView();
+					nodeView.Box.ContentRectangle	= this.Box.ContentRectangle;
+					nodeView.Box.Margin				= this.Box.Margin;
+					nodeView.SetNodeElement(child, parent);
+					nodeView.Id						= "nodeView_" + parent.Children.Count;
+					
+					// add subordinated (nested) node view
+					parent.Add(nodeView);
+				}
 			}
 			else
 			{
