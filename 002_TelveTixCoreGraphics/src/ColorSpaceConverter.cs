@@ -221,8 +221,10 @@ namespace TelveTix.CoreGraphics {
 		// XYZ <-> Luv
 		static private void XYZ_Luv (ref float c1, ref float c2, ref float c3)
 		{
-			double l1 = ((4 * c1) / (c1 + 15 * c2 + 3 * c3));
-			double l2 = ((9 * c2) / (c1 + 15 * c2 + 3 * c3));
+			// black has no chromaticity of its own: take the white point's, so u and v come out zero
+			double d = c1 + 15 * c2 + 3 * c3;
+			double l1 = (d == 0) ? referenceU : ((4 * c1) / d);
+			double l2 = (d == 0) ? referenceV : ((9 * c2) / d);
 			double Y = c2 / 100.0f;
 
 			Y = (Y > 0.008856) ? Math.Pow (Y, 1.0 / 3.0) : (7.787 * Y + 16.0 / 116.0);
@@ -236,8 +238,8 @@ namespace TelveTix.CoreGraphics {
 			double Y = (c1 + 16.0) / 116.0;
 			Y = (Y * Y * Y > 0.008856) ? Y * Y * Y : (Y - 16.0/116.0) / 7.787;
 
-			double l1 = c2 / (13 * c1) + referenceU;
-			double l2 = c3 / (13 * c1) + referenceV;
+			double l1 = (c1 == 0) ? referenceU : c2 / (13 * c1) + referenceU;
+			double l2 = (c1 == 0) ? referenceV : c3 / (13 * c1) + referenceV;
 			c2 = (float)(Y * referenceY);
 			c1 = (float)(-(9 * c2 * l1) / ((l1 - 4) * l2 - l1 * l2));
 			c3 = (float)((9 * c2 - 15 * l2 * c2 - l2 * c1) / (3 * l2));

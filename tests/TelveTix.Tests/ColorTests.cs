@@ -65,7 +65,7 @@ namespace TelveTix.Tests
 		[InlineData(Space.Lsh)]
 		public void ConversionsRoundTrip(Space space)
 		{
-			float[][] colors = { new float[] { 1, 1, 1 }, new float[] { 1, 0, 0 }, new float[] { 0.02f, 0.5f, 0.9f }, new float[] { 0.2f, 0.6f, 0.3f } };
+			float[][] colors = { new float[] { 1, 1, 1 }, new float[] { 1, 0, 0 }, new float[] { 0.02f, 0.5f, 0.9f }, new float[] { 0.2f, 0.6f, 0.3f }, new float[] { 0, 0, 0 } };
 			foreach (float[] color in colors)
 			{
 				float[] there = Convert(Space.sRGBPrime, space, color);
