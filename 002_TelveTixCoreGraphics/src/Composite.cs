@@ -282,6 +282,7 @@ namespace TelveTix.CoreGraphics
                 throw new ArgumentException("Invalid channel value.");
             }
 
+            Point ptAsked = rectSource.Location;
             rectSource = Rectangle.Intersect(rectSource, new Rectangle(0, 0, imageSrc.Width, imageSrc.Height));
 
             if (rectSource.IsEmpty)
@@ -289,6 +290,9 @@ namespace TelveTix.CoreGraphics
                 return;
             }
 
+            /* what clipping cuts off one image's rectangle moves the other's position with it */
+            ixTargetPos += rectSource.X - ptAsked.X;
+            iyTargetPos += rectSource.Y - ptAsked.Y;
             Point pt = rectSource.Location;
 
             rectSource.Location = new Point(ixTargetPos, iyTargetPos);
@@ -299,6 +303,9 @@ namespace TelveTix.CoreGraphics
                 return;
             }
 
+            pt.Offset(rectSource.X - ixTargetPos, rectSource.Y - iyTargetPos);
+            ixTargetPos = rectSource.X;
+            iyTargetPos = rectSource.Y;
             rectSource.Location = pt;
 
             System.Drawing.Imaging.PixelFormat format = System.Drawing.Imaging.PixelFormat.Format32bppPArgb;

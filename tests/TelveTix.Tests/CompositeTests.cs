@@ -236,13 +236,21 @@ namespace TelveTix.Tests
 		[Fact]
 		public void CopyChannel_ClipsToBothImages()
 		{
+			// red is 10 + 50x + 20y; what is clipped off one side moves the other side's offset too
+			using (ImageLock src = Bgra.Make(4, 4, (x, y) => Color.FromArgb(10 + 50 * x + 20 * y, 0, 0)))
 			using (ImageLock dst = Bgra.Solid(3, 3, Color.Black))
-			using (ImageLock src = Bgra.Solid(4, 4, Color.FromArgb(255, 255, 0, 0)))
+			using (ImageLock dst2 = Bgra.Solid(3, 3, Color.Black))
 			{
-				Composite.CopyChannel(dst, ColorChannel.Green, 2, 2, src, ColorChannel.Red, new Rectangle(-1, -1, 9, 9));
-				Assert.Equal(255, Bgra.At(dst, 2, 2)[1]);
-				Assert.Equal(0, Bgra.At(dst, 1, 2)[1]);
-				Assert.Equal(0, Bgra.At(dst, 2, 1)[1]);
+				Composite.CopyChannel(dst, ColorChannel.Green, -1, 1, src, ColorChannel.Red, new Rectangle(0, 0, 4, 4));
+				Assert.Equal(160, Bgra.At(dst, 2, 1)[1]);
+				Assert.Equal(80, Bgra.At(dst, 0, 2)[1]);
+				Assert.Equal(0, Bgra.At(dst, 2, 0)[1]);
+
+				Composite.CopyChannel(dst2, ColorChannel.Green, 0, 0, src, ColorChannel.Red, new Rectangle(-1, -1, 9, 9));
+				Assert.Equal(10, Bgra.At(dst2, 1, 1)[1]);
+				Assert.Equal(80, Bgra.At(dst2, 2, 2)[1]);
+				Assert.Equal(0, Bgra.At(dst2, 0, 2)[1]);
+				Assert.Equal(0, Bgra.At(dst2, 2, 0)[1]);
 			}
 		}
 
