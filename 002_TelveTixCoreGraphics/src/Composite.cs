@@ -491,6 +491,7 @@ namespace TelveTix.CoreGraphics
             /* scaling factor */
             float xf = rectfDst.Width / rectfSrc.Width;
             float yf = rectfDst.Height / rectfSrc.Height;
+            RectangleF rectfAsked = rectfSrc;
 
             /* clip the source dimensions */
             rectfSrc.Intersect(new RectangleF(
@@ -501,6 +502,13 @@ namespace TelveTix.CoreGraphics
                 /* nothing to copy */
                 throw new System.ArgumentException("null source rectangle");
             }
+
+            /* what that cut off the source comes off the destination, scaled */
+            rectfDst = new RectangleF(
+                rectfDst.Left + (rectfSrc.Left - rectfAsked.Left) * xf,
+                rectfDst.Top + (rectfSrc.Top - rectfAsked.Top) * yf,
+                rectfDst.Width - (rectfAsked.Width - rectfSrc.Width) * xf,
+                rectfDst.Height - (rectfAsked.Height - rectfSrc.Height) * yf);
 
             /* use delta to adjust original rect	*/
             PointF ptDiff = new PointF(
@@ -518,14 +526,14 @@ namespace TelveTix.CoreGraphics
             rectfSrc.Intersect(new RectangleF(
                 0.0f, 0.0f, cxDst, cyDst));
 
-            /* compensate for scaling */
+            /* compensate for scaling: the shift the clip made is in destination pixels */
             rectfSrc.Size = new SizeF(
                 rectfSrc.Width / xf,
                 rectfSrc.Height / yf);
 
             rectfSrc.Location = new PointF(
-                rectfSrc.Location.X - ptDiff.X,
-                rectfSrc.Location.Y - ptDiff.Y);
+                rectfDst.Left - ptDiff.X + (rectfSrc.Location.X - rectfDst.Left) / xf,
+                rectfDst.Top - ptDiff.Y + (rectfSrc.Location.Y - rectfDst.Top) / yf);
 
             /* clip the destination dimensions */
             rectfDst.Intersect(new RectangleF(0.0f, 0.0f, cxDst, cyDst));

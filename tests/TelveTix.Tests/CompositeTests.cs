@@ -324,6 +324,21 @@ namespace TelveTix.Tests
 					Assert.Equal(0, Bgra.At(dst, 4, y)[1]);
 				}
 			}
+
+			// what clipping cuts off either rectangle comes off the other, scaled: nothing stretches or slides
+			using (ImageLock src = Bgra.Make(4, 4, (x, y) => x < 2 ? Color.Lime : Color.Red))
+			using (ImageLock dst = Bgra.Solid(4, 4, Color.FromArgb(0, 0, 0, 0)))
+			using (ImageLock dst2 = Bgra.Solid(4, 4, Color.FromArgb(0, 0, 0, 0)))
+			{
+				Composite.CompositeOp(dst, new RectangleF(0, 0, 4, 4), src, new RectangleF(-1, 0, 4, 4), Composite.CompositeMode.Add, 1.0);
+				Assert.Equal(new byte[] { 0, 0, 0, 0 }, Bgra.At(dst, 0, 1));
+				Assert.Equal(new byte[] { 0, 255, 0, 255 }, Bgra.At(dst, 2, 1));
+				Assert.Equal(new byte[] { 0, 0, 255, 255 }, Bgra.At(dst, 3, 1));
+
+				Composite.CompositeOp(dst2, new RectangleF(-2, 0, 8, 8), src, new RectangleF(0, 0, 4, 4), Composite.CompositeMode.Add, 1.0);
+				Assert.Equal(new byte[] { 0, 255, 0, 255 }, Bgra.At(dst2, 0, 1));
+				Assert.Equal(new byte[] { 0, 0, 255, 255 }, Bgra.At(dst2, 3, 1));
+			}
 		}
 
 		[Fact]
