@@ -235,6 +235,8 @@ namespace TelveTix.Tests
 			SimpleMask effect = new SimpleMask { Mode = SimpleMask.MaskMode.Effect };
 			Bgra.Near(new[] { 0, 0, 255, 255 }, Run(effect, red, 5, 10), 0);
 			Assert.Equal(new byte[4], Run(effect, red, 35, 10));
+			// the default mode, Disabled, leaves the image alone
+			Bgra.Near(new[] { 0, 0, 255, 255 }, Run(new SimpleMask(), red, 35, 10), 0);
 
 			effect.Type = MaskDefinition.Type.Ellipse;
 			Assert.IsType<EllipseMask>(effect.Mask);

@@ -50,6 +50,11 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			return "Simple Mask";
 		}
 
+		public override bool HasEffect
+		{
+			get {return this.mode != MaskMode.Disabled;}
+		}
+
 		ImageLock SimpleMask_ProcessCore(ImageLock imageSrc, double pixelAspect)
 		{
 			if (this.mode == MaskMode.MaskOnly)
