@@ -192,6 +192,17 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void ReflectionAtOffsetZeroIsAllBackground()
+		{
+			Reflection reflection = new Reflection();
+			reflection.VerticalOffset = 0;
+			using (ImageLock img = Px.Run(reflection, Px.Make(8, 8, (x, y) => Color.Red)))
+			{
+				Assert.Equal(0, Px.At(img, 4, 4).ToArgb());
+			}
+		}
+
+		[Fact]
 		public void StrokeDrawsItsCurveOnTheImage()
 		{
 			using (ImageLock img = Px.Run(new Stroke(), Px.Make(64, 64, (x, y) => Clear)))

@@ -158,7 +158,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                     // Source Copy
                     state.PushCompositingMode(CompositingMode.SourceCopy);
 
-                    // Gradient
+                    // Gradient (none when the offset is zero: its ends would coincide)
+                    if (y > yFade)
                     using (LinearGradientBrush brushFalloff = new LinearGradientBrush(
                         ptFalloffStart,
                         ptFalloffEnd,
