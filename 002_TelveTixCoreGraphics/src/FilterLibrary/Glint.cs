@@ -245,11 +245,11 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 dirBlur.Angle = angle + this.rotation;
 
                 matrix.Reset();
-                matrix.Scale((this.dyRadius > 0) ? (float)(this.dxRadius / this.dyRadius) : 0, 1);
+                matrix.Scale((float)this.dxRadius, (float)this.dyRadius);
                 matrix.Rotate((float)angle);
 
                 PointF[] points = new PointF[1];
-                points[0] = new PointF(0, (float)this.dyRadius);
+                points[0] = new PointF(0, 1);
 
                 matrix.TransformPoints(points);
 
