@@ -57,7 +57,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			}
 		}
 		
-		[Display("Amount", 1), Number(0, 0.1, 1.0, 0, 100)]
+		[Display("Amount", 1), Number(0, 0.1, 0.1, 0, 100)]
 		public double Amount
 		{
 			get {return this.amount; }
