@@ -261,6 +261,32 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void SmartCachedImageNodeDrawsAPaletteImage()
+		{
+			string gif = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "quadrants.gif");
+			using (Image png = Image.FromFile(NodePixels.QuadrantImage()))
+			{
+				png.Save(gif, System.Drawing.Imaging.ImageFormat.Gif);
+			}
+			ImageNode image = new ImageNode();
+			image.Visible = true;
+			image.EnableSmartCache = true;
+			image.Image = Image.FromFile(gif);
+
+			using (Bitmap bmp = NodePixels.Draw(image, 30, 30))
+			{
+				NodePixels.Is(bmp, 5, 5, 255, 255, 255);
+			}
+			image.RectfDst = new RectangleF(0, 0, 20, 20);
+			using (Bitmap bmp = NodePixels.Draw(image, 30, 30))
+			{
+				NodePixels.Is(bmp, 5, 5, 255, 0, 0);
+				NodePixels.Is(bmp, 15, 5, 0, 255, 0);
+				NodePixels.Is(bmp, 25, 25, 255, 255, 255);
+			}
+		}
+
+		[Fact]
 		public void DrawToAppliesTheMatrixAndCompositingMode()
 		{
 			RectangleNode rect = NodePixels.Shape<RectangleNode>(0, 0, 10, 10, Color.FromArgb(128, 255, 0, 0));

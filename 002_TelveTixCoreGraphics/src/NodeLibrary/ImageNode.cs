@@ -207,10 +207,10 @@ namespace TelveTix.CoreGraphics.NodeLibrary
                     new RectangleF(0, 0, image.Width, image.Height) : 
                     rectfSrc;
 
-                if (enableSmartCache && bitmapCache == null)
+                if (enableSmartCache && bitmapCache == null && rectfDst.Width >= 0.5f && rectfDst.Height >= 0.5f)
                 {
                     Size size = new Size((int)(rectfDst.Width+0.5f), (int)(rectfDst.Height+0.5f));
-                    this.bitmapCache = new Bitmap (size.Width, size.Height, image.PixelFormat);
+                    this.bitmapCache = new Bitmap (size.Width, size.Height);
                     using (Graphics gfx = Graphics.FromImage(bitmapCache))
                     {
                         gfx.InterpolationMode = interpolationMode;
