@@ -261,7 +261,7 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
-		public void SmartCachedImageNodeDrawsAPaletteImage()
+		public void SmartCachedImageNodeDrawsAPaletteImageAndFollowsAResize()
 		{
 			string gif = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "quadrants.gif");
 			using (Image png = Image.FromFile(NodePixels.QuadrantImage()))
@@ -283,6 +283,13 @@ namespace TelveTix.Tests
 				NodePixels.Is(bmp, 5, 5, 255, 0, 0);
 				NodePixels.Is(bmp, 15, 5, 0, 255, 0);
 				NodePixels.Is(bmp, 25, 25, 255, 255, 255);
+			}
+			image.Scale(1.5f, 1.5f);
+			using (Bitmap bmp = NodePixels.Draw(image, 40, 40))
+			{
+				NodePixels.Is(bmp, 12, 5, 255, 0, 0);
+				NodePixels.Is(bmp, 25, 5, 0, 255, 0);
+				NodePixels.Is(bmp, 35, 35, 255, 255, 255);
 			}
 		}
 

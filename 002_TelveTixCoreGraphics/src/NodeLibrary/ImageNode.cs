@@ -190,7 +190,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 
         public override Node.ResizeResult ResizeNode(float scaleX, float scaleY)
         {
-            rectfDst = new RectangleF(this.rectfDst.Left * scaleX, this.rectfDst.Top * scaleY, this.rectfDst.Width * scaleX, this.rectfDst.Height * scaleY);
+            RectfDst = new RectangleF(this.rectfDst.Left * scaleX, this.rectfDst.Top * scaleY, this.rectfDst.Width * scaleX, this.rectfDst.Height * scaleY);
             return ResizeResult.Continue;
         }
 
