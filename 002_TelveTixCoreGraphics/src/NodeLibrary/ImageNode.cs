@@ -124,6 +124,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
             }
             set
             {
+                Image = null;
                 path = value;
             }
         }
