@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Threading;
 using TelveTix.CoreGraphics;
 using TelveTix.CoreGraphics.FilterLibrary;
 using TelveTix.CoreGraphics.Layout;
@@ -229,6 +230,25 @@ namespace TelveTix.Tests
 			{
 				ShapesArePainted(bmp, 2);
 			}
+		}
+
+		[Fact]
+		public void SvgFileImportedByThreadsAtOnceIsCachedWithoutFailing()
+		{
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shapes-threads.svg");
+			File.Copy(ShapesSvgFile(), path, true);
+			Exception error = null;
+			Thread[] threads = new Thread[4];
+			for (int i = 0; i < threads.Length; i++)
+			{
+				threads[i] = new Thread(() => { try { new SvgImport(path).Import(true, null); } catch (Exception e) { error = e; } });
+				threads[i].Start();
+			}
+			foreach (Thread thread in threads)
+			{
+				thread.Join();
+			}
+			Assert.Null(error);
 		}
 
 		[Fact]

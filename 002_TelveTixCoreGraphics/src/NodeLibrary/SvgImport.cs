@@ -138,7 +138,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary {
 
 				if (useCache) {
 					lock (cache) {
-						cache.Add (path.ToLower (), converted);
+						cache[path.ToLower ()] = converted;
 						converted = null;
 					}
 				}
