@@ -87,9 +87,10 @@ namespace TelveTix.CoreGraphics.NodeLibrary {
 				}
 			}
 
+			string key = isResource ? resourceSpace.GetType ().Assembly.FullName + "#" + ResManager.ResourcePath (resourceSpace, path) : path.ToLower ();
+
 			if (useCache) {
 				lock (cache) {
-					string key = path.ToLower ();
 					if (cache.ContainsKey (key)) {
 						source = (Stream)cache[key];
 						source.Seek (0, SeekOrigin.Begin);
@@ -138,7 +139,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary {
 
 				if (useCache) {
 					lock (cache) {
-						cache[path.ToLower ()] = converted;
+						cache[key] = converted;
 						converted = null;
 					}
 				}
