@@ -26,7 +26,10 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 		/// <returns>A copy of this instance</returns>
 		public ShapeNodeStyle Clone()
 		{
-			return new ShapeNodeStyle(xclrFill.Color, xclrStroke.Color, strokeThickness);
+			ShapeNodeStyle style = new ShapeNodeStyle(xclrFill.Color, xclrStroke.Color, strokeThickness);
+			style._fillString = _fillString;
+			style._strokeString = _strokeString;
+			return style;
 		}
 
 		/// <summary>
