@@ -249,6 +249,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 									// therefore we must stretch it to the bounding box of the shape
 									Matrix normalizedToScreenSpace = new Matrix(boundingRect.Width, 0, 0, boundingRect.Height, boundingRect.X, boundingRect.Y);
 									linearGradientBrush.MultiplyTransform(normalizedToScreenSpace, MatrixOrder.Append);
+									normalizedToScreenSpace.Dispose();
 									linearGradientBrush.MultiplyTransform(linearGradientNode.GradientTransform.StandardMatrix,
 										MatrixOrder.Append);
 									break;
@@ -316,6 +317,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 									normalizedToScreenSpace.Multiply(radial.GradientTransform);
 									circlePath.Transform(normalizedToScreenSpace.StandardMatrix);
 									normalizedToScreenSpace.TransformPoints(propPoint);
+									normalizedToScreenSpace.StandardMatrix.Dispose();
 									break;
 								default:
 									throw new Exception("unknown coordinate space specified for gradient node");
@@ -323,6 +325,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 
 							// create our path based gradient brush
 							PathGradientBrush pathGradientBrush = new PathGradientBrush(circlePath);
+							circlePath.Dispose();
 
 							// paint our stops into the brush (need to reverse stops since GDI+ gradient goes from outer to inner)
 							float[] positions = new float[radial.Stops.Count + (hold ? 1 : 0)];
