@@ -637,13 +637,14 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 					// step 1: generate the segmented form of the Bezier
 
 					using (GraphicsPath rawPath = GenerateSamplesPath(bzPath, 1))
+					using (Matrix transform = gs.Graphics.Transform)
 					{
-						rawPath.Flatten(gs.Graphics.Transform, 0.25f);
+						rawPath.Flatten(transform, 0.25f);
 
 						// transform stroke width to parent coordinate space
 
 						PointF[] arrowX = new PointF[] { new PointF((float)strokeWidth, (float)0) };
-						gs.Graphics.Transform.TransformVectors(arrowX);
+						transform.TransformVectors(arrowX);
 						float xw = (float)Math.Sqrt(arrowX[0].X * arrowX[0].X + arrowX[0].Y * arrowX[0].Y);
 
 						// Reset the parent transform so that we can 
