@@ -137,6 +137,8 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 
                 gs.PopTextRenderingHint();
             }
+
+            sf.Dispose();
         }
     }
 }
