@@ -180,7 +180,8 @@ namespace TelveTix.CoreGraphics
 			if(Graphics!=null)
 			{
 				clipStack.Push(Graphics.Clip);
-				Graphics.Clip = Graphics.Clip.Clone();
+				using (Region clip = Graphics.Clip)
+					Graphics.Clip = clip;
 			}
 		}
 
@@ -190,7 +191,10 @@ namespace TelveTix.CoreGraphics
 		public void PopClipRegion()
 		{
 			if(Graphics!=null)
-				Graphics.Clip = (Region)clipStack.Pop();
+			{
+				using (Region clip = (Region)clipStack.Pop())
+					Graphics.Clip = clip;
+			}
 		}
 
 		/// <summary>
