@@ -52,6 +52,7 @@ namespace TelveTix.CoreGraphics
 					{
 						Matrix2D m = new Matrix2D(new System.Drawing.Drawing2D.Matrix(values[0], values[1], values[2], values[3], values[4], values[5]));
 						this.Multiply(m);
+						m.StandardMatrix.Dispose();
 					}
 					else
 						throw new Exception("transform parser error (matrix)");
@@ -123,6 +124,7 @@ namespace TelveTix.CoreGraphics
 		
 		public Matrix2D(System.Drawing.Drawing2D.Matrix mtx)
 		{
+			this.mtx.Dispose();
 			this.mtx = mtx;
 		}
 		
