@@ -384,6 +384,73 @@ EXPORT BOOL Desaturate(BYTE *ptr, int cbScan, int width, int height, BOOL conver
 	return 1;
 }
 
+static double HueToRgb(double p, double q, double t)
+{
+	t -= floor(t);
+	if (t < 1.0 / 6.0)
+	{
+		return p + (q - p) * 6.0 * t;
+	}
+	if (t < 0.5)
+	{
+		return q;
+	}
+	if (t < 2.0 / 3.0)
+	{
+		return p + (q - p) * (2.0 / 3.0 - t) * 6.0;
+	}
+	return p;
+}
+
+/* each colour goes to HSL (all 0..1, hue in turns), becomes value * scale + offset
+   (hue wraps, saturation and lightness clamp) and comes back; alpha stays */
+EXPORT BOOL HslScaleOffset(BYTE *ptr, int cbScan, int width, int height, double h_scale, double s_scale, double l_scale, double h_offset, double s_offset, double l_offset)
+{
+	if (!ptr)
+	{
+		return 0;
+	}
+
+	for (int y = 0; y < height; y++)
+	{
+		BYTE *p = ROW(ptr, cbScan, y);
+
+		for (int x = 0; x < width; x++, p += 4)
+		{
+			double a = p[3], r, g, b, max, min, h = 0, s = 0, l, q, m;
+
+			if (p[3] == 0)
+			{
+				continue;
+			}
+
+			/* unpremultiplied */
+			r = p[2] / a, g = p[1] / a, b = p[0] / a;
+			max = fmax(r, fmax(g, b)), min = fmin(r, fmin(g, b));
+			l = (max + min) / 2;
+			if (max > min)
+			{
+				double d = max - min;
+
+				s = l > 0.5 ? d / (2 - max - min) : d / (max + min);
+				h = (max == r ? (g - b) / d + (g < b ? 6 : 0) : max == g ? (b - r) / d + 2 : (r - g) / d + 4) / 6;
+			}
+
+			h = h * h_scale + h_offset;
+			s = ClampDouble(s * s_scale + s_offset, 0, 1);
+			l = ClampDouble(l * l_scale + l_offset, 0, 1);
+
+			q = l < 0.5 ? l * (1 + s) : l + s - l * s;
+			m = 2 * l - q;
+			p[2] = ClampByte(HueToRgb(m, q, h + 1.0 / 3.0) * a);
+			p[1] = ClampByte(HueToRgb(m, q, h) * a);
+			p[0] = ClampByte(HueToRgb(m, q, h - 1.0 / 3.0) * a);
+		}
+	}
+
+	return 1;
+}
+
 /* counts of each colour byte and of luma; returns the largest count */
 EXPORT int Histogram(const BYTE *ptr, int cbScan, int width, int height, int *red, int *green, int *blue, int *luma)
 {

@@ -79,6 +79,16 @@ namespace TelveTix.Tests
 		}
 
 		[Fact]
+		public void HslAdjust_ScaleOffsetScalesAndShiftsHueSaturationAndLightness()
+		{
+			Func<ImageLock> orange = () => Bgra.Make(1, 1, (x, y) => Color.FromArgb(200, 100, 50));
+			Bgra.Near(new[] { 50, 100, 200, 255 }, Run(new HslAdjust { Mode = HslAdjust.AdjustmentMode.ScaleOffset }, orange, 0));
+			// half a turn of hue gives the complement; no saturation and 0.2 more lightness a lighter grey
+			Bgra.Near(new[] { 200, 150, 50, 255 }, Run(new HslAdjust { Mode = HslAdjust.AdjustmentMode.ScaleOffset, Offset = new Hsl(0.5, 0, 0) }, orange, 0));
+			Bgra.Near(new[] { 176, 176, 176, 255 }, Run(new HslAdjust { Mode = HslAdjust.AdjustmentMode.ScaleOffset, Scale = new Hsl(1, 0, 1), Offset = new Hsl(0, 0, 0.2) }, orange, 0));
+		}
+
+		[Fact]
 		public void FillLight_LiftsShadowsMoreThanHighlights()
 		{
 			FillLight fill = new FillLight { Strength = 1 };

@@ -31,7 +31,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
     private float tintSaturation = 0;
 
     private Hsl offset;
-    private Hsl scale;
+    private Hsl scale = new Hsl(1, 1, 1);
 
     public HslAdjust() {
       this.ProcessCore += new StandardFilter.ProcessCallback(this.HslAdjust_ProcessCore);
@@ -100,8 +100,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
           break;
 
         case HslAdjust.AdjustmentMode.ScaleOffset:
-          cmc.HueRotate((float)(System.Math.PI / 3.0), false);
-          break;
+          HslAdjust_InplaceProcessCore(imageSrc);
+          return imageSrc;
       }
       return cmc.TransformImage(imageSrc, true);
     }
