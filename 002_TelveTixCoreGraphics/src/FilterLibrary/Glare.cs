@@ -335,6 +335,10 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                         foreach (AsyncJobs.Job job in jobs)
                         {
                             job.WaitForCompletion();
+                        }
+
+                        foreach (AsyncJobs.Job job in jobs)
+                        {
                             if (job.RuntimeException != null)
                                 throw job.RuntimeException;
                         }
