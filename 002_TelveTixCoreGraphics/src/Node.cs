@@ -218,6 +218,11 @@ namespace TelveTix.CoreGraphics
 		/// </summary>
 		public void Clear()
 		{
+			foreach (Node node in children)
+			{
+				node.Host = null;
+				node.parent = null;
+			}
 			children.Clear();
 			this.Invalidate();
 		}
