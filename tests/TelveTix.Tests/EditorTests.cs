@@ -114,40 +114,24 @@ namespace TelveTix.Tests
 		}
 
 		[Theory]
-		[InlineData("42", 10.0, "10.00")]
-		[InlineData("-3", 0.0, "0.00")]
-		[InlineData("abc", 2.0, "2.00")]
-		public void NumericEditorEntryClampsToRangeAndRestoresOnBadText(string typed, double value, string shown)
+		[InlineData("Amount", "42", 10.0, "10.00")]
+		[InlineData("Amount", "-3", 0.0, "0.00")]
+		[InlineData("Amount", "abc", 2.0, "2.00")]
+		[InlineData("Percent", "50", 0.5, "50")]	// in range on a scaled number: the typed text stays
+		public void NumericEditorEntryClampsToRangeAndRestoresOnBadText(string binding, string typed, double value, string shown)
 		{
 			using (UserWindow w = new UserWindow(320, 60))
 			{
 				Settings s = new Settings();
 				s.Amount = 2;
-				Editor editor = Bind(w, typeof(double), "Amount", s, 280);
+				Editor editor = Bind(w, typeof(double), binding, s, 280);
 				TextEdit entry = (TextEdit)UserWindow.Find(editor, "textedit");
 
 				w.Click(UserWindow.Part(entry, 0.5, 0.5));
 				UserWindow.Type(typed, Keys.Return);
 
-				Assert.Equal(value, s.Amount, 6);
+				Assert.Equal(value, (double)typeof(Settings).GetProperty(binding).GetValue(s, null), 6);
 				Assert.Equal(shown, entry.Text);
-			}
-		}
-
-		[Fact]
-		public void NumericEditorEntryKeepsTheTypedTextOfAScaledNumber()
-		{
-			using (UserWindow w = new UserWindow(320, 60))
-			{
-				Settings s = new Settings();
-				Editor editor = Bind(w, typeof(double), "Percent", s, 280);
-				TextEdit entry = (TextEdit)UserWindow.Find(editor, "textedit");
-
-				w.Click(UserWindow.Part(entry, 0.5, 0.5));
-				UserWindow.Type("50", Keys.Return);
-
-				Assert.Equal(0.5, s.Percent, 6);
-				Assert.Equal("50", entry.Text);
 			}
 		}
 
