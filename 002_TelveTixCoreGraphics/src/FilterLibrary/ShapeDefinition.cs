@@ -387,7 +387,10 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       path.SVGFormattedPath = "M " + PointString(p2, offset) + "L " + PointString(p3, offset) + PointString(pointerPoint, offset) + PointString(p2, offset) + "z ";
       path.Path.AddPath(rectNode.GetPath(true), false);
 
-      path.Style = new ShapeNodeStyle(Color.FromArgb(255, 255, 255, 200), Color.FromArgb(128, 0, 0, 0), 0);
+      if (BaseNode != null)
+        path.Style = BaseNode.Style;
+      else
+        path.Style = new ShapeNodeStyle(Color.FromArgb(255, 255, 255, 200), Color.FromArgb(128, 0, 0, 0), 0);
 
       TextShape textShape = new TextShape();
       textShape.Text = caption;
@@ -397,6 +400,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       container.Visible = true;
       container.Id = "captionbubblecontainer";
       container.RectangleF = new RectangleF(0.25f, 0.25f, 0.5f, 0.5f);
+      container.Style = path.Style;
       path.Visible = true;
       textShape.BaseNode.Visible = true;
 
