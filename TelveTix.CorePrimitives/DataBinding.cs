@@ -108,9 +108,9 @@ namespace TelveTix.CorePrimitives
 				throw new ArgumentException("property path(" + path + ") could not be found");
 			}
 
-			MethodInfo setMethodInfo = propertyInfo.GetGetMethod();
+			MethodInfo getMethodInfo = propertyInfo.GetGetMethod();
 
-			return setMethodInfo.Invoke(Owner(obj, path), new object [] {});
+			return getMethodInfo.Invoke(Owner(obj, path), new object [] {});
 		}
 
 		/// <summary>
