@@ -142,8 +142,7 @@ namespace TelveTix.CorePrimitives
 
 				MethodInfo getMethodInfo = propertyInfo.GetGetMethod();
 
-				object value = getMethodInfo.Invoke(Owner(obj, path), new object [] {});
-				return value;
+				return getMethodInfo.Invoke(Owner(obj, path), new object [] {});
 			}
 			catch (Exception)
 			{
