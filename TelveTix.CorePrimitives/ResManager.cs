@@ -35,9 +35,7 @@ namespace TelveTix.CorePrimitives
 			string path = ResourcePath(type, name);
 
 			// Open a stream to the resource in the assembly
-			Stream stream = asm.GetManifestResourceStream(path);
-
-			return stream;
+			return asm.GetManifestResourceStream(path);
 		}
 
         /// <summary>
