@@ -130,9 +130,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 		public override bool Contains(float x, float y)
 		{
 			RectangleF r = new RectangleF(0, 0, sizef.Width, sizef.Height);
-			bool x_result = r.Contains(x, y);
-
-			return x_result;
+			return r.Contains(x, y);
 		}
 
 
