@@ -228,7 +228,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 				path.CloseFigure();
 				foreach (PointF pt in pts)
 				{
-					PointF mPt = new PointF((float)(pt.X * 50), (float)(pt.Y * 50));
+					PointF mPt = new PointF(pt.X * 50, pt.Y * 50);
 					if (path.IsVisible(mPt))
 					{
 						return true;
@@ -381,8 +381,8 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 				foreach (StylusSample sample in samples.GetValueList())
 				{
 					StylusSample prev = (StylusSample)(result[result.Count - 1]);
-					if (!(CorePrimitives.Macro.IsWithinEpsilon(prev.Pos.X, sample.Pos.X, (double)1e-6) &&
-						CorePrimitives.Macro.IsWithinEpsilon(prev.Pos.Y, sample.Pos.Y, (double)1e-6)))
+					if (!(CorePrimitives.Macro.IsWithinEpsilon(prev.Pos.X, sample.Pos.X, 1e-6) &&
+						CorePrimitives.Macro.IsWithinEpsilon(prev.Pos.Y, sample.Pos.Y, 1e-6)))
 					{
 						result.Add(sample);
 					}
@@ -549,7 +549,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 
 				int segment;
 				double interp;
-				int key = ParamLibrary.Evaluator.GetSegment(samples, tStart + (double)progress * tTotal, out segment, out interp);
+				int key = ParamLibrary.Evaluator.GetSegment(samples, tStart + progress * tTotal, out segment, out interp);
 				StylusSample ss0 = (StylusSample)(samples.GetByIndex(key));
 				if (segment < 0)
 				{
