@@ -530,8 +530,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 		{
 			if (pressure != null)
 			{
-				double pressureValue = pressure.Evaluate(progress);
-				return (float)pressureValue;
+				return (float)pressure.Evaluate(progress);
 			}
 			else if (samples.Count > 0)
 			{
@@ -558,8 +557,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 				else
 				{
 					StylusSample ss1 = (StylusSample)(samples.GetByIndex(segment));
-					double pres = (interp * (ss1.Pressure - ss0.Pressure)) + ss0.Pressure;
-					return (float)pres;
+					return (float)((interp * (ss1.Pressure - ss0.Pressure)) + ss0.Pressure);
 				}
 			}
 			else
