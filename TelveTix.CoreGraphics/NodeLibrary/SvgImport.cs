@@ -94,9 +94,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary {
 					if (cache.ContainsKey (key)) {
 						source = (Stream)cache[key];
 						source.Seek (0, SeekOrigin.Begin);
-						CanvasNode result = (CanvasNode)Node.Deserialize (source, resourceSpace, false, null);
-						
-						return result;
+						return (CanvasNode)Node.Deserialize (source, resourceSpace, false, null);
 					}
 				}
 			}
