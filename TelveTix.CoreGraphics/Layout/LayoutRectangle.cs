@@ -92,8 +92,7 @@ namespace TelveTix.CoreGraphics.Layout
 		{
 		    get
 		    {
-		        bool result = this.left != null || this.right != null || this.top != null || this.bottom != null;
-		        return result;
+		        return this.left != null || this.right != null || this.top != null || this.bottom != null;
 		    }
 		}
 		#endregion
