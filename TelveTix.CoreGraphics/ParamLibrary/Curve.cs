@@ -64,9 +64,7 @@ namespace TelveTix.CoreGraphics.ParamLibrary
 				double v3 = bzHigh.Value;
 
 				// evaluate the Bezier curve between these two points
-				double t = BezierValue.Evaluate(v0, c1, c2, v3, tseg);
-
-				return t;
+				return BezierValue.Evaluate(v0, c1, c2, v3, tseg);
 			}
 
 			return 0.0;
