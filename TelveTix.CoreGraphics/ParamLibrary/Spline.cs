@@ -99,9 +99,7 @@ namespace TelveTix.CoreGraphics.ParamLibrary {
 					TCBValue val2At = (TCBValue)sortedList.GetByIndex(ixNext+1);
 					val2Next = val2At.Value;
 				}
-				double ret = TCBValue.Evaluate(val1Prev, val, val1Next, val2Next, progress);
-
-				return ret;
+				return TCBValue.Evaluate(val1Prev, val, val1Next, val2Next, progress);
 			}
 			return 0;
 		}
