@@ -37,8 +37,7 @@ namespace TelveTix.CoreGraphics.ParamLibrary
 			double x2 = 3.0 * (t * t) * t2 * c2;
 			double x3 = t1 * c3;
 
-			double dt = x0 + x1 + x2 + x3;
-			return dt;
+			return x0 + x1 + x2 + x3;
 		}
 	}
 }
