@@ -28,14 +28,14 @@ namespace TelveTix.CoreGraphics.ParamLibrary
 		public static double Evaluate(double c0, double c1, double c2, double c3, double t)
 		{
 			// evaluate Bezier polynomial components B0..n
-			double t2 = 1.0 - t;
-			double t3 = (t2 * t2 * t2);
-			double t1 = (t * t * t);
+			double u = 1.0 - t;
+			double u3 = (u * u * u);
+			double t3 = (t * t * t);
 
-			double x0 = (t3 * c0);
-			double x1 = 3.0 * t * (t2 * t2) * c1;
-			double x2 = 3.0 * (t * t) * t2 * c2;
-			double x3 = t1 * c3;
+			double x0 = (u3 * c0);
+			double x1 = 3.0 * t * (u * u) * c1;
+			double x2 = 3.0 * (t * t) * u * c2;
+			double x3 = t3 * c3;
 
 			return x0 + x1 + x2 + x3;
 		}
