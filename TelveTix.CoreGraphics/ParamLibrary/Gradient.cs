@@ -61,16 +61,16 @@ namespace TelveTix.CoreGraphics.ParamLibrary
 
         public XmlColorFloat GetColor(double position)
         {
-            double num;
+            double fraction;
             int seg2;
-            int seg = Evaluator.GetSegment(sortedList, position, out seg2, out num);
+            int seg = Evaluator.GetSegment(sortedList, position, out seg2, out fraction);
             if (seg >= 0)
             {
                 XmlColorFloat color = (XmlColorFloat)sortedList.GetByIndex(seg);
                 if (seg2 >= 0)
                 {
                     XmlColorFloat color2 = (XmlColorFloat)sortedList.GetByIndex(seg2);
-                    return color + ((color2 - color) * num);
+                    return color + ((color2 - color) * fraction);
                 }
                 return color;
             }
