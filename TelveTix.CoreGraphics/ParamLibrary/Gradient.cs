@@ -51,12 +51,12 @@ namespace TelveTix.CoreGraphics.ParamLibrary
         public ARGBPACKED GetPackedColor(double position)
         {
             XmlColorFloat color = GetColor(position);
-            ARGBPACKED color2;
-            color2.b = (byte)CorePrimitives.Macro.bound(color.Blue * 255.0 + 0.5, 0.0, 255.0);
-            color2.g = (byte)CorePrimitives.Macro.bound(color.Green * 255.0 + 0.5, 0.0, 255.0);
-            color2.r = (byte)CorePrimitives.Macro.bound(color.Red * 255.0 + 0.5, 0.0, 255.0);
-            color2.a = (byte)CorePrimitives.Macro.bound(color.Alpha * 255.0 + 0.5, 0.0, 255.0);
-            return color2;
+            ARGBPACKED packed;
+            packed.b = (byte)CorePrimitives.Macro.bound(color.Blue * 255.0 + 0.5, 0.0, 255.0);
+            packed.g = (byte)CorePrimitives.Macro.bound(color.Green * 255.0 + 0.5, 0.0, 255.0);
+            packed.r = (byte)CorePrimitives.Macro.bound(color.Red * 255.0 + 0.5, 0.0, 255.0);
+            packed.a = (byte)CorePrimitives.Macro.bound(color.Alpha * 255.0 + 0.5, 0.0, 255.0);
+            return packed;
         }
 
         public XmlColorFloat GetColor(double position)
