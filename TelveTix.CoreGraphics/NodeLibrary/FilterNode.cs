@@ -65,8 +65,7 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 		{
 			if (filter != null && filter.Enabled)
 			{
-				RectangleF gps = this.CalculateBoundingBox(gs, false, true);
-				Rectangle r = Node.ConvertToBoundingRectangle(gps);
+				Rectangle r = Node.ConvertToBoundingRectangle(this.CalculateBoundingBox(gs, false, true));
 				
 				if (r.IsEmpty)
 					return;
