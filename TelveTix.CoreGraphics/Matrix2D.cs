@@ -13,7 +13,7 @@ namespace TelveTix.CoreGraphics
 		
 		System.Drawing.Drawing2D.Matrix mtx = new System.Drawing.Drawing2D.Matrix();
 		
-		private ChangeHandler ad;
+		private ChangeHandler changed;
 
 		public Matrix2D()
 		{
@@ -139,14 +139,14 @@ namespace TelveTix.CoreGraphics
 			  {
 				 lock (this)
 				  {
-					 ad += value;
+					 changed += value;
 				  }
 			  }
 			  remove
 			  {
 				 lock (this)
 				  {
-					 ad -= value;
+					 changed -= value;
 				  }
 			  }
 		}
@@ -154,7 +154,7 @@ namespace TelveTix.CoreGraphics
 		public Matrix2D Clone()
 		{
 			Matrix2D m = new Matrix2D(mtx.Clone());
-			m.ad = this.ad;
+			m.changed = this.changed;
 			return m;
 		}
 		
@@ -162,72 +162,72 @@ namespace TelveTix.CoreGraphics
 		{
 			this.mtx.Invert();
 			
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public void Multiply(Matrix2D mtx)
 		{
 			this.mtx.Multiply(mtx.StandardMatrix);
 			
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 
 		public void Append(Matrix2D mtx)
 		{
 			this.mtx.Multiply(mtx.StandardMatrix, MatrixOrder.Append);
 			
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 
 		public void Reset()
 		{
 			this.mtx.Reset();
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 
 		public void Rotate(float degrees)
 		{
 			this.mtx.Rotate(degrees);
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public void RotateAt(float degrees, float x, float y)
 		{
 			this.mtx.RotateAt(degrees, new PointF(x, y));
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public void Scale(float xScale, float yScale)
 		{
 			this.mtx.Scale(xScale, yScale);
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public void Shear(float x, float y)
 		{
 			this.mtx.Shear(x, y);
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public void Translate(float xOffset, float yOffset)
 		{
 			this.mtx.Translate(xOffset, yOffset);
 
-			if (this.ad != null)
-				ad();
+			if (this.changed != null)
+				changed();
 		}
 		
 		public bool IsIdentity
