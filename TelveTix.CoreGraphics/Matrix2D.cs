@@ -97,8 +97,7 @@ namespace TelveTix.CoreGraphics
 
 				foreach (var v in values)
 				{
-					float f = (float)v;
-					strValue += f.ToString(NumberFormatInfo.InvariantInfo) + " ";
+					strValue += v.ToString(NumberFormatInfo.InvariantInfo) + " ";
 				}
 
 				return strValue+")";
