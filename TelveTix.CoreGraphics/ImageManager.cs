@@ -112,7 +112,7 @@ namespace TelveTix.CoreGraphics
         internal class CachedItem
         {
             public int Misses = 0;
-            public Object Item = (int)0;
+            public Object Item = 0;
             public CachedItem(Object item)
             {
                 Item = item;
