@@ -266,12 +266,10 @@ namespace TelveTix.CoreGraphics
 		/// </summary>
 		public Node Find (string xpath)
 		{
-			string pattern = xpath;
-			Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+			Regex regex = new Regex(xpath, RegexOptions.IgnoreCase);
 
 			Node parent = null;
-			Node node= Find("", regex, ref parent);
-			return node;
+			return Find("", regex, ref parent);
 		}
 
 		/// <summary>
@@ -312,8 +310,7 @@ namespace TelveTix.CoreGraphics
 		/// </summary>
 		public void Remove (string xpath)
 		{
-			string pattern = xpath;
-			Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+			Regex regex = new Regex(xpath, RegexOptions.IgnoreCase);
 
 			Node parent = null;
 			Node node = Find("", regex, ref parent);
@@ -1089,10 +1086,8 @@ namespace TelveTix.CoreGraphics
 
 		public static Node Deserialize(string path, object host)
 		{
-			Node node = null;
 			FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-			node = Node.Deserialize(stream, null, true, host);
-			return node;
+			return Node.Deserialize(stream, null, true, host);
 		}
 
 		#endregion
@@ -1502,8 +1497,7 @@ namespace TelveTix.CoreGraphics
 					bottomside = Macro.max(ptf.Y, bottomside);
 				}
 
-				RectangleF rect3 = new RectangleF(leftside, topside, rightside - leftside, bottomside - topside);
-				return rect3;
+				return new RectangleF(leftside, topside, rightside - leftside, bottomside - topside);
 			}
 			return rect1;
 		}
