@@ -771,8 +771,8 @@ namespace TelveTix.CoreGraphics
 				bool enabled = true;
 				if (this is IFilter)
 				{
-					IFilter node = (IFilter)this;
-					enabled = node.Enabled;
+					IFilter filter = (IFilter)this;
+					enabled = filter.Enabled;
 				} 
 
 				
