@@ -223,14 +223,14 @@ namespace TelveTix.CoreGraphics {
 		{
 			// black has no chromaticity of its own: take the white point's, so u and v come out zero
 			double d = c1 + 15 * c2 + 3 * c3;
-			double l1 = (d == 0) ? referenceU : ((4 * c1) / d);
-			double l2 = (d == 0) ? referenceV : ((9 * c2) / d);
+			double uPrime = (d == 0) ? referenceU : ((4 * c1) / d);
+			double vPrime = (d == 0) ? referenceV : ((9 * c2) / d);
 			double Y = c2 / 100.0f;
 
 			Y = (Y > 0.008856) ? Math.Pow (Y, 1.0 / 3.0) : (7.787 * Y + 16.0 / 116.0);
 			c1 = (float)(116 * Y - 16);
-			c2 = (float)((13 * c1) * (l1 - referenceU));
-			c3 = (float)((13 * c1) * (l2 - referenceV));
+			c2 = (float)((13 * c1) * (uPrime - referenceU));
+			c3 = (float)((13 * c1) * (vPrime - referenceV));
 		}
 	
 		static private void Luv_XYZ (ref float c1, ref float c2, ref float c3)
@@ -238,11 +238,11 @@ namespace TelveTix.CoreGraphics {
 			double Y = (c1 + 16.0) / 116.0;
 			Y = (Y * Y * Y > 0.008856) ? Y * Y * Y : (Y - 16.0/116.0) / 7.787;
 
-			double l1 = (c1 == 0) ? referenceU : c2 / (13 * c1) + referenceU;
-			double l2 = (c1 == 0) ? referenceV : c3 / (13 * c1) + referenceV;
+			double uPrime = (c1 == 0) ? referenceU : c2 / (13 * c1) + referenceU;
+			double vPrime = (c1 == 0) ? referenceV : c3 / (13 * c1) + referenceV;
 			c2 = (float)(Y * referenceY);
-			c1 = (float)(-(9 * c2 * l1) / ((l1 - 4) * l2 - l1 * l2));
-			c3 = (float)((9 * c2 - 15 * l2 * c2 - l2 * c1) / (3 * l2));
+			c1 = (float)(-(9 * c2 * uPrime) / ((uPrime - 4) * vPrime - uPrime * vPrime));
+			c3 = (float)((9 * c2 - 15 * vPrime * c2 - vPrime * c1) / (3 * vPrime));
 		}
 
 		// Luv <-> Lsh
