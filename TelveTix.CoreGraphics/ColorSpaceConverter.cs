@@ -81,7 +81,7 @@ namespace TelveTix.CoreGraphics {
 			float min_color = Macro.min (Macro.min (r, g), b);
 			float color_range = max_color - min_color;
 			v = max_color;
-			s = (max_color != 0.0) ? (float)(color_range / (max_color)) : (float)0.0;
+			s = (max_color != 0.0) ? color_range / (max_color) : (float)0.0;
 			if (s == 0.0)
 				h = 0.0f;
 			else {
