@@ -104,12 +104,12 @@ namespace TelveTix.ControlLibrary {
                     if (!enableInput) {
                         return;
                     }
-                    int param = keyMsg.WParam.ToInt32();
-                    switch (param) {
+                    int keyCode = keyMsg.WParam.ToInt32();
+                    switch (keyCode) {
                         case 9:   // Tab (handled)
                         case 38:  // Up arrow
                         case 40:  // Down arrow 
-                            bool next = (param == 40 || (param == 9 && (Control.ModifierKeys & Keys.Shift) == 0));
+                            bool next = (keyCode == 40 || (keyCode == 9 && (Control.ModifierKeys & Keys.Shift) == 0));
                             bool wrapped = false;
                             Widget focusedWidget = widgetHost.GetNextWidget(!next, out wrapped);
                             if (wrapped) {
