@@ -106,10 +106,10 @@ namespace TelveTix.ControlLibrary {
                     }
                     int keyCode = keyMsg.WParam.ToInt32();
                     switch (keyCode) {
-                        case 9:   // Tab (handled)
-                        case 38:  // Up arrow
-                        case 40:  // Down arrow 
-                            bool next = (keyCode == 40 || (keyCode == 9 && (Control.ModifierKeys & Keys.Shift) == 0));
+                        case (int)Keys.Tab:   // Tab (handled)
+                        case (int)Keys.Up:  // Up arrow
+                        case (int)Keys.Down:  // Down arrow 
+                            bool next = (keyCode == (int)Keys.Down || (keyCode == (int)Keys.Tab && (Control.ModifierKeys & Keys.Shift) == 0));
                             bool wrapped = false;
                             Widget focusedWidget = widgetHost.GetNextWidget(!next, out wrapped);
                             if (wrapped) {
@@ -119,8 +119,8 @@ namespace TelveTix.ControlLibrary {
                                 m.Result = new IntPtr(3);
                             }
                             break;
-                        case 39:  // Right arrow 
-                        case 37:  // Left arrow 
+                        case (int)Keys.Right:  // Right arrow 
+                        case (int)Keys.Left:  // Left arrow 
                         default:
                             m.Result = new System.IntPtr(4);
                             break;
