@@ -478,8 +478,8 @@ namespace TelveTix.ControlLibrary
 				//
 				PointF	p = LogicalToPhysical(0, dyScan);
 				PointF	q = LogicalToPhysical(1, dyScan);
-				bool	ic = scangraph.Inverted;
-				scangraph.Placement = new Rectangle((int)(p.X+0.5), ic ? (int)(p.Y+0.5) : (int)(p.Y-64+0.5), (int)(q.X-p.X+0.5), 64);
+				bool	inverted = scangraph.Inverted;
+				scangraph.Placement = new Rectangle((int)(p.X+0.5), inverted ? (int)(p.Y+0.5) : (int)(p.Y-64+0.5), (int)(q.X-p.X+0.5), 64);
 			}
 		}
 
