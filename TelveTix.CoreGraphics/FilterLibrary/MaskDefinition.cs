@@ -24,13 +24,13 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			switch (type)
 			{
 				case Type.Rectangle:
-				return (MaskDefinition)new RectangleMask();
+				return new RectangleMask();
 				case Type.Bar:
-				return (MaskDefinition)new BarMask();
+				return new BarMask();
 				case Type.Wipe:
-				return (MaskDefinition)new WipeMask();
+				return new WipeMask();
 				case Type.Ellipse:
-				return (MaskDefinition)new EllipseMask();
+				return new EllipseMask();
 			}
 			
 			return null;
