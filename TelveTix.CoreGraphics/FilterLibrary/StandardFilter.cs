@@ -199,8 +199,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 				st = ResManager.GetStream(type, name);
 				if (null!=st){
 					XmlSerializer xs = new XmlSerializer(typeof(StandardFilter));
-					StandardFilter ret = (StandardFilter)xs.Deserialize(st);
-					return ret;
+					return (StandardFilter)xs.Deserialize(st);
 				}
 			}
 			catch (Exception){}
