@@ -83,8 +83,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 				GaussianBlur gaussian = new GaussianBlur(blur, blur, ColorChannel.All);
 				image = gaussian.Process(image, pixelAspect);
 			}
-			ImageLock img = ImageManager.Instance.Convert(image, PixelFormat.PArgb32bpp);
-            		return img;
+            		return ImageManager.Instance.Convert(image, PixelFormat.PArgb32bpp);
 		}
 
 		[DllImport("CoreGraphics.Native.dll", EntryPoint = "ClipRestore")]
