@@ -105,8 +105,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 imageDst = gBlur.Process(imageDst, pixelAspect);
             }
 
-            ImageLock imageLock32bpp = ImageManager.Instance.Convert(imageDst, PixelFormat.PArgb32bpp);
-            return imageLock32bpp;
+            return ImageManager.Instance.Convert(imageDst, PixelFormat.PArgb32bpp);
         }
 
         #endregion
