@@ -143,9 +143,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 		{
 			PointD delt = pt1-pt0;
 			
-			double x = ((pt0.Y - pt1.Y)*pt.X + (pt1.X - pt0.X)*pt.Y + (pt0.X * pt1.Y - pt1.X * pt0.Y)) / delt.Magnitude;
-	
-			return x;
+			return ((pt0.Y - pt1.Y)*pt.X + (pt1.X - pt0.X)*pt.Y + (pt0.X * pt1.Y - pt1.X * pt0.Y)) / delt.Magnitude;
 		}
 	}
 }
