@@ -116,8 +116,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 {
                         PointD v0 = PointD.FromPointF(pt0);
                         PointD v1 = PointD.FromPointF(pt1);
-                        double radians = Math.Atan2(((v0.X * v1.Y) - (v0.Y * v1.X)), ((v0.X * v1.X) + (v0.Y * v1.Y)));
-                        return radians;
+                        return Math.Atan2(((v0.X * v1.Y) - (v0.Y * v1.X)), ((v0.X * v1.X) + (v0.Y * v1.Y)));
                 }
 
                 private void DirectionalBlur_InplaceProcessCore(ImageLock imageLock, double pixelAspect)
