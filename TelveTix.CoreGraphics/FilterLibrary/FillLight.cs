@@ -25,8 +25,8 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 				
 				Curve crv = new Curve();
 				crv.AddValue(0,new BezierValue(0,0,0));
-				crv.AddValue((double)this.midpoint+this.bias*this.biasRange,new BezierValue(0.3,0,0));
- 				crv.AddValue((double)0.85,new BezierValue(0,0,0));
+				crv.AddValue(this.midpoint+this.bias*this.biasRange,new BezierValue(0.3,0,0));
+ 				crv.AddValue(0.85,new BezierValue(0,0,0));
 
  				ColorMatrixClass cmc = new ColorMatrixClass();
  				cmc.Colorize((float)this.hue,(float)(this.correctionRange*this.correction));
