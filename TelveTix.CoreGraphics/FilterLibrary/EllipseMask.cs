@@ -120,7 +120,7 @@ circle.DrawTo(contourMask, mtx);
 			int offsetx = ((width - imageSrc.Width) / 2);
 			int offsety = ((height - imageSrc.Height) / 2);
 			
-			IntPtr ptr = new IntPtr(((IntPtr)contourMask.Scan0).ToInt64() + (offsety*contourMask.Stride) + (offsetx*4));
+			IntPtr ptr = new IntPtr(contourMask.Scan0.ToInt64() + (offsety*contourMask.Stride) + (offsetx*4));
 			
 			double scale = 1;
 			double offset = 0;
