@@ -159,7 +159,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                         StarShape starShape = new StarShape();
                         starShape.PolygonMode = true;
                         starShape.Points = (int) Iris;
-                        nodeShape = (ShapeNode) starShape.BaseNode;
+                        nodeShape = starShape.BaseNode;
                         break;
                 }
 
