@@ -75,7 +75,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
 						shadowColor.AddGradientPoint(0, XmlColorFloat.FromArgb(0f,0f,0f,0f));
 						shadowColor.AddGradientPoint(1, color);
 						ARGBPACKED[] gradient = shadowColor.GetLUT(256);
-						ChannelMapNative(blurred.Scan0, blurred.Stride, 3, blurred.Width, blurred.Height, gradient);
+						ChannelMapNative(blurred.Scan0, blurred.Stride, (int)ColorChannel.Alpha, blurred.Width, blurred.Height, gradient);
 						if (Macro.IsWithinEpsilon(dx,0,0.0001) && Macro.IsWithinEpsilon(dy,0,0.0001)){
 							Composite.Under(image,blurred);
 						}
