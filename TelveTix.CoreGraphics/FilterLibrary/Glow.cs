@@ -137,7 +137,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                         ChannelMapNative(
                             colorBlur.Scan0,
                             colorBlur.Stride,
-                            3,
+                            (int)ColorChannel.Alpha,
                             colorBlur.Width,
                             colorBlur.Height,
                             lut);
