@@ -9,8 +9,6 @@ using TelveTix.CorePrimitives;
 using TelveTix.CoreGraphics.NodeLibrary;
 
 
-using MPoint = System.Drawing.PointF;
-
 namespace TelveTix.CoreGraphics.FilterLibrary
 {
   [System.Xml.Serialization.XmlInclude(typeof(SvgShape))]
@@ -129,7 +127,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       }
     }
 
-    string PointString(MPoint pt)
+    string PointString(PointF pt)
     {
       return " " + pt.X.ToString(CultureInfo.InvariantCulture) + "," + pt.Y.ToString(CultureInfo.InvariantCulture) + " ";
     }
@@ -139,22 +137,22 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       PathNode node = new PathNode();
       float bottomHandleLift = (float)(bottomBias * 16);
       float topHandleLift = (float)(topBias * 8);
-      MPoint start = new MPoint(32, 62);
-      MPoint lowerControlLeft = new MPoint(0 + bottomHandleLift, -14);
-      MPoint lowerCenter = new MPoint(57, 7);
-      MPoint lowerControlRight = new MPoint(18, 18);
-      MPoint lowerControlBottom = new MPoint(-12, -12);
-      MPoint middle = new MPoint(32, 12);
-      MPoint upperControl = new MPoint(0, -topHandleLift);
-      MPoint lowerPausePointLeft = new MPoint(start.X + lowerControlLeft.X, start.Y + lowerControlLeft.Y);
-      MPoint lowerPausePointRight = new MPoint(lowerCenter.X + lowerControlRight.X, lowerCenter.Y + lowerControlRight.Y);
-      MPoint lowerPausePointBottom = new MPoint(lowerCenter.X + lowerControlBottom.X, lowerCenter.Y + lowerControlBottom.Y);
-      MPoint upperPausePointLeft = new MPoint(middle.X + upperControl.X, middle.Y + upperControl.Y);
-      MPoint upperPausePointRight = new MPoint(middle.X - upperControl.X, middle.Y + upperControl.Y);
-      MPoint middleLeft = new MPoint(middle.X - (lowerCenter.X - middle.X), lowerCenter.Y);
-      MPoint upperPausePointBottom = new MPoint(middleLeft.X - lowerControlBottom.X, middleLeft.Y + lowerControlBottom.Y);
-      MPoint upperPausePointLeft2 = new MPoint(middleLeft.X - lowerControlRight.X, middleLeft.Y + lowerControlRight.Y);
-      MPoint upperPausePointRight2 = new MPoint(start.X - lowerControlLeft.X, start.Y + lowerControlLeft.Y);
+      PointF start = new PointF(32, 62);
+      PointF lowerControlLeft = new PointF(0 + bottomHandleLift, -14);
+      PointF lowerCenter = new PointF(57, 7);
+      PointF lowerControlRight = new PointF(18, 18);
+      PointF lowerControlBottom = new PointF(-12, -12);
+      PointF middle = new PointF(32, 12);
+      PointF upperControl = new PointF(0, -topHandleLift);
+      PointF lowerPausePointLeft = new PointF(start.X + lowerControlLeft.X, start.Y + lowerControlLeft.Y);
+      PointF lowerPausePointRight = new PointF(lowerCenter.X + lowerControlRight.X, lowerCenter.Y + lowerControlRight.Y);
+      PointF lowerPausePointBottom = new PointF(lowerCenter.X + lowerControlBottom.X, lowerCenter.Y + lowerControlBottom.Y);
+      PointF upperPausePointLeft = new PointF(middle.X + upperControl.X, middle.Y + upperControl.Y);
+      PointF upperPausePointRight = new PointF(middle.X - upperControl.X, middle.Y + upperControl.Y);
+      PointF middleLeft = new PointF(middle.X - (lowerCenter.X - middle.X), lowerCenter.Y);
+      PointF upperPausePointBottom = new PointF(middleLeft.X - lowerControlBottom.X, middleLeft.Y + lowerControlBottom.Y);
+      PointF upperPausePointLeft2 = new PointF(middleLeft.X - lowerControlRight.X, middleLeft.Y + lowerControlRight.Y);
+      PointF upperPausePointRight2 = new PointF(start.X - lowerControlLeft.X, start.Y + lowerControlLeft.Y);
       string svgFormattedPath = "M "
         + PointString(start) + "C "
         + PointString(lowerPausePointLeft) + PointString(lowerPausePointRight) + PointString(lowerCenter) + "C "
@@ -231,7 +229,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
     }
 
 
-    string PointString(MPoint pt, MPoint offset)
+    string PointString(PointF pt, PointF offset)
     {
       float x = pt.X + offset.X, y = pt.Y + offset.Y;
       return " " + x.ToString(CultureInfo.InvariantCulture) + "," + y.ToString(CultureInfo.InvariantCulture) + " ";
@@ -240,9 +238,9 @@ namespace TelveTix.CoreGraphics.FilterLibrary
     void Load( int points, double innerRadius, bool polygonMode )
     {
       var pathNode = new PathNode();
-      MPoint outerPoint = new MPoint(0, -0.499f);
-      MPoint innerPoint = new MPoint(0, -0.499f * (float)innerRadius);
-      MPoint offset = new MPoint(0.5f, 0.5f);
+      PointF outerPoint = new PointF(0, -0.499f);
+      PointF innerPoint = new PointF(0, -0.499f * (float)innerRadius);
+      PointF offset = new PointF(0.5f, 0.5f);
       Matrix2D rotate = new Matrix2D();
       rotate.Rotate(180f / points);
       innerPoint = rotate.TransformPoint(innerPoint);
@@ -253,17 +251,17 @@ namespace TelveTix.CoreGraphics.FilterLibrary
         Matrix2D matrix = new Matrix2D();
         matrix.Rotate( (n + 1) * 360f / points);
 
-        MPoint fudgedOuterPoint;
+        PointF fudgedOuterPoint;
         if (variance > 0)
         {
           double p = (r.NextDouble() - 0.5) * 2;
           double fudgeAmount = variance * p * outerPoint.Y;
-          fudgedOuterPoint = new MPoint(0, (float)(outerPoint.Y + fudgeAmount));
+          fudgedOuterPoint = new PointF(0, (float)(outerPoint.Y + fudgeAmount));
         }
         else
           fudgedOuterPoint = outerPoint;
 
-        MPoint transformedInnerPoint = matrix.TransformPoint(innerPoint);
+        PointF transformedInnerPoint = matrix.TransformPoint(innerPoint);
         fudgedOuterPoint = matrix.TransformPoint(fudgedOuterPoint);
         sb.Append(PointString(fudgedOuterPoint, offset));
         sb.Append(polygonMode ? String.Empty : PointString(transformedInnerPoint, offset));
@@ -359,7 +357,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       }
     }
 
-    string PointString(MPoint pt, MPoint offset)
+    string PointString(PointF pt, PointF offset)
     {
       float x = pt.X + offset.X, y = pt.Y + offset.Y;
       return " " + x.ToString(CultureInfo.InvariantCulture) + "," + y.ToString(CultureInfo.InvariantCulture) + " ";
@@ -377,13 +375,13 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       pointerAngleMatrix.Rotate((float)pointerAngle);
       spread1.Rotate(-(float)pointerSpread / 2);
       spread2.Rotate((float)pointerSpread / 2);
-      MPoint pointerPoint = new MPoint(0, (float)(-(0.25 + pointerLength * 0.25)));
+      PointF pointerPoint = new PointF(0, (float)(-(0.25 + pointerLength * 0.25)));
       pointerPoint = pointerAngleMatrix.TransformPoint(pointerPoint);
-      MPoint p2 = spread1.TransformPoint(new MPoint(-pointerPoint.X, -pointerPoint.Y));
-      MPoint p3 = spread2.TransformPoint(new MPoint(-pointerPoint.X, -pointerPoint.Y));
-      p2 = new MPoint(p2.X + pointerPoint.X, p2.Y + pointerPoint.Y);
-      p3 = new MPoint(p3.X + pointerPoint.X, p3.Y + pointerPoint.Y);
-      MPoint offset = new MPoint(0.5f, 0.5f);
+      PointF p2 = spread1.TransformPoint(new PointF(-pointerPoint.X, -pointerPoint.Y));
+      PointF p3 = spread2.TransformPoint(new PointF(-pointerPoint.X, -pointerPoint.Y));
+      p2 = new PointF(p2.X + pointerPoint.X, p2.Y + pointerPoint.Y);
+      p3 = new PointF(p3.X + pointerPoint.X, p3.Y + pointerPoint.Y);
+      PointF offset = new PointF(0.5f, 0.5f);
       path.SVGFormattedPath = "M " + PointString(p2, offset) + "L " + PointString(p3, offset) + PointString(pointerPoint, offset) + PointString(p2, offset) + "z ";
       path.Path.AddPath(rectNode.GetPath(true), false);
 
