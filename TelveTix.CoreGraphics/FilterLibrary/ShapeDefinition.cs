@@ -153,13 +153,12 @@ namespace TelveTix.CoreGraphics.FilterLibrary
       PointF upperPausePointBottom = new PointF(middleLeft.X - lowerControlBottom.X, middleLeft.Y + lowerControlBottom.Y);
       PointF upperPausePointLeft2 = new PointF(middleLeft.X - lowerControlRight.X, middleLeft.Y + lowerControlRight.Y);
       PointF upperPausePointRight2 = new PointF(start.X - lowerControlLeft.X, start.Y + lowerControlLeft.Y);
-      string svgFormattedPath = "M "
+      node.SVGFormattedPath = "M "
         + PointString(start) + "C "
         + PointString(lowerPausePointLeft) + PointString(lowerPausePointRight) + PointString(lowerCenter) + "C "
         + PointString(lowerPausePointBottom) + PointString(upperPausePointLeft) + PointString(middle) + "C "
         + PointString(upperPausePointRight) + PointString(upperPausePointBottom) + PointString(middleLeft) + "C "
         + PointString(upperPausePointLeft2) + PointString(upperPausePointRight2) + PointString(start) + "z ";
-      node.SVGFormattedPath = svgFormattedPath;
       node.Transform.Reset();
       node.Transform.Scale(1.0f / 64, 1.0f / 64);
       if (BaseNode != null)
