@@ -220,9 +220,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary {
       ImageLock imageOut = (ImageLock)args[1];
       FFTImage starburst = (FFTImage)args[2];
       
-      AsyncJobs aj = AsyncJobs.Instance;
-      _Starburst_AsyncCore d = new _Starburst_AsyncCore(Starburst_AsyncCore);
-      AsyncJobs.Job j = aj.CreateAndQueueJob(d, new object[] { imageSrc, ix, iy, tilesize, overlap, imageOut, starburst});
+      AsyncJobs.Job j = AsyncJobs.Instance.CreateAndQueueJob(new _Starburst_AsyncCore(Starburst_AsyncCore), new object[] { imageSrc, ix, iy, tilesize, overlap, imageOut, starburst});
       jobs.Add(j);
     }
 
