@@ -279,8 +279,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             ImageLock imageOut = (ImageLock)args[1];
             FFTImage glareTile = (FFTImage)args[2];
 
-            _Glare_AsyncCore glare_async = new _Glare_AsyncCore(Glare_AsyncCore);
-            AsyncJobs.Job job = AsyncJobs.Instance.CreateAndQueueJob(glare_async,
+            AsyncJobs.Job job = AsyncJobs.Instance.CreateAndQueueJob(new _Glare_AsyncCore(Glare_AsyncCore),
                     imageSrc, ix, iy, tilesize, overlap, imageOut, glareTile);
             jobs.Add(job);
         }
