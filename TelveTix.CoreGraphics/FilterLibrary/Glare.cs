@@ -174,19 +174,19 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                         imgLock.Width, imgLock.Height, imgLock.PixelFormat, Color.FromArgb(0, 0, 0, 0)))
                 {
                     Random rand = new Random(2568);
-                    int cui0 = 120;
-                    double th = 360.0 / cui0;
+                    int rayCount = 120;
+                    double th = 360.0 / rayCount;
                     double gap = 0.3; // fraction of theta
                     PointF srcp0;
                     PointF srcp1;
                     PointF center = new PointF((float)(imgLock.Width / 2.0), (float)(imgLock.Height / 2.0));
                     PointF rotp = new PointF(0.0f, (float)(-radius));
                     Matrix2D rotation = new Matrix2D();
-                    rotation.Rotate((float)(360.0 / cui0));
+                    rotation.Rotate((float)(360.0 / rayCount));
 
                     PathNode path = new PathNode();
                     path.Visible = true;
-                    for (int k0 = 0; k0 < cui0; k0++)
+                    for (int k0 = 0; k0 < rayCount; k0++)
                     {
                         double ex = gap + rand.NextDouble() * (1.0 - gap);
                         double di = ex * th;
