@@ -146,9 +146,9 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			if (this.threshold < 1)
 				strokeShade.AddGradientPoint(1, XmlColorFloat.FromArgb(255, 255, 255, 255));
 			
-			ARGBPACKED[] straw = strokeShade.GetLUT(256);
+			ARGBPACKED[] thresholdLut = strokeShade.GetLUT(256);
 			
-			LutNative(imageSrc.Scan0, imageSrc.Stride, imageSrc.Width, imageSrc.Height, straw);
+			LutNative(imageSrc.Scan0, imageSrc.Stride, imageSrc.Width, imageSrc.Height, thresholdLut);
 			
 			if (this.amount > 0)
 			{	
@@ -202,9 +202,9 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 			}
 
 		
-			ARGBPACKED[] straw2 = gradient2.GetLUT(256);
+			ARGBPACKED[] colorLut = gradient2.GetLUT(256);
 			
-			ChannelMapExNative(imageSrc.Scan0, imageSrc.Stride, imageSrc.Scan0, imageSrc.Stride, 0, imageSrc.Width, imageSrc.Height, straw2);
+			ChannelMapExNative(imageSrc.Scan0, imageSrc.Stride, imageSrc.Scan0, imageSrc.Stride, 0, imageSrc.Width, imageSrc.Height, colorLut);
 			
 			Composite.CompositeOp(imgSource, imageSrc, Composite.CompositeMode.Screen, 1.0);
 
