@@ -259,7 +259,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
             }
 
             Gradient gradColor = new Gradient();
-            ColorSpaceConverter conv_ = new ColorSpaceConverter(ColorSpaceConverter.ColorSpace.Lch, ColorSpaceConverter.ColorSpace.sRGBPrime);
+            ColorSpaceConverter converter = new ColorSpaceConverter(ColorSpaceConverter.ColorSpace.Lch, ColorSpaceConverter.ColorSpace.sRGBPrime);
 
             int steps = (int)(Math.Abs(hueSweep)/2.5)+1;
 
@@ -291,7 +291,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 b = (float)(saturation * 46.4);
                 c = (float)(hueCenter - hueSweep * (stepLoc) );
                 
-                conv_.Convert(a, b, c, out r, out g, out bl);
+                converter.Convert(a, b, c, out r, out g, out bl);
                                 
                 gradColor.AddGradientPoint(stepLoc, XmlColorFloat.FromArgb((float)stepLoc, r * (float)stepLoc, g * (float)stepLoc, bl * (float)stepLoc));
             }
