@@ -278,7 +278,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 
             double hueCenter = hue + hueSweep * (1 - hueOffset);
 
-            float a, b, c, r, g, bl;
+            float lightness, chroma, hueAngle, r, g, b;
 
             for (int step = 0; step < steps; step++)
             {
@@ -287,13 +287,13 @@ namespace TelveTix.CoreGraphics.FilterLibrary
                 stepLoc = weight.Evaluate(stepLoc);
                 stepLoc = Macro.bound(stepLoc, 0, 1);
 
-                a = (float)(100 - 7 * (1-stepLoc));
-                b = (float)(saturation * 46.4);
-                c = (float)(hueCenter - hueSweep * (stepLoc) );
+                lightness = (float)(100 - 7 * (1-stepLoc));
+                chroma = (float)(saturation * 46.4);
+                hueAngle = (float)(hueCenter - hueSweep * (stepLoc) );
                 
-                converter.Convert(a, b, c, out r, out g, out bl);
+                converter.Convert(lightness, chroma, hueAngle, out r, out g, out b);
                                 
-                gradColor.AddGradientPoint(stepLoc, XmlColorFloat.FromArgb((float)stepLoc, r * (float)stepLoc, g * (float)stepLoc, bl * (float)stepLoc));
+                gradColor.AddGradientPoint(stepLoc, XmlColorFloat.FromArgb((float)stepLoc, r * (float)stepLoc, g * (float)stepLoc, b * (float)stepLoc));
             }
 
             ARGBPACKED[] lut = gradColor.GetLUT(256);
