@@ -47,7 +47,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 				
 				using(LinearGradientBrush lgb = new LinearGradientBrush (pmin.PointFloat,pmax2.PointFloat,System.Drawing.Color.Black,System.Drawing.Color.White))
 				{
-					Blend n = new Blend();
+					Blend blend = new Blend();
 					
 					float e = 1f+medge*2f;
 					float c = medge/e;
@@ -59,16 +59,16 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 					
 					if (s1 > 0f)
 					{
-						n.Factors = new float[] {(float)this.trailing,(float)this.trailing,1f,1f,(float)this.leading,(float)this.leading};
-						n.Positions = new float[] {0f,s1,s2,s3,s4,1f};
+						blend.Factors = new float[] {(float)this.trailing,(float)this.trailing,1f,1f,(float)this.leading,(float)this.leading};
+						blend.Positions = new float[] {0f,s1,s2,s3,s4,1f};
 					}
 					else
 					{
-						n.Factors = new float[] {(float)this.leading,(float)this.leading};
-						n.Positions = new float[] {0f,1f};
+						blend.Factors = new float[] {(float)this.leading,(float)this.leading};
+						blend.Positions = new float[] {0f,1f};
 					}
 					
-					lgb.Blend = n;
+					lgb.Blend = blend;
 					
 					using (System.Drawing.Bitmap bmp = ImageManager.Instance.BitmapFromImageLock(imgMask))
 					{
