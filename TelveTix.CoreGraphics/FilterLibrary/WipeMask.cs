@@ -55,7 +55,7 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 								
 				using(LinearGradientBrush lgb = new LinearGradientBrush(pmin.PointFloat,pmax2.PointFloat,System.Drawing.Color.White,System.Drawing.Color.FromArgb(255,palpha,palpha,palpha)))
 				{
-					Blend n = new Blend();
+					Blend blend = new Blend();
 					float e = 1f+foffs*2f;
 					float c = foffs/e;
 					
@@ -63,16 +63,16 @@ namespace TelveTix.CoreGraphics.FilterLibrary
 					
 					if (s1 > 0f)
 					{
-						n.Factors = new float[] {0f,0f,1f,1f};
-						n.Positions = new float[] {0f,s1,s1+c,1f};
+						blend.Factors = new float[] {0f,0f,1f,1f};
+						blend.Positions = new float[] {0f,s1,s1+c,1f};
 					}
 					else
 					{
-						n.Factors = new float[] {1f,1f};
-						n.Positions = new float[] {0f,1f};
+						blend.Factors = new float[] {1f,1f};
+						blend.Positions = new float[] {0f,1f};
 					}
 					
-					lgb.Blend = n;
+					lgb.Blend = blend;
 						
 					using (System.Drawing.Bitmap bmp = ImageManager.Instance.BitmapFromImageLock(imgMask))
 					{
