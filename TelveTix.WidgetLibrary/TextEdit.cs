@@ -114,7 +114,7 @@ namespace TelveTix.WidgetLibrary
 
 						Popup dropdown = new Popup(dropform, new Popup.PopupDismissedHandler(TextEdit_DismissHandler));
 
-						RectangleF rect = t.Convert(t.RectangleF, 3u);
+						RectangleF rect = t.Convert(t.RectangleF, Node.ConversionMask_NodeToHost);
 						PointF pt = p.ConvertToScreen(RectangleF.Location, this);
 
 						p.DefaultWidget = this;
