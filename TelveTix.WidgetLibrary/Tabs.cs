@@ -39,10 +39,10 @@ namespace TelveTix.WidgetLibrary
 					CanvasNode client = (CanvasNode) Skin.FindChildById("client");
 					if (client != null)
 					{
-						Check a = ((Check) client.FindChildById("check_" + deactivate.ToString(CultureInfo.InvariantCulture)));
-						Check d = ((Check) client.FindChildById("check_" + activate.ToString(CultureInfo.InvariantCulture)));
-						if (a != null){ a.Enabled = false; }
-						if (d != null){ d.Enabled = true; }
+						Check checkDeactivate = ((Check) client.FindChildById("check_" + deactivate.ToString(CultureInfo.InvariantCulture)));
+						Check checkActivate = ((Check) client.FindChildById("check_" + activate.ToString(CultureInfo.InvariantCulture)));
+						if (checkDeactivate != null){ checkDeactivate.Enabled = false; }
+						if (checkActivate != null){ checkActivate.Enabled = true; }
 					}
 				}
 			}
