@@ -105,19 +105,19 @@ namespace TelveTix.WidgetLibrary
 		// Provides custom drawing for this node view to highlight the focus.
 		protected override void DrawFocus(TelveTix.CoreGraphics.GraphicsState gs)
 		{
-			RectangleF Br		= this.RectangleF;
-			Br.Inflate(3f, 3f);
+			RectangleF rectFocus		= this.RectangleF;
+			rectFocus.Inflate(3f, 3f);
 
-			RectangleNode Bn	= new RectangleNode();
-			Bn.Visible			= true;
+			RectangleNode focusNode	= new RectangleNode();
+			focusNode.Visible			= true;
 
-			Bn.RectangleF		= Br;
+			focusNode.RectangleF		= rectFocus;
 
-			Bn.XRadius			= Br.Height / 2f;
-			Bn.YRadius			= Br.Height / 2f;
-			Bn.Style			= new ShapeNodeStyle(Color.FromArgb(32, 89, 104, 130), Color.FromArgb(168, 89, 104, 130), 0.5f);
+			focusNode.XRadius			= rectFocus.Height / 2f;
+			focusNode.YRadius			= rectFocus.Height / 2f;
+			focusNode.Style			= new ShapeNodeStyle(Color.FromArgb(32, 89, 104, 130), Color.FromArgb(168, 89, 104, 130), 0.5f);
 
-			Bn.OnDraw(gs, false, 0, 0f);
+			focusNode.OnDraw(gs, false, 0, 0f);
 		}
 
 
