@@ -252,22 +252,22 @@ namespace TelveTix.WidgetLibrary
 			object context = ActiveDataContext;
 			if (context!=null)
 			{
-				PropertyGroup[] proptype = GetPropertyGroups(context);	
+				PropertyGroup[] propertyGroups = GetPropertyGroups(context);	
 				
 				//
 				// a "page change" acts on the client skin (showing less or more children, not on this 
 				// particular node.. its actually not good OO but its unclear how to approach it any better
 				//
 
-				PropertyGroup currType = GetActiveProperties(proptype,propertyGroupName);
+				PropertyGroup activeGroup = GetActiveProperties(propertyGroups,propertyGroupName);
 					
-				ArrayList fields = currType.Properties;
+				ArrayList fields = activeGroup.Properties;
 				CanvasNode client = (CanvasNode)Skin.FindChildById("client");
 
-				if (currType.Name != propertyGroupName)
+				if (activeGroup.Name != propertyGroupName)
 				{
 					// active page has been error-checked in GetActiveProperties
-					this.propertyGroupName = currType.Name;
+					this.propertyGroupName = activeGroup.Name;
 					typechange = true;
 				}
 
@@ -277,10 +277,10 @@ namespace TelveTix.WidgetLibrary
 					client.Remove("editor_[0-9]+");
 					client.Remove("page_selector");
 					
-					if (proptype.Length>1)
+					if (propertyGroups.Length>1)
 					{
 						StringListEditor selectCategory = new StringListEditor(UIStyle.Light);
-						foreach (PropertyGroup group in proptype)
+						foreach (PropertyGroup group in propertyGroups)
 						{
 							selectCategory.AddListItem(group.Name);
 						}
