@@ -118,14 +118,14 @@ namespace TelveTix.WidgetLibrary
 					gs.PushSmoothingMode (SmoothingMode.AntiAlias);
 					
 					double min = GraphFunction (0.0);
-					double max = GraphFunction (histogram.Max) - min;
-					if (max <= 0)
-						max = 1;	// no bin above the floor: every ratio is 0, on the baseline
+					double range = GraphFunction (histogram.Max) - min;
+					if (range <= 0)
+						range = 1;	// no bin above the floor: every ratio is 0, on the baseline
 
-					DrawChannelBar (gs, rectPlot, histogram.Luma, min, max, Color.FromArgb(130, 0, 0, 0));
-					DrawChannelLine (gs, rectPlot, histogram.Red, min, max, Color.FromArgb(190, 255, 55, 55), 1.5f);
-					DrawChannelLine (gs, rectPlot, histogram.Green, min, max, Color.FromArgb(190, 55, 255, 55), 1.5f);
-					DrawChannelLine (gs, rectPlot, histogram.Blue, min, max, Color.FromArgb(190, 55, 55, 255), 1.5f);
+					DrawChannelBar (gs, rectPlot, histogram.Luma, min, range, Color.FromArgb(130, 0, 0, 0));
+					DrawChannelLine (gs, rectPlot, histogram.Red, min, range, Color.FromArgb(190, 255, 55, 55), 1.5f);
+					DrawChannelLine (gs, rectPlot, histogram.Green, min, range, Color.FromArgb(190, 55, 255, 55), 1.5f);
+					DrawChannelLine (gs, rectPlot, histogram.Blue, min, range, Color.FromArgb(190, 55, 55, 255), 1.5f);
 					
 					gs.PopSmoothingMode();
 				}
