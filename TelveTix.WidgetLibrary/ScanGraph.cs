@@ -63,13 +63,13 @@ namespace TelveTix.WidgetLibrary
         // DragNotify
 
         public delegate void DragNotifyHandler();
-        DragNotifyHandler fDrag;
+        DragNotifyHandler dragNotifyHandlers;
         public event DragNotifyHandler DragNotify
         {
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { fDrag += value; }
+            add { dragNotifyHandlers += value; }
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { fDrag -= value; }
+            remove { dragNotifyHandlers -= value; }
         }
 
 		// Draw Channel
@@ -185,7 +185,7 @@ namespace TelveTix.WidgetLibrary
             Placement = rect;
             inverted = inv;
 
-            if (fDrag != null) fDrag();
+            if (dragNotifyHandlers != null) dragNotifyHandlers();
         }
 
         private void ScanGraph_EndDrag(bool cancel)
