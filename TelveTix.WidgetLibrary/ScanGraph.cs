@@ -108,7 +108,7 @@ namespace TelveTix.WidgetLibrary
 				// Convert this value into the graph space (0..1)
 				double y = dValue;
 				double xout = rectPlot.Left + (double)x * (double)rectPlot.Width / scanline.Length;
-                double yout = inverted ? rectPlot.Top + (double)y * dHeight : rectPlot.Bottom - (double)y * dHeight;
+                double yout = inverted ? rectPlot.Top + y * dHeight : rectPlot.Bottom - y * dHeight;
 				
 				if (x > 0)
 				{
