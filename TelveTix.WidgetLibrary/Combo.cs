@@ -21,7 +21,7 @@ namespace TelveTix.WidgetLibrary
 		
 		public Combo()
 		{
-			this.LoadSkin((object) this, "combo.xml", "comboskin"); 
+			this.LoadSkin(this, "combo.xml", "comboskin"); 
 
 			this.MouseEnter += new MouseEnterHandler (Combo_MouseEnter);
 			this.MouseLeave += new MouseLeaveHandler (Combo_MouseLeave);
