@@ -141,7 +141,7 @@ namespace TelveTix.WidgetLibrary
 
         // Changed
         private double positionSaved;
-		public delegate void ChangeHandler(Trackbar check);
+		public delegate void ChangeHandler(Trackbar trackbar);
 		private ChangeHandler changeHandlers = null;
 		public event ChangeHandler Changed
 		{
