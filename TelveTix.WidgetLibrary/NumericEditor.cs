@@ -190,9 +190,7 @@ namespace TelveTix.WidgetLibrary
 			if (dataContext != null && this.Binding != System.String.Empty) {			
 				PropertyInfo property = DataBinding.PropertyInfo (dataContext, this.Binding);
 
-				object cval = CastedObject (val, property);
-
-				ret = System.Convert.ChangeType (DataBinding.SetProperty (dataContext, this.Binding, cval, out redraw), typeof(double));
+				ret = System.Convert.ChangeType (DataBinding.SetProperty (dataContext, this.Binding, CastedObject (val, property), out redraw), typeof(double));
 			}
 
 			if (Macro.IsWithinEpsilon((double) ret, val, 0.000001))
@@ -220,8 +218,7 @@ namespace TelveTix.WidgetLibrary
 			double val = Double.Parse(text);
 
 			string format = "f" + attrib.DecimalDigits.ToString();
-			string textclamp = val.ToString(format);
-			return Double.Parse(textclamp);
+			return Double.Parse(val.ToString(format));
 		}
 
 		private void tedit_TextChanged (TextEdit tedit)
