@@ -410,8 +410,8 @@ namespace TelveTix.CoreGraphics.NodeLibrary
 				StylusSample s0 = (StylusSample)(preprocessed[i]);
 				StylusSample s1 = (StylusSample)(preprocessed[i + 1]);
 
-				PointD lNormal = s0.Pos - s1.Pos;
-				double lScale = lNormal.Magnitude * tangentScale;
+				PointD chord = s0.Pos - s1.Pos;
+				double lScale = chord.Magnitude * tangentScale;
 
 				// for all but the first and last S-points, we need to
 				// take into account the local derivatives in the successive
