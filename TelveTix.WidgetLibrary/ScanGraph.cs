@@ -164,17 +164,17 @@ namespace TelveTix.WidgetLibrary
             return ClientRectangle.Contains(x, y);
         }
 
-        private int cyBeginDrag;
+        private int yBeginDrag;
 
         private void ScanGraph_BeginDrag(Node hit)
         {
-            cyBeginDrag = Placement.Top;
+            yBeginDrag = Placement.Top;
         }
 
         private void ScanGraph_Drag(Point ptDelta, MouseState ms)
         {
             Rectangle rect = Placement;
-            rect = new Rectangle(rect.Left, cyBeginDrag + ptDelta.Y, Placement.Width, Placement.Height);
+            rect = new Rectangle(rect.Left, yBeginDrag + ptDelta.Y, Placement.Width, Placement.Height);
             bool inv = inverted;
 
             if (dragValidators != null)
